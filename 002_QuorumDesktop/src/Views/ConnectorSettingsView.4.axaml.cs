@@ -1,0 +1,141 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+
+namespace Quorum.Desktop.Views;
+
+public sealed partial class ConnectorSettingsView : UserControl
+{
+    public ConnectorSettingsView()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+
+    /// <summary>
+    /// Builds one connector card with no DataContext of its own; every binding resolves against
+    /// whatever item the card is given, so that item must expose Name, Badge, Endpoint, Summary,
+    /// Hint, Scopes, Fingerprint, IsEditable, EditAuthorityCommand and RemoveCommand.
+    /// </summary>
+    private static Control BuildConnectorCard()
+    {
+        var nameText = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold,
+            FontSize = 12
+        };
+        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+
+        var badgeText = new TextBlock
+        {
+            FontSize = 8,
+            FontWeight = FontWeight.Bold,
+            Foreground = new ImmutableSolidColorBrush(0xFF72D39B)
+        };
+        // Column 1 is the Auto column, so the badge keeps its natural width and the name takes the
+        // rest of the row.
+        Grid.SetColumn(badgeText, 1);
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Badge"));
+
+        var header = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,Auto")
+        };
+        header.Children.Add(nameText);
+        header.Children.Add(badgeText);
+
+        // Endpoints can be long, so they are cut with an ellipsis on one line instead of wrapping
+        // like the hint.
+        var endpointText = new TextBlock
+        {
+            Foreground = new ImmutableSolidColorBrush(0xFFAEB9CA),
+            FontSize = 10,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        endpointText.Bind(TextBlock.TextProperty, new Binding("Endpoint"));
+
+        var summaryText = new TextBlock
+        {
+            Foreground = new ImmutableSolidColorBrush(0xFF78869B),
+            FontSize = 9
+        };
+        summaryText.Bind(TextBlock.TextProperty, new Binding("Summary"));
+
+        var hintText = new TextBlock
+        {
+            Foreground = new ImmutableSolidColorBrush(0xFF61D7C7),
+            FontSize = 9,
+            TextWrapping = TextWrapping.Wrap
+        };
+        hintText.Bind(TextBlock.TextProperty, new Binding("Hint"));
+
+        var scopesText = new TextBlock
+        {
+            Foreground = new ImmutableSolidColorBrush(0xFF9D92FF),
+            FontSize = 9
+        };
+        scopesText.Bind(TextBlock.TextProperty, new Binding("Scopes"));
+
+        // A monospace font keeps identifier characters aligned and easy to compare between cards.
+        var fingerprintText = new TextBlock
+        {
+            FontFamily = new FontFamily("monospace"),
+            Foreground = new ImmutableSolidColorBrush(0xFF6F7D93),
+            FontSize = 9
+        };
+        fingerprintText.Bind(TextBlock.TextProperty, new Binding("Fingerprint"));
+
+        var editButton = new Button
+        {
+            Margin = new Thickness(0, 0, 5, 0),
+            Content = "Edit authority"
+        };
+        editButton.Classes.Add("ghost");
+        editButton.Bind(Button.CommandProperty, new Binding("EditAuthorityCommand"));
+
+        var removeButton = new Button
+        {
+            Content = "Remove"
+        };
+        removeButton.Classes.Add("danger");
+        removeButton.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+
+        var actions = new WrapPanel
+        {
+            Margin = new Thickness(0, 5, 0, 0)
+        };
+        // Hides both buttons together when IsEditable is false; a command that is still bound
+        // stays reachable only through the hidden panel, so per-button rules need their own
+        // visibility binding.
+        actions.Bind(Visual.IsVisibleProperty, new Binding("IsEditable"));
+        actions.Children.Add(editButton);
+        actions.Children.Add(removeButton);
+
+        var content = new StackPanel
+        {
+            Spacing = 4
+        };
+        content.Children.Add(header);
+        content.Children.Add(endpointText);
+        content.Children.Add(summaryText);
+        content.Children.Add(hintText);
+        content.Children.Add(scopesText);
+        content.Children.Add(fingerprintText);
+        content.Children.Add(actions);
+
+        // The bottom margin of 8 spaces stacked cards apart, so a list holding them needs no extra
+        // spacing.
+        return new Border
+        {
+            Margin = new Thickness(0, 0, 0, 8),
+            Padding = new Thickness(12),
+            Background = new ImmutableSolidColorBrush(0xFF121B27),
+            BorderBrush = new ImmutableSolidColorBrush(0xFF263448),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(11),
+            Child = content
+        };
+    }
+}

@@ -1,0 +1,262 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using Quorum.Contracts;
+using Quorum.Desktop.Services;
+using Quorum.Desktop.ViewModels;
+
+namespace Quorum.Desktop.Views;
+
+public sealed partial class MainWindow : Window
+{
+    private const double BottomTolerance = 36;
+    private MainWindowViewModel? _viewModel;
+    private bool _followTimeline = true;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        // Tunnel routing lets this handler see Enter and Up before the TextBox does, so the
+        // TextBox never inserts a newline or moves the caret for them.
+        Composer.AddHandler(
+            InputElement.KeyDownEvent,
+            Composer_OnKeyDown,
+            RoutingStrategies.Tunnel);
+        TimelineScrollViewer.ScrollChanged += TimelineScrollViewer_OnScrollChanged;
+        DataContextChanged += MainWindow_OnDataContextChanged;
+        Closed += MainWindow_OnClosed;
+    }
+
+    private void Composer_OnKeyDown(object? sender, KeyEventArgs eventArgs)
+    {
+        if (eventArgs.Key == Key.Up &&
+            eventArgs.KeyModifiers == KeyModifiers.None &&
+            string.IsNullOrWhiteSpace(Composer.Text) &&
+            DataContext is MainWindowViewModel restoringViewModel &&
+            restoringViewModel.RestoreLastSubmittedComposerText())
+        {
+            eventArgs.Handled = true;
+            // The caret move is posted so that it runs after the restored text has reached the
+            // TextBox; setting it now would use the old, empty text.
+            Dispatcher.UIThread.Post(
+                () => { Composer.CaretIndex = Composer.Text?.Length ?? 0; });
+            return;
+        }
+
+        // Shift+Enter is not handled here and reaches the TextBox, which inserts a newline.
+        if (eventArgs.Key is not (Key.Enter or Key.Return) ||
+            eventArgs.KeyModifiers.HasFlag(KeyModifiers.Shift))
+        {
+            return;
+        }
+
+        // Plain Enter is consumed even when sending is not allowed, so it never adds a newline.
+        eventArgs.Handled = true;
+        if (DataContext is MainWindowViewModel viewModel &&
+            viewModel.SendMessageCommand.CanExecute(null))
+        {
+            viewModel.SendMessageCommand.Execute(null);
+        }
+    }
+
+    private void TimelineScrollViewer_OnScrollChanged(
+        object? sender,
+        ScrollChangedEventArgs eventArgs)
+    {
+        // A change in extent or viewport comes from new content or a resize, not from the user
+        // scrolling. The follow flag is kept as it is here, because the distance from the bottom
+        // is briefly large until the scroll catches up.
+        if (eventArgs.ExtentDelta.Y != 0 || eventArgs.ViewportDelta.Y != 0)
+        {
+            if (_followTimeline)
+            {
+                ScheduleScrollToLatest();
+            }
+            else
+            {
+                JumpToLatestButton.IsVisible = true;
+            }
+
+            return;
+        }
+
+        // Only offset changes, such as the user scrolling or ScrollToEnd itself, decide whether
+        // the timeline keeps following.
+        if (eventArgs.OffsetDelta.Y != 0)
+        {
+            _followTimeline = IsTimelineNearBottom();
+            JumpToLatestButton.IsVisible = !_followTimeline;
+        }
+    }
+
+    private bool IsTimelineNearBottom()
+    {
+        var distanceFromBottom = TimelineScrollViewer.Extent.Height -
+            TimelineScrollViewer.Viewport.Height -
+            TimelineScrollViewer.Offset.Y;
+        // Example: extent 1000, viewport 400 and offset 570 give a distance of 30, which is within
+        // 36, so the timeline counts as at the bottom.
+        return distanceFromBottom <= BottomTolerance;
+    }
+
+    private void JumpToLatest_OnClick(object? sender, RoutedEventArgs eventArgs)
+    {
+        _followTimeline = true;
+        JumpToLatestButton.IsVisible = false;
+        ScheduleScrollToLatest();
+    }
+
+    private async void AttachFiles_OnClick(object? sender, RoutedEventArgs eventArgs)
+    {
+        if (DataContext is not MainWindowViewModel viewModel)
+        {
+            return;
+        }
+
+        var selectedFiles = await StorageProvider.OpenFilePickerAsync(
+            new FilePickerOpenOptions
+            {
+                Title = "Share files in Quorum",
+                AllowMultiple = true
+            });
+
+        // A cancelled picker returns an empty list, not null.
+        if (selectedFiles.Count == 0)
+        {
+            return;
+        }
+
+        var uploads = new List<QuorumUploadFile>();
+        try
+        {
+            foreach (var selectedFile in selectedFiles)
+            {
+                var contentType = ContentTypeFor(selectedFile.Name);
+                uploads.Add(new QuorumUploadFile(
+                    selectedFile.Name,
+                    contentType,
+                    await selectedFile.OpenReadAsync()));
+            }
+
+            await viewModel.UploadFilesAsync(uploads);
+        }
+        finally
+        {
+            // Every stream opened so far is disposed, even if opening a later file or the upload
+            // throws.
+            foreach (var upload in uploads)
+            {
+                await upload.Content.DisposeAsync();
+            }
+        }
+    }
+
+    private async void DownloadFile_OnClick(object? sender, RoutedEventArgs eventArgs)
+    {
+        if (DataContext is not MainWindowViewModel viewModel ||
+            sender is not Button { CommandParameter: FileAttachment file })
+        {
+            return;
+        }
+
+        var selectedFile = await StorageProvider.SaveFilePickerAsync(
+            new FilePickerSaveOptions
+            {
+                Title = "Save Quorum file",
+                SuggestedFileName = file.FileName
+            });
+        if (selectedFile is null)
+        {
+            return;
+        }
+
+        // The destination stream is disposed when the method returns, whether or not the download
+        // completed.
+        await using var destination = await selectedFile.OpenWriteAsync();
+        try
+        {
+            await viewModel.DownloadFileAsync(file, destination);
+        }
+        catch
+        {
+        }
+    }
+
+    private static string ContentTypeFor(string fileName)
+    {
+        // The extension is compared case-insensitively. Files with no extension or an unknown one
+        // are sent as application/octet-stream.
+        return Path.GetExtension(fileName).ToLowerInvariant() switch
+        {
+            ".png" => "image/png",
+            ".jpg" or ".jpeg" => "image/jpeg",
+            ".gif" => "image/gif",
+            ".pdf" => "application/pdf",
+            ".txt" => "text/plain",
+            ".csv" => "text/csv",
+            ".json" => "application/json",
+            ".zip" => "application/zip",
+            _ => "application/octet-stream"
+        };
+    }
+
+    private void ScheduleScrollToLatest()
+    {
+        // Background priority runs this after layout has measured the new extent, so ScrollToEnd
+        // reaches the real end.
+        Dispatcher.UIThread.Post(
+            () =>
+            {
+                TimelineScrollViewer.ScrollToEnd();
+                // Set again here because a scroll that happened between scheduling and running may
+                // have cleared the flag.
+                _followTimeline = true;
+                JumpToLatestButton.IsVisible = false;
+            },
+            DispatcherPriority.Background);
+    }
+
+    private void MainWindow_OnDataContextChanged(object? sender, EventArgs eventArgs)
+    {
+        // The old view model is detached first so that its events no longer move this window's
+        // timeline.
+        if (_viewModel is not null)
+        {
+            _viewModel.PropertyChanged -= ViewModel_OnPropertyChanged;
+        }
+
+        _viewModel = DataContext as MainWindowViewModel;
+        if (_viewModel is not null)
+        {
+            _viewModel.PropertyChanged += ViewModel_OnPropertyChanged;
+        }
+    }
+
+    private void ViewModel_OnPropertyChanged(object? sender, PropertyChangedEventArgs eventArgs)
+    {
+        if (eventArgs.PropertyName != nameof(MainWindowViewModel.SelectedRoom))
+        {
+            return;
+        }
+
+        // Switching rooms always starts at the latest message, whatever the scroll state was in
+        // the previous room.
+        _followTimeline = true;
+        JumpToLatestButton.IsVisible = false;
+        ScheduleScrollToLatest();
+    }
+
+    private void MainWindow_OnClosed(object? sender, EventArgs eventArgs)
+    {
+        if (_viewModel is not null)
+        {
+            _viewModel.PropertyChanged -= ViewModel_OnPropertyChanged;
+        }
+    }
+}

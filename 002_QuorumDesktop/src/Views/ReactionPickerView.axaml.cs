@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+
+namespace Quorum.Desktop.Views;
+
+public sealed partial class ReactionPickerView : UserControl
+{
+        /// <summary>
+        /// Loads the markup; menu items find ReactCommand on the DataContext at runtime.
+        /// </summary>
+        public ReactionPickerView() => InitializeComponent();
+}

@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace Quorum.Desktop.Views;
+
+public sealed partial class RoomAdministrationView : UserControl
+{
+    public RoomAdministrationView()
+    {
+        // Builds the controls from the paired markup; bindings expect RoomAdministrationViewModel.
+        InitializeComponent();
+    }
+}
