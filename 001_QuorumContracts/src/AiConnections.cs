@@ -83,32 +83,10 @@ public enum AiCandidateStatus
     Dismissed
 }
 
-[JsonConverter(typeof(JsonStringEnumConverter<ApprovalVerdict>))]
-public enum ApprovalVerdict
-{
-    Approved,
-    Rejected
-}
-
-[JsonConverter(typeof(JsonStringEnumConverter<DecisionStatus>))]
-public enum DecisionStatus
-{
-    Active,
-    Superseded,
-    Revoked
-}
-
 [JsonConverter(typeof(JsonStringEnumConverter<ToolAuthorityMode>))]
 public enum ToolAuthorityMode
 {
     Disabled,
     RequireApproval,
     Automatic
-}
-
-[JsonConverter(typeof(JsonStringEnumConverter<ReceiptOutcome>))]
-public enum ReceiptOutcome
-{
-    Succeeded,
-    Failed
 }

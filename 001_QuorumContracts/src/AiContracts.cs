@@ -33,3 +33,5 @@ public sealed record ExecuteAiResponse(
 public sealed record StageAiWorkflowResponse(
     DecisionEntry Decision,
     IReadOnlyList<ActionEntry> Actions);
+
+public sealed record McpStatusResponse(bool IsConnected, string Message);

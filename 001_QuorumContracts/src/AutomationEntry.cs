@@ -38,3 +38,17 @@ public sealed record AutomationEntry(
     string? LastError,
     DateTimeOffset CreatedAt,
     DateTimeOffset UpdatedAt);
+
+/// <summary>
+/// Error is set when the run failed, Result when it succeeded; FinishedAt is null while it runs.
+/// </summary>
+public sealed record AutomationRunEntry(
+    Guid Id,
+    Guid AutomationId,
+    AutomationRunStatus Status,
+    DateTimeOffset StartedAt,
+    DateTimeOffset? FinishedAt,
+    bool IsManual,
+    int Attempt,
+    string? Error,
+    string? Result);

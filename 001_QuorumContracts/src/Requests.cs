@@ -17,3 +17,9 @@ public sealed record OidcProviderInfo(string DisplayName, string Authority, stri
 public sealed record AuthStatusResponse(bool RequiresBootstrap, OidcProviderInfo? OidcProvider = null, bool LocalAuthenticationEnabled = true);
 public sealed record BootstrapAdminRequest(string BootstrapCode, string DisplayName, string Email, string Password);
 public sealed record LoginRequest(string Email, string Password);
+/// <summary>
+/// A GIF message carries its selection token and an empty body.
+/// </summary>
+public sealed record SendMessageRequest(string Body, string? GifSelectionToken = null, MessageKind Kind = MessageKind.Text, Guid? ReplyToMessageId = null);
+public sealed record EditMessageRequest(string Body);
+public sealed record MessageChangedEvent(ChatMessage Message);

@@ -10,4 +10,6 @@ public sealed record UserSummary(
     string Email,
     string DisplayName,
     string Initials,
-    Guid? WorkspaceId);
+    Guid? WorkspaceId,
+    PresenceAvailability Availability = PresenceAvailability.Online,
+    string? StatusMessage = null);
