@@ -186,6 +186,15 @@ public sealed class QuorumApiClient : IAsyncDisposable
         SaveConnectorAccountRequest request, CancellationToken cancellationToken = default)
         => PostForAsync<ConnectorAccountEntry>("api/admin/connector-accounts", request, cancellationToken);
 
+    public async Task<ConnectorAccountEntry> UpdateConnectorAccountAsync(
+        Guid id, SaveConnectorAccountRequest request, CancellationToken cancellationToken = default)
+    {
+        using var response = await _httpClient.PutAsJsonAsync($"api/admin/connector-accounts/{id:D}", request, cancellationToken);
+        await EnsureSuccessAsync(response, cancellationToken);
+        return await response.Content.ReadFromJsonAsync<ConnectorAccountEntry>(cancellationToken)
+               ?? throw new InvalidOperationException("The server returned an empty connector account.");
+    }
+
     public async Task DeleteConnectorAccountAsync(Guid id, CancellationToken cancellationToken = default)
     {
         using var response = await _httpClient.DeleteAsync($"api/admin/connector-accounts/{id:D}", cancellationToken);
@@ -397,11 +406,8 @@ public sealed class QuorumApiClient : IAsyncDisposable
         await EnsureSuccessAsync(response, cancellationToken);
     }
 
-    public async Task RunAutomationNowAsync(Guid id, CancellationToken cancellationToken = default)
-    {
-        using var response = await _httpClient.PostAsJsonAsync($"api/automations/{id:D}/run-now", new { }, cancellationToken);
-        await EnsureSuccessAsync(response, cancellationToken);
-    }
+    public Task<AutomationRunEntry> RunAutomationNowAsync(Guid id, CancellationToken cancellationToken = default)
+        => PostForAsync<AutomationRunEntry>($"api/automations/{id:D}/run-now", new { }, cancellationToken);
 
     public async Task<IReadOnlyList<AutomationRunEntry>> GetAutomationRunsAsync(
         Guid id, int limit = 25, CancellationToken cancellationToken = default)
@@ -497,7 +503,7 @@ public sealed class QuorumApiClient : IAsyncDisposable
     {
         using var response = await _httpClient.PostAsJsonAsync(
             $"api/actions/{actionId:D}/approvals",
-            new RecordApprovalRequest(verdict),
+            new RecordApprovalRequest(verdict, null),
             cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
         return await response.Content.ReadFromJsonAsync<ActionEntry>(cancellationToken)
@@ -540,6 +546,22 @@ public sealed class QuorumApiClient : IAsyncDisposable
         return await response.Content.ReadFromJsonAsync<IReadOnlyList<RoomMemberEntry>>(cancellationToken) ?? [];
     }
 
+    public async Task<RoomSummary> UpdateRoomAsync(
+        Guid roomId,
+        string name,
+        bool isPrivate,
+        string topic,
+        CancellationToken cancellationToken = default)
+    {
+        using var response = await _httpClient.PutAsJsonAsync(
+            $"api/rooms/{roomId:D}",
+            new UpdateRoomRequest(name, topic, isPrivate),
+            cancellationToken);
+        await EnsureSuccessAsync(response, cancellationToken);
+        return await response.Content.ReadFromJsonAsync<RoomSummary>(cancellationToken)
+               ?? throw new InvalidOperationException("The server returned an empty room response.");
+    }
+
     public async Task DeleteRoomAsync(Guid roomId, CancellationToken cancellationToken = default)
     {
         using var response = await _httpClient.DeleteAsync($"api/rooms/{roomId:D}", cancellationToken);
@@ -563,7 +585,7 @@ public sealed class QuorumApiClient : IAsyncDisposable
     public async Task<ChatMessage> SendMessageAsync(
         Guid roomId,
         string body,
-        MessageKind kind = MessageKind.Standard,
+        MessageKind kind = MessageKind.Text,
         Guid? replyToMessageId = null,
         CancellationToken cancellationToken = default)
     {
