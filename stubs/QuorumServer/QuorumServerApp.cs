@@ -1,5 +1,6 @@
 // Stand-in for the Quorum workspace server: builds the web application (services, authentication, errors, routes, hub).
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Routing;
 using Quorum.Contracts;
 
@@ -24,6 +25,9 @@ public static class QuorumServerApp
             .AddAuthentication(BearerSessionHandler.SchemeName)
             .AddScheme<AuthenticationSchemeOptions, BearerSessionHandler>(BearerSessionHandler.SchemeName, null);
         builder.Services.AddAuthorization();
+        // Nothing here protects data across restarts, so the keys the authentication stack asks
+        // for stay in memory instead of being written to the user's profile.
+        builder.Services.AddDataProtection().UseEphemeralDataProtectionProvider();
         // A malformed body throws instead of answering an empty 400, so the error middleware can
         // turn it into the ApiError body the desktop shows.
         builder.Services.Configure<RouteHandlerOptions>(options => options.ThrowOnBadRequest = true);

@@ -141,13 +141,17 @@ public static class StandInEndpoints
         {
             lock (state.Sync)
             {
-                var record = state.WorkAccounts.Values.FirstOrDefault(entry => entry.ConnectionToken == token && entry.Entry.Status == WorkAccountStatus.Pending);
-                if (record is null || record.TokenExpiresAt < DateTimeOffset.UtcNow)
+                var record = state.WorkAccounts.Values.FirstOrDefault(entry => entry.ConnectionToken == token);
+                if (record is null || (record.Entry.Status == WorkAccountStatus.Pending && record.TokenExpiresAt < DateTimeOffset.UtcNow))
                     return Results.Content("<!doctype html><title>Zoho (stand-in)</title><p>This link is unknown or has expired.</p>", "text/html", statusCode: StatusCodes.Status404NotFound);
-                state.WorkAccounts[record.Entry.Id] = record with
+                // A second visit (a reload) finds the account already connected and says so again.
+                if (record.Entry.Status == WorkAccountStatus.Pending)
                 {
-                    Entry = record.Entry with { Status = WorkAccountStatus.Connected, ConnectedAt = DateTimeOffset.UtcNow },
-                };
+                    state.WorkAccounts[record.Entry.Id] = record with
+                    {
+                        Entry = record.Entry with { Status = WorkAccountStatus.Connected, ConnectedAt = DateTimeOffset.UtcNow },
+                    };
+                }
                 return Results.Content("<!doctype html><title>Zoho (stand-in)</title><p>Your Zoho account is connected to Quorum. You can close this window.</p>", "text/html");
             }
         });
