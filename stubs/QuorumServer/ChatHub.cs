@@ -101,9 +101,13 @@ public sealed class Realtime(IHubContext<ChatHub> hub, ServerState state)
     public Task RoomTopicChanged(RoomRecord room)
     {
         List<string> users;
+        RoomTopicChangedEvent change;
         lock (state.Sync)
+        {
             users = state.Audience(room).Select(id => id.ToString("D")).ToList();
-        return hub.Clients.Users(users).SendAsync("RoomTopicChanged", new RoomTopicChangedEvent(room.Id, room.Topic));
+            change = new RoomTopicChangedEvent(room.Id, room.Topic);
+        }
+        return hub.Clients.Users(users).SendAsync("RoomTopicChanged", change);
     }
 
     public Task LedgerChanged(Guid roomId)

@@ -1,7 +1,6 @@
 // Stand-in for the Quorum workspace server: builds the web application (services, authentication, errors, routes, hub).
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.DataProtection;
-using Microsoft.AspNetCore.Routing;
 using Quorum.Contracts;
 
 namespace QuorumServer;

@@ -174,13 +174,15 @@ public static class RoomEndpoints
         app.MapPut("api/rooms/{roomId:guid}/topic", async (Guid roomId, UpdateRoomTopicRequest body, HttpContext context, ServerState state, Realtime realtime) =>
         {
             RoomRecord room;
+            RoomTopicChangedEvent change;
             lock (state.Sync)
             {
                 room = state.VisibleRoom(roomId, state.Caller(context));
                 room.Topic = body.Topic?.Trim() ?? string.Empty;
+                change = new RoomTopicChangedEvent(room.Id, room.Topic);
             }
             await realtime.RoomTopicChanged(room);
-            return new RoomTopicChangedEvent(room.Id, room.Topic);
+            return change;
         });
 
         app.MapPut("api/rooms/{roomId:guid}/read", (Guid roomId, MarkRoomReadRequest body, HttpContext context, ServerState state) =>

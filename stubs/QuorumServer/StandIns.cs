@@ -1,4 +1,4 @@
-// Stand-ins for outside services: the organisation's identity provider (OIDC), Zoho's authorization page,
+// Stand-in for the outside services: the organisation's identity provider (OIDC), Zoho's authorization page,
 // the GIF provider and the MCP tool server. None of them reaches anything outside this process.
 using System.Globalization;
 using System.Security.Cryptography;
