@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.Input;
 using Quorum.Contracts;
@@ -12,6 +13,42 @@ public sealed class ActionItemViewModel
     /// own line.
     /// </summary>
     private static readonly JsonSerializerOptions PrettyJson = new() { WriteIndented = true };
+
+    /// <summary>
+    /// Every label is fixed here from the entry; a changed action needs a new row. approve and
+    /// reject receive the action's id.
+    /// </summary>
+    public ActionItemViewModel(ActionEntry action, Guid currentUserId, Func<Guid, Task> approve, Func<Guid, Task> reject)
+    {
+        Id = action.Id;
+        RequiredApprovals = action.RequiredApprovals;
+        Title = action.Title;
+        Description = action.Description;
+        Status = action.Status;
+        // Only Approve verdicts count toward the required approvals; a rejection is not one.
+        var approvals = action.Approvals.Count(approval => approval.Verdict == ApprovalVerdict.Approve);
+        Policy = $"{action.Capability} · {action.Risk} risk · {action.ExecutionMode} · {approvals}/{action.RequiredApprovals} approvals";
+        WorkflowLabel = action.WorkflowStepKey is null ? "Single action" : $"Step {action.WorkflowStepKey}";
+        DependencyGraph = action.DependsOn is { Count: > 0 } dependsOn ? "after " + string.Join(", ", dependsOn) : string.Empty;
+        HasDependencyGraph = DependencyGraph.Length > 0;
+        PayloadLabel = "PARAMETERS";
+        SortTimestamp = action.CreatedAt;
+        CreatedBy = action.CreatedBy.DisplayName;
+        ParameterPreview = JsonSerializer.Serialize(action.Parameters, PrettyJson);
+        ApprovalHistory = action.Approvals.Count == 0
+            ? "No reviews yet."
+            : string.Join(Environment.NewLine, action.Approvals.Select(approval =>
+                $"{approval.User.DisplayName} · {approval.Verdict} · {approval.CreatedAt.ToLocalTime().ToString("MMM d, h:mm tt", CultureInfo.CurrentCulture)}"));
+        HasReceipt = action.Receipt is not null;
+        ReceiptSummary = action.Receipt is null ? string.Empty : $"{action.Receipt.Outcome} · {action.Receipt.Summary}";
+        ReceiptReference = action.Receipt?.ExternalReference ?? string.Empty;
+        // One review per person, and the creator cannot approve their own action.
+        CanReview = action.Status == "AwaitingApproval"
+            && action.Approvals.All(approval => approval.User.Id != currentUserId)
+            && action.CreatedBy.UserId != currentUserId;
+        ApproveCommand = new AsyncRelayCommand(() => approve(Id), () => CanReview);
+        RejectCommand = new AsyncRelayCommand(() => reject(Id), () => CanReview);
+    }
 
     public Guid Id { get; }
     public int RequiredApprovals { get; }

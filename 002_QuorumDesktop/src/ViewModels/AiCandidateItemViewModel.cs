@@ -17,7 +17,7 @@ public sealed partial class AiCandidateItemViewModel : ObservableObject
         Id = candidate.Id;
         DecisionTitle = candidate.DecisionTitle;
         DecisionSummary = candidate.DecisionSummary;
-        Rationale = candidate.Rationale;
+        Rationale = candidate.Rationale ?? string.Empty;
         // Confidence is taken as a 0–1 fraction. P0 scales it and rounds to whole percent in the
         // current culture, so 0.873 shows as about "87%".
         Confidence = $"{candidate.Confidence:P0} confidence";

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Json;
 using Quorum.Contracts;
 
 namespace Quorum.Desktop.ViewModels;
@@ -8,6 +9,9 @@ namespace Quorum.Desktop.ViewModels;
 /// </summary>
 public sealed class AutomationItemViewModel
 {
+    /// <summary>Built once; indented output puts each step and parameter on its own line.</summary>
+    private static readonly JsonSerializerOptions IndentedJson = new() { WriteIndented = true };
+
     /// <summary>
     /// The entry is kept and every label is computed on each read. The class raises no change
     /// notifications, so a changed automation needs a new row.
@@ -25,10 +29,32 @@ public sealed class AutomationItemViewModel
     /// <summary>Display name used for the row's primary line.</summary>
     public string Name => Entry.Name;
 
+    public AutomationKind Kind => Entry.Kind;
+
+    public bool Enabled => Entry.Enabled;
+
+    public AutomationTriggerKind TriggerKind => Entry.Trigger.Kind;
+
+    /// <summary>
+    /// The trigger's value as the editor takes it: interval seconds, the cron expression, or the
+    /// run-at time in round-trip "O" form. A missing value gives an empty string.
+    /// </summary>
+    public string Trigger => Entry.Trigger.Kind switch
+    {
+        AutomationTriggerKind.Interval => Entry.Trigger.IntervalSeconds?.ToString(CultureInfo.InvariantCulture) ?? string.Empty,
+        AutomationTriggerKind.Cron => Entry.Trigger.CronExpression ?? string.Empty,
+        _ => Entry.Trigger.RunAt?.ToString("O", CultureInfo.InvariantCulture) ?? string.Empty
+    };
+
+    public string ReminderText => Entry.ReminderText ?? string.Empty;
+
+    /// <summary>The MCP steps as indented JSON; no steps gives "[]".</summary>
+    public string McpActionsJson => JsonSerializer.Serialize(Entry.McpActions ?? [], IndentedJson);
+
     /// <summary>Short kind label.</summary>
     public string KindText => Entry.Kind switch
     {
-        AutomationKind.MailboxScan => "BUILT-IN · MAILBOX",
+        AutomationKind.MailboxMonitor => "BUILT-IN · MAILBOX",
         AutomationKind.Reminder    => "REMINDER",
         _                            => "MCP ACTION CHAIN"
     };
@@ -39,8 +65,8 @@ public sealed class AutomationItemViewModel
     /// <summary>Actionable label for the enable/disable toggle button.</summary>
     public string ToggleText => Entry.Enabled ? "Disable" : "Enable";
 
-    /// <summary>Whether the row is the built-in background mailbox scan.</summary>
-    public bool IsBuiltIn => Entry.Kind == AutomationKind.MailboxScan;
+    /// <summary>Whether the row is the built-in background mailbox monitor.</summary>
+    public bool IsBuiltIn => Entry.Kind == AutomationKind.MailboxMonitor;
 
     /// <summary>True when the Edit button should appear (false only for the
     /// built-in mailbox checker).</summary>
@@ -55,12 +81,12 @@ public sealed class AutomationItemViewModel
 
     /// <summary>Formatted trigger summary (e.g. "Every 5m", "Cron 0 * * * * · UTC",
     /// "Once · Jul 23, 3:00 PM"). Cron expressions are always displayed with a
-    /// "· UTC" suffix; once triggers are displayed in local time.</summary>
+    /// "· UTC" suffix; one-time triggers are displayed in local time.</summary>
     public string TriggerText => Entry.Trigger.Kind switch
     {
         AutomationTriggerKind.Interval => "Every " + FormatInterval(Entry.Trigger.IntervalSeconds ?? 0),
         AutomationTriggerKind.Cron     => "Cron " + Entry.Trigger.CronExpression + " · UTC",
-        AutomationTriggerKind.Once     => "Once · " + FormatDate(Entry.Trigger.RunAt, "Not scheduled"),
+        AutomationTriggerKind.OneTime  => "Once · " + FormatDate(Entry.Trigger.RunAt, "Not scheduled"),
         _                               => Entry.Trigger.Kind.ToString()
     };
 

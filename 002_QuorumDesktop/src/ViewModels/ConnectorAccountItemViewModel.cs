@@ -35,10 +35,10 @@ public sealed partial class ConnectorAccountItemViewModel : ObservableObject
     public string Address => account.Address;
 
     /// <summary>
-    /// Any provider other than Email, including values added later, is labelled as a CalDAV
+    /// Any provider other than Smtp, including values added later, is labelled as a CalDAV
     /// calendar.
     /// </summary>
-    public string ProviderText => account.Provider == ConnectorProvider.Email
+    public string ProviderText => account.Provider == ConnectorProvider.Smtp
         ? "SMTP email"
         : "CalDAV calendar";
 
@@ -49,7 +49,7 @@ public sealed partial class ConnectorAccountItemViewModel : ObservableObject
     public string OwnerText => account.OwnerKind switch
     {
         ConnectorOwnerKind.User => "Personal account · " + (account.OwnerUser?.DisplayName ?? "Unknown user"),
-        ConnectorOwnerKind.Assistant => "Quorum AI service account",
+        ConnectorOwnerKind.QuorumAi => "Quorum AI service account",
         _ => "Workspace service account"
     };
 

@@ -96,15 +96,17 @@ public sealed partial class MessageItemViewModel : ObservableObject, IDisposable
     public string Timestamp => Message.SentAt.ToLocalTime().ToString("MMM d, h:mm tt", CultureInfo.CurrentCulture);
     public DateTimeOffset SortTimestamp => Message.SentAt;
     /// <summary>
-    /// Only Human messages show a body. A deleted human message still counts as having one, because
+    /// Only Text messages show a body. A deleted text message still counts as having one, because
     /// it shows the placeholder.
     /// </summary>
-    public bool HasBody => Body.Length > 0 && Message.Kind == MessageKind.Human;
+    public bool HasBody => Body.Length > 0 && Message.Kind == MessageKind.Text;
     public bool ShowBody => HasBody && !IsEditing;
     public bool IsAction => Message.Kind == MessageKind.Action;
     public bool IsAi => Message.Kind == MessageKind.Ai;
+    public bool IsDeleted => Message.DeletedAt is not null;
     public bool IsEdited => Message.EditedAt is not null && !IsDeleted;
     public string EditedLabel => IsEdited ? "edited" : string.Empty;
+    public bool HasReply => Message.ReplyToMessageId is not null;
     public string ReplyPreview => Message.ReplyToPreview ?? string.Empty;
     /// <summary>
     /// Only the author can edit or delete. AI and deleted messages can never be changed.

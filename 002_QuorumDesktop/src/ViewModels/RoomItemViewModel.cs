@@ -1,5 +1,7 @@
+using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Quorum.Contracts;
+using Quorum.Desktop.Services;
 
 namespace Quorum.Desktop.ViewModels;
 
@@ -38,11 +40,17 @@ public sealed partial class RoomItemViewModel : ObservableObject
     /// Order of checks: AI direct, then direct, then private, then public room.
     /// </summary>
     public string Symbol => IsAiDirect ? "✦" : IsDirect ? "@" : Room.IsPrivate ? "🔒" : "#";
+    public bool IsPrivate => Room.IsPrivate;
     public string Name { get; }
     public bool HasUnread => UnreadCount > 0;
     public bool CanDelete { get; }
+    /// <summary>
+    /// The room's timeline: MessageItemViewModel, AiCandidateItemViewModel and ActionItemViewModel
+    /// rows together, kept in SortTimestamp order by whoever fills it.
+    /// </summary>
+    public ObservableCollection<object> Messages { get; } = [];
 
-    public void UpdateTopic(string? topic)
+    public void UpdateTopic(string topic)
     {
         // Room is copied with the new topic, so Room and the shown Topic stay in step.
         Room = Room with { Topic = topic };
