@@ -16,14 +16,14 @@ public sealed partial class ConnectorSettingsView : UserControl
     /// Builds the overlay's visual tree in code instead of loading markup. Every string binding
     /// resolves against the inherited DataContext, so the view model must expose each named
     /// property. A misspelled path is not caught at compile time; the binding simply stays empty.
-    /// The outer border is bound to IsWorkAccountsOpen, so the dim backdrop and the dialog show and
+    /// The outer border is bound to IsConnectorSettingsOpen, so the dim backdrop and the dialog show and
     /// hide together. Alpha 0xD9 (217 of 255) makes the backdrop about 85% opaque.
     /// </summary>
     private void InitializeComponent()
     {
         Content = new Border
         {
-            [!Visual.IsVisibleProperty] = new Binding("IsWorkAccountsOpen"),
+            [!Visual.IsVisibleProperty] = new Binding("IsConnectorSettingsOpen"),
             Background = Brush(0xD9080B11),
             Padding = new Thickness(32),
             Child = new Border
@@ -47,7 +47,7 @@ public sealed partial class ConnectorSettingsView : UserControl
                         BuildBody(),
                         Cell(new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("ConnectionResult"),
+                            [!TextBlock.TextProperty] = new Binding("ConnectorSettingsStatus"),
                             Foreground = Brush(0xFFD6B36D),
                             FontSize = 10,
                             TextWrapping = TextWrapping.Wrap
@@ -60,7 +60,7 @@ public sealed partial class ConnectorSettingsView : UserControl
 
     /// <summary>
     /// Header row with the title text on the left and the close button in an auto-sized column on
-    /// the right. The close button is bound to CloseWorkAccountsCommand.
+    /// the right. The close button is bound to CloseConnectorSettingsCommand.
     /// </summary>
     private static Grid BuildHeader() => Cell(new Grid
     {
@@ -86,7 +86,7 @@ public sealed partial class ConnectorSettingsView : UserControl
             Cell(new Button
             {
                 Classes = { "icon", "ghost" },
-                [!Button.CommandProperty] = new Binding("CloseWorkAccountsCommand"),
+                [!Button.CommandProperty] = new Binding("CloseConnectorSettingsCommand"),
                 Content = "✕"
             }, 0, 1)
         }
@@ -128,9 +128,9 @@ public sealed partial class ConnectorSettingsView : UserControl
                             new Button
                             {
                                 Classes = { "primary" },
-                                [!Button.CommandProperty] = new Binding("AddWorkConnectionCommand"),
+                                [!Button.CommandProperty] = new Binding("ConnectZohoCommand"),
                                 [!ContentControl.ContentProperty] = new Binding("ConnectWorkplaceButtonText"),
-                                [!InputElement.IsEnabledProperty] = new Binding("!IsConnectingWorkplace"),
+                                [!InputElement.IsEnabledProperty] = new Binding("!IsConnectingZoho"),
                                 HorizontalAlignment = HorizontalAlignment.Left
                             },
                             new TextBlock
@@ -223,21 +223,21 @@ public sealed partial class ConnectorSettingsView : UserControl
         {
             new TextBlock { Text = "PER-TOOL AI AUTHORITY", Classes = { "eyebrow" } },
             AuthorityGrid(
-                ("Read mail", "ReadMailAuthority"),
-                ("Send internal mail", "SendInternalMailAuthority"),
-                ("Send external mail", "SendExternalMailAuthority"),
-                ("Send bulk mail", "SendBulkMailAuthority"),
-                ("Calendar changes", "CalendarAuthority"),
-                ("Tasks, notes, contacts", "TasksNotesContactsAuthority")),
-            LimitsGrid("BulkThresholdText", "RecipientCountLimitText"),
+                ("Read mail", "WorkReadMailAuthority"),
+                ("Send internal mail", "WorkInternalMailAuthority"),
+                ("Send external mail", "WorkExternalMailAuthority"),
+                ("Send bulk mail", "WorkBulkMailAuthority"),
+                ("Calendar changes", "WorkCalendarAuthority"),
+                ("Tasks, notes, contacts", "WorkOtherChangesAuthority")),
+            LimitsGrid("WorkBulkRecipientThreshold", "WorkMaximumRecipients"),
             new TextBox
             {
-                [!TextBox.TextProperty] = new Binding("InternalDomainsText"),
+                [!TextBox.TextProperty] = new Binding("WorkInternalDomains"),
                 PlaceholderText = "Internal domains, comma-separated"
             },
             new TextBox
             {
-                [!TextBox.TextProperty] = new Binding("AutomaticRecipientDomainsText"),
+                [!TextBox.TextProperty] = new Binding("WorkAllowedRecipientDomains"),
                 PlaceholderText = "Automatic recipient domains, comma-separated"
             },
             new TextBlock
@@ -252,7 +252,7 @@ public sealed partial class ConnectorSettingsView : UserControl
             {
                 [!Visual.IsVisibleProperty] = new Binding("CanSaveWorkAuthority"),
                 Classes = { "primary" },
-                [!Button.CommandProperty] = new Binding("SaveAiAuthoritySettingsCommand"),
+                [!Button.CommandProperty] = new Binding("SaveWorkAccountAuthorityCommand"),
                 Content = "Save authority",
                 HorizontalAlignment = HorizontalAlignment.Left
             }
@@ -325,7 +325,7 @@ public sealed partial class ConnectorSettingsView : UserControl
                         Cell(Labeled("Ownership", new ComboBox
                         {
                             [!ItemsControl.ItemsSourceProperty] = new Binding("ConnectorOwnershipOptions"),
-                            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedConnectorOwnership")
+                            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedConnectorOwner")
                         }), 0, 1)
                     }
                 },
@@ -339,7 +339,7 @@ public sealed partial class ConnectorSettingsView : UserControl
                         new ComboBox
                         {
                             [!ItemsControl.ItemsSourceProperty] = new Binding("ConnectorOwnerCandidates"),
-                            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedConnectorOwner")
+                            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedConnectorOwnerUser")
                         }
                     }
                 },
@@ -351,15 +351,15 @@ public sealed partial class ConnectorSettingsView : UserControl
                         new TextBlock { Text = "PER-TOOL AI AUTHORITY", Classes = { "eyebrow" } },
                         AuthorityGrid(
                             ("Read mail", "ConnectorReadMailAuthority"),
-                            ("Send internal mail", "ConnectorSendInternalMailAuthority"),
-                            ("Send external mail", "ConnectorSendExternalMailAuthority"),
-                            ("Send bulk mail", "ConnectorSendBulkMailAuthority"),
+                            ("Send internal mail", "ConnectorInternalMailAuthority"),
+                            ("Send external mail", "ConnectorExternalMailAuthority"),
+                            ("Send bulk mail", "ConnectorBulkMailAuthority"),
                             ("Calendar changes", "ConnectorCalendarAuthority"),
-                            ("Other changes", "ConnectorOtherAuthority")),
-                        LimitsGrid("ConnectorBulkThresholdText", "ConnectorRecipientCountLimitText"),
+                            ("Other changes", "ConnectorOtherChangesAuthority")),
+                        LimitsGrid("ConnectorBulkRecipientThreshold", "ConnectorMaximumRecipients"),
                         new TextBox
                         {
-                            [!TextBox.TextProperty] = new Binding("ConnectorInternalDomainsText"),
+                            [!TextBox.TextProperty] = new Binding("ConnectorInternalDomains"),
                             PlaceholderText = "Internal domains, comma-separated"
                         },
                         new TextBlock
@@ -398,11 +398,11 @@ public sealed partial class ConnectorSettingsView : UserControl
                     {
                         Cell(Labeled("Port", new TextBox
                         {
-                            [!TextBox.TextProperty] = new Binding("ConnectorPortText")
+                            [!TextBox.TextProperty] = new Binding("ConnectorPort")
                         }), 0, 0),
                         Cell(Labeled("SMTP security", new TextBox
                         {
-                            [!TextBox.TextProperty] = new Binding("ConnectorSmtpSecurity"),
+                            [!TextBox.TextProperty] = new Binding("ConnectorSecurity"),
                             PlaceholderText = "StartTls"
                         }), 0, 1)
                     }
@@ -426,7 +426,7 @@ public sealed partial class ConnectorSettingsView : UserControl
                                 Cell(new Button
                                 {
                                     Classes = { "icon", "ghost" },
-                                    [!Button.CommandProperty] = new Binding("ToggleConnectorPasswordCommand"),
+                                    [!Button.CommandProperty] = new Binding("ToggleConnectorPasswordVisibilityCommand"),
                                     Content = "◉"
                                 }, 0, 1)
                             }
@@ -435,7 +435,7 @@ public sealed partial class ConnectorSettingsView : UserControl
                 },
                 Labeled("Allowed recipient domains (comma separated)", new TextBox
                 {
-                    [!TextBox.TextProperty] = new Binding("ConnectorAllowedDomainsText")
+                    [!TextBox.TextProperty] = new Binding("ConnectorAllowedDomains")
                 }),
                 new WrapPanel
                 {
@@ -447,7 +447,7 @@ public sealed partial class ConnectorSettingsView : UserControl
                             // These three flags bind two-way by default for CheckBox. Toggling
                             // them changes the view model at once, but nothing is persisted until
                             // the save account command runs.
-                            [!ToggleButton.IsCheckedProperty] = new Binding("ConnectorEnabled"),
+                            [!ToggleButton.IsCheckedProperty] = new Binding("ConnectorIsEnabled"),
                             Content = "Enabled",
                             Margin = new Thickness(0, 0, 16, 0)
                         },
@@ -480,7 +480,7 @@ public sealed partial class ConnectorSettingsView : UserControl
                 new Button
                 {
                     Classes = { "primary" },
-                    [!Button.CommandProperty] = new Binding("SaveConnectorCommand"),
+                    [!Button.CommandProperty] = new Binding("SaveConnectorAccountCommand"),
                     Content = "Save account",
                     HorizontalAlignment = HorizontalAlignment.Left
                 }

@@ -9,11 +9,11 @@ public sealed partial class ConnectorSettingsView : UserControl
 {
     /// <summary>
     /// Builds one card whose bindings are all relative, so they resolve against whatever
-    /// DataContext the card inherits. That should be a single connector item, since nothing here
+    /// DataContext the card inherits. That should be a single work account item, since nothing here
     /// sets one. The binding paths are plain strings, so renaming a view-model property shows up
     /// only as a runtime binding error.
     /// </summary>
-    private static Control BuildConnectorCard()
+    private static Control BuildWorkAccountTemplate()
     {
         var title = new TextBlock
         {

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 
@@ -9,24 +8,19 @@ namespace Quorum.Desktop.Views;
 
 public sealed partial class ConnectorSettingsView : UserControl
 {
-    public ConnectorSettingsView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds one connector card with no DataContext of its own; every binding resolves against
-    /// whatever item the card is given, so that item must expose Name, Badge, Endpoint, Summary,
-    /// Hint, Scopes, Fingerprint, IsEditable, EditAuthorityCommand and RemoveCommand.
+    /// whatever item the card is given, so that item must expose DisplayName, StateText, Address, OwnerText,
+    /// ProviderText, AuthorityText, AccountId, CanManage, EditAuthorityCommand and DeleteCommand.
     /// </summary>
-    private static Control BuildConnectorCard()
+    private static Control BuildConnectorAccountTemplate()
     {
         var nameText = new TextBlock
         {
             FontWeight = FontWeight.SemiBold,
             FontSize = 12
         };
-        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
 
         var badgeText = new TextBlock
         {
@@ -37,7 +31,7 @@ public sealed partial class ConnectorSettingsView : UserControl
         // Column 1 is the Auto column, so the badge keeps its natural width and the name takes the
         // rest of the row.
         Grid.SetColumn(badgeText, 1);
-        badgeText.Bind(TextBlock.TextProperty, new Binding("Badge"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("StateText"));
 
         var header = new Grid
         {
@@ -54,14 +48,14 @@ public sealed partial class ConnectorSettingsView : UserControl
             FontSize = 10,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        endpointText.Bind(TextBlock.TextProperty, new Binding("Endpoint"));
+        endpointText.Bind(TextBlock.TextProperty, new Binding("Address"));
 
         var summaryText = new TextBlock
         {
             Foreground = new ImmutableSolidColorBrush(0xFF78869B),
             FontSize = 9
         };
-        summaryText.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summaryText.Bind(TextBlock.TextProperty, new Binding("OwnerText"));
 
         var hintText = new TextBlock
         {
@@ -69,14 +63,14 @@ public sealed partial class ConnectorSettingsView : UserControl
             FontSize = 9,
             TextWrapping = TextWrapping.Wrap
         };
-        hintText.Bind(TextBlock.TextProperty, new Binding("Hint"));
+        hintText.Bind(TextBlock.TextProperty, new Binding("ProviderText"));
 
         var scopesText = new TextBlock
         {
             Foreground = new ImmutableSolidColorBrush(0xFF9D92FF),
             FontSize = 9
         };
-        scopesText.Bind(TextBlock.TextProperty, new Binding("Scopes"));
+        scopesText.Bind(TextBlock.TextProperty, new Binding("AuthorityText"));
 
         // A monospace font keeps identifier characters aligned and easy to compare between cards.
         var fingerprintText = new TextBlock
@@ -85,7 +79,7 @@ public sealed partial class ConnectorSettingsView : UserControl
             Foreground = new ImmutableSolidColorBrush(0xFF6F7D93),
             FontSize = 9
         };
-        fingerprintText.Bind(TextBlock.TextProperty, new Binding("Fingerprint"));
+        fingerprintText.Bind(TextBlock.TextProperty, new Binding("AccountId"));
 
         var editButton = new Button
         {
@@ -100,16 +94,16 @@ public sealed partial class ConnectorSettingsView : UserControl
             Content = "Remove"
         };
         removeButton.Classes.Add("danger");
-        removeButton.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
+        removeButton.Bind(Button.CommandProperty, new Binding("DeleteCommand"));
 
         var actions = new WrapPanel
         {
             Margin = new Thickness(0, 5, 0, 0)
         };
-        // Hides both buttons together when IsEditable is false; a command that is still bound
+        // Hides both buttons together when CanManage is false; a command that is still bound
         // stays reachable only through the hidden panel, so per-button rules need their own
         // visibility binding.
-        actions.Bind(Visual.IsVisibleProperty, new Binding("IsEditable"));
+        actions.Bind(Visual.IsVisibleProperty, new Binding("CanManage"));
         actions.Children.Add(editButton);
         actions.Children.Add(removeButton);
 

@@ -5,11 +5,11 @@ namespace Quorum.Desktop.Views;
 public sealed partial class ConnectorSettingsView : UserControl
 {
     /// <summary>
-    /// Partial class; the XAML build step generates InitializeComponent.
+    /// Partial class; InitializeComponent builds the layout in code (ConnectorSettingsView.2), as there is no markup.
     /// </summary>
     public ConnectorSettingsView()
     {
-        // Loads the declared layout; controls exist only after this call.
+        // Builds the layout; controls exist only after this call.
         InitializeComponent();
     }
 }
