@@ -6,7 +6,7 @@ namespace Quorum.Desktop.Views;
 public sealed partial class AutomationManagerView : UserControl
 {
     /// <summary>
-    /// Item buttons bind commands through the hosting Window's DataContext, not this control's.
+    /// Item buttons bind commands through this control's DataContext (the window's view model), not the row's.
     /// </summary>
     public AutomationManagerView() => InitializeComponent();
 }
