@@ -6,7 +6,7 @@ public sealed partial class RoomAdministrationView : UserControl
 {
     public RoomAdministrationView()
     {
-        // Builds the controls from the paired markup; bindings expect RoomAdministrationViewModel.
+        // Builds the controls from the paired markup; bindings expect MainWindowViewModel.
         InitializeComponent();
     }
 }
