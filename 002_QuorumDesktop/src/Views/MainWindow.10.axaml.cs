@@ -18,19 +18,11 @@ public sealed partial class MainWindow : Window
     public static IDataTemplate ToolCallCardTemplate { get; } =
         new FuncDataTemplate<object>((_, _) => BuildToolCallCard());
 
-    public MainWindow()
-    {
-        InitializeComponent();
-        // The view model receives the window itself, so it can call back into members such as
-        // FocusSend.
-        DataContext = new MainWindowViewModel(this);
-    }
-
     public void FocusSend()
     {
         // The lookup returns null if the name is absent from the markup; in that case the call
         // does nothing.
-        var box = this.FindControl<TextBox>("MessageInput");
+        var box = this.FindControl<TextBox>("Composer");
         box?.Focus();
     }
 
@@ -51,11 +43,14 @@ public sealed partial class MainWindow : Window
 
     protected override void OnClosing(WindowClosingEventArgs e)
     {
-        // Cancelling the close keeps the window instance and its view model alive; the window can
-        // only come back through Ctrl+H or other code that calls Show, so nothing here ever lets
-        // it actually close.
-        e.Cancel = true;
-        Hide();
+        // Only with close-to-tray on is the close cancelled, which keeps the window instance and
+        // its view model alive; the window then comes back only through Ctrl+H or other code that
+        // calls Show. Otherwise the window closes.
+        if (DataContext is MainWindowViewModel { CloseToTray: true })
+        {
+            e.Cancel = true;
+            Hide();
+        }
     }
 
     /// <summary>
@@ -107,7 +102,7 @@ public sealed partial class MainWindow : Window
             {
                 FontSize = 8,
                 Foreground = Brush.Parse("#E3BC70"),
-                [!TextBlock.TextProperty] = new Binding("Badge")
+                [!TextBlock.TextProperty] = new Binding("Status")
             }
         };
         Grid.SetColumn(badge, 1);
@@ -119,8 +114,8 @@ public sealed partial class MainWindow : Window
             FontSize = 9,
             FontWeight = FontWeight.Bold,
             Foreground = Brush.Parse("#61D7C7"),
-            [!Visual.IsVisibleProperty] = new Binding("HasToolName"),
-            [!TextBlock.TextProperty] = new Binding("ToolName")
+            [!Visual.IsVisibleProperty] = new Binding("HasDependencyGraph"),
+            [!TextBlock.TextProperty] = new Binding("DependencyGraph")
         });
 
         // With a 16-pixel line height, a MaxHeight of 68 shows about four lines of summary;
@@ -132,17 +127,17 @@ public sealed partial class MainWindow : Window
             Foreground = Brush.Parse("#AEB9C9"),
             TextWrapping = TextWrapping.Wrap,
             MaxHeight = 68,
-            [!TextBlock.TextProperty] = new Binding("Summary")
+            [!TextBlock.TextProperty] = new Binding("Description")
         });
 
-        // Detail, Status and Note have no visibility binding, so each still takes its place in the
-        // layout even when empty.
+        // Policy, Status and ApprovalHistory have no visibility binding, so each still takes its
+        // place in the layout even when empty.
         body.Children.Add(new TextBlock
         {
             FontSize = 9,
             Foreground = Brush.Parse("#9188FF"),
             TextWrapping = TextWrapping.Wrap,
-            [!TextBlock.TextProperty] = new Binding("Detail")
+            [!TextBlock.TextProperty] = new Binding("Policy")
         });
 
         var payloadLabel = new TextBlock
@@ -178,7 +173,7 @@ public sealed partial class MainWindow : Window
                             LineHeight = 14,
                             Foreground = Brush.Parse("#B7C3D3"),
                             TextWrapping = TextWrapping.NoWrap,
-                            [!TextBlock.TextProperty] = new Binding("Payload")
+                            [!TextBlock.TextProperty] = new Binding("ParameterPreview")
                         }
                     }
                 }
@@ -199,7 +194,7 @@ public sealed partial class MainWindow : Window
             FontSize = 9,
             Foreground = Brush.Parse("#8492A6"),
             TextWrapping = TextWrapping.Wrap,
-            [!TextBlock.TextProperty] = new Binding("Note")
+            [!TextBlock.TextProperty] = new Binding("ApprovalHistory")
         });
 
         var receiptTitle = new TextBlock { Text = "MCP RECEIPT" };
@@ -231,7 +226,7 @@ public sealed partial class MainWindow : Window
                         FontSize = 9,
                         Foreground = Brush.Parse("#718F86"),
                         TextWrapping = TextWrapping.Wrap,
-                        [!TextBlock.TextProperty] = new Binding("ReceiptDetail")
+                        [!TextBlock.TextProperty] = new Binding("ReceiptReference")
                     }
                 }
             }
@@ -239,13 +234,13 @@ public sealed partial class MainWindow : Window
         body.Children.Add(receipt);
 
         // The two star columns give Approve and Reject equal widths. Hiding the whole grid when
-        // CanDecide is false removes both buttons together.
+        // CanReview is false removes both buttons together.
         var actions = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("*,*"),
             ColumnSpacing = 7,
             Margin = new Thickness(0, 6, 0, 0),
-            [!Visual.IsVisibleProperty] = new Binding("CanDecide")
+            [!Visual.IsVisibleProperty] = new Binding("CanReview")
         };
         body.Children.Add(actions);
 

@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
                 FontWeight = FontWeight.Bold,
                 Foreground = Brush(4289708248u)
             };
-            avatarText.Bind(TextBlock.TextProperty, new Binding("Avatar"));
+            avatarText.Bind(TextBlock.TextProperty, new Binding("Initials"));
             var avatar = new Border
             {
                 Width = 34,
@@ -92,7 +92,7 @@ public sealed partial class MainWindow : Window
                     Foreground = Brush(4290294015u)
                 }
             };
-            mentionBadge.Bind(Visual.IsVisibleProperty, new Binding("IsDevilsAdvocate"));
+            mentionBadge.Bind(Visual.IsVisibleProperty, new Binding("MentionsCurrentUser"));
             content.Children.Add(mentionBadge);
 
             // Two lines with a character ellipsis keep a long quoted message from pushing the
@@ -116,7 +116,7 @@ public sealed partial class MainWindow : Window
                 CornerRadius = new CornerRadius(4),
                 Child = replyPreviewText
             };
-            replyPreview.Bind(Visual.IsVisibleProperty, new Binding("IsReply"));
+            replyPreview.Bind(Visual.IsVisibleProperty, new Binding("HasReply"));
             content.Children.Add(replyPreview);
 
             var header = new StackPanel
@@ -131,7 +131,7 @@ public sealed partial class MainWindow : Window
                 FontWeight = FontWeight.SemiBold,
                 FontSize = 13
             };
-            authorText.Bind(TextBlock.TextProperty, new Binding("AuthorName"));
+            authorText.Bind(TextBlock.TextProperty, new Binding("AuthorDisplayName"));
             header.Children.Add(authorText);
 
             var timestampText = new TextBlock
@@ -140,7 +140,7 @@ public sealed partial class MainWindow : Window
                 Foreground = Brush(4284904329u),
                 FontSize = 10
             };
-            timestampText.Bind(TextBlock.TextProperty, new Binding("TimestampText"));
+            timestampText.Bind(TextBlock.TextProperty, new Binding("Timestamp"));
             header.Children.Add(timestampText);
 
             var originDeviceText = new TextBlock
@@ -150,10 +150,10 @@ public sealed partial class MainWindow : Window
                 FontStyle = FontStyle.Italic,
                 Foreground = Brush(4284904329u)
             };
-            originDeviceText.Bind(TextBlock.TextProperty, new Binding("OriginDevice"));
-            // The device label is hidden, not emptied, when HasOriginDevice is false, so the
+            originDeviceText.Bind(TextBlock.TextProperty, new Binding("EditedLabel"));
+            // The edited label is hidden, not emptied, when IsEdited is false, so the
             // header spacing of 8 does not leave a gap.
-            originDeviceText.Bind(Visual.IsVisibleProperty, new Binding("HasOriginDevice"));
+            originDeviceText.Bind(Visual.IsVisibleProperty, new Binding("IsEdited"));
             header.Children.Add(originDeviceText);
 
             var bodyText = new TextBlock
@@ -164,8 +164,8 @@ public sealed partial class MainWindow : Window
                 TextWrapping = TextWrapping.Wrap,
                 Foreground = Brush(4291416800u)
             };
-            bodyText.Bind(TextBlock.TextProperty, new Binding("Text"));
-            bodyText.Bind(Visual.IsVisibleProperty, new Binding("HasText"));
+            bodyText.Bind(TextBlock.TextProperty, new Binding("Body"));
+            bodyText.Bind(Visual.IsVisibleProperty, new Binding("ShowBody"));
             content.Children.Add(bodyText);
 
             // The editor sits directly under the body text and shows only while IsEditing.
@@ -184,9 +184,9 @@ public sealed partial class MainWindow : Window
                 MinHeight = 52,
                 MaxHeight = 140
             };
-            // TwoWay pushes keystrokes back into EditText, which is presumably what
+            // TwoWay pushes keystrokes back into EditText, which is what
             // SaveEditCommand reads. CancelEditCommand works against the same property.
-            editBox.Bind(TextBox.TextProperty, new Binding("EditText", BindingMode.TwoWay));
+            editBox.Bind(TextBox.TextProperty, new Binding("EditText") { Mode = BindingMode.TwoWay });
             editor.Children.Add(editBox);
 
             var editButtons = new StackPanel
@@ -215,10 +215,10 @@ public sealed partial class MainWindow : Window
                 TextWrapping = TextWrapping.Wrap,
                 Foreground = Brush(4289306623u)
             };
-            // The system note binds EffectiveText while the body and card bind Text, so a system
-            // message can show different wording from the raw text.
-            systemText.Bind(TextBlock.TextProperty, new Binding("EffectiveText"));
-            systemText.Bind(Visual.IsVisibleProperty, new Binding("IsSystemMessage"));
+            // The action note binds ActionText while the body and card bind Body, so a /me
+            // message reads as the author's name followed by the text.
+            systemText.Bind(TextBlock.TextProperty, new Binding("ActionText"));
+            systemText.Bind(Visual.IsVisibleProperty, new Binding("IsAction"));
             content.Children.Add(systemText);
 
             var cardText = new TextBlock
@@ -228,7 +228,7 @@ public sealed partial class MainWindow : Window
                 TextWrapping = TextWrapping.Wrap,
                 Foreground = Brush(4290635231u)
             };
-            cardText.Bind(TextBlock.TextProperty, new Binding("Text"));
+            cardText.Bind(TextBlock.TextProperty, new Binding("Body"));
             var card = new Border
             {
                 Margin = new Thickness(0, 7, 0, 0),
@@ -239,7 +239,7 @@ public sealed partial class MainWindow : Window
                 CornerRadius = new CornerRadius(10),
                 Child = cardText
             };
-            card.Bind(Visual.IsVisibleProperty, new Binding("IsHighlighted"));
+            card.Bind(Visual.IsVisibleProperty, new Binding("IsAi"));
             content.Children.Add(card);
 
             // Row 0 takes whatever height the caption in row 1 leaves. The image shrinks to fit
@@ -259,7 +259,7 @@ public sealed partial class MainWindow : Window
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 Foreground = Brush(4291416800u)
             };
-            gifSummaryText.Bind(TextBlock.TextProperty, new Binding("Summary"));
+            gifSummaryText.Bind(TextBlock.TextProperty, new Binding("GifTitle"));
             Grid.SetColumn(gifSummaryText, 0);
             gifCaptionGrid.Children.Add(gifSummaryText);
 
@@ -269,7 +269,7 @@ public sealed partial class MainWindow : Window
                 FontWeight = FontWeight.Bold,
                 Foreground = Brush(4289306623u)
             };
-            gifStanceText.Bind(TextBlock.TextProperty, new Binding("Stance"));
+            gifStanceText.Bind(TextBlock.TextProperty, new Binding("GifAttribution"));
             Grid.SetColumn(gifStanceText, 1);
             gifCaptionGrid.Children.Add(gifStanceText);
 
@@ -299,17 +299,18 @@ public sealed partial class MainWindow : Window
                 Child = gifGrid
             };
             gifFrame.Bind(Visual.IsVisibleProperty, new Binding("HasGif"));
-            // The tooltip repeats Summary because the caption trims it with an ellipsis.
-            gifFrame.Bind(ToolTip.TipProperty, new Binding("Summary"));
+            // The tooltip repeats GifTitle because the caption trims it with an ellipsis.
+            gifFrame.Bind(ToolTip.TipProperty, new Binding("GifTitle"));
             content.Children.Add(gifFrame);
 
             var attachments = new ItemsControl
             {
-                Margin = new Thickness(0, 8, 0, 0),
-                ItemTemplate = new FuncDataTemplate<FileAttachment>((_, _) => (Control)Build_17(serviceProvider))
+                Margin = new Thickness(0, 8, 0, 0)
             };
-            attachments.Bind(Visual.IsVisibleProperty, new Binding("HasAttachments"));
-            attachments.Bind(ItemsControl.ItemsSourceProperty, new Binding("Attachments"));
+            // No ItemTemplate: each FileAttachment row comes from the window's data template
+            // (BuildIncomingDownloadView), which needs the window's download handler.
+            attachments.Bind(Visual.IsVisibleProperty, new Binding("HasFiles"));
+            attachments.Bind(ItemsControl.ItemsSourceProperty, new Binding("Files"));
             content.Children.Add(attachments);
 
             var failureText = new TextBlock
@@ -318,8 +319,8 @@ public sealed partial class MainWindow : Window
                 FontSize = 11,
                 Foreground = Brush(4290294015u)
             };
-            failureText.Bind(Visual.IsVisibleProperty, new Binding("HasFailure"));
-            failureText.Bind(TextBlock.TextProperty, new Binding("Failure"));
+            failureText.Bind(Visual.IsVisibleProperty, new Binding("HasReactions"));
+            failureText.Bind(TextBlock.TextProperty, new Binding("ReactionSummary"));
             content.Children.Add(failureText);
 
             // A WrapPanel lets the action buttons move onto a new line when the content column is
@@ -331,20 +332,20 @@ public sealed partial class MainWindow : Window
             };
             content.Children.Add(actions);
 
-            actions.Children.Add(ActionButton("Reply", "StartReplyCommand"));
+            actions.Children.Add(ActionButton("Reply", "ReplyCommand"));
 
             var reactionPicker = new ReactionPickerView();
-            reactionPicker.Bind(Visual.IsVisibleProperty, new Binding("!CanChat"));
+            reactionPicker.Bind(Visual.IsVisibleProperty, new Binding("!IsDeleted"));
             actions.Children.Add(reactionPicker);
 
-            // Edit and Delete share the CanEdit flag, so they always appear and disappear
+            // Edit and Delete share the CanModify flag, so they always appear and disappear
             // together.
-            var editButton = ActionButton("Edit", "StartEditCommand");
-            editButton.Bind(Visual.IsVisibleProperty, new Binding("CanEdit"));
+            var editButton = ActionButton("Edit", "BeginEditCommand");
+            editButton.Bind(Visual.IsVisibleProperty, new Binding("CanModify"));
             actions.Children.Add(editButton);
 
-            var deleteButton = ActionButton("Delete", "StartDeleteCommand");
-            deleteButton.Bind(Visual.IsVisibleProperty, new Binding("CanEdit"));
+            var deleteButton = ActionButton("Delete", "DeleteCommand");
+            deleteButton.Bind(Visual.IsVisibleProperty, new Binding("CanModify"));
             // Setting Foreground directly after Bind is fine because the binding targets
             // IsVisible, not the colour.
             deleteButton.Foreground = Brush(4294937498u);
@@ -356,12 +357,12 @@ public sealed partial class MainWindow : Window
                 Content = "Evidence"
             };
             evidenceCheckBox.Classes.Add("evidence");
-            // The checkbox is shown only while IsHighlighted is false, so it never appears next to
-            // the highlighted card.
-            evidenceCheckBox.Bind(Visual.IsVisibleProperty, new Binding("!IsHighlighted"));
+            // The checkbox is shown only while IsAi is false, so it never appears next to
+            // an AI message's card.
+            evidenceCheckBox.Bind(Visual.IsVisibleProperty, new Binding("!IsAi"));
             // TwoWay lets the checkbox both show and change IsEvidenceSelected. The CheckBox alone
             // holds no selection state across re-templating.
-            evidenceCheckBox.Bind(Avalonia.Controls.Primitives.ToggleButton.IsCheckedProperty, new Binding("IsEvidenceSelected", BindingMode.TwoWay));
+            evidenceCheckBox.Bind(Avalonia.Controls.Primitives.ToggleButton.IsCheckedProperty, new Binding("IsEvidenceSelected") { Mode = BindingMode.TwoWay });
             Grid.SetColumn(evidenceCheckBox, 2);
             root.Children.Add(evidenceCheckBox);
 

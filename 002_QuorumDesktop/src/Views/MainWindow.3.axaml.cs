@@ -5,6 +5,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Microsoft.AspNetCore.SignalR.Client;
+using Quorum.Contracts;
 using Quorum.Desktop.Services;
 using Quorum.Desktop.ViewModels;
 
@@ -13,8 +14,8 @@ namespace Quorum.Desktop.Views;
 public sealed partial class MainWindow : Window
 {
     /// <summary>
-    /// Builds the row template for one incoming transfer; every binding resolves against the row's
-    /// DataContext, which is assumed to be an IncomingTransfer.
+    /// Builds the row template for one file of a message; every binding resolves against the row's
+    /// DataContext, which is a FileAttachment.
     /// </summary>
     private Control BuildIncomingDownloadView()
     {
@@ -30,7 +31,7 @@ public sealed partial class MainWindow : Window
         // itself and clicks bubbling up from its content.
         root.AddHandler(Button.ClickEvent, DownloadFile_OnClick, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         // Passes the row's own data item as CommandParameter so the click handler can tell which
-        // transfer was clicked.
+        // file was clicked.
         root.Bind(Button.CommandParameterProperty, new Avalonia.Data.Binding("."));
 
         var grid = new Grid
@@ -69,13 +70,13 @@ public sealed partial class MainWindow : Window
             FontWeight = FontWeight.SemiBold,
             MaxWidth = 360,
             TextTrimming = TextTrimming.CharacterEllipsis,
-            [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(IncomingTransfer.FileName))
+            [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(FileAttachment.FileName))
         });
         text.Children.Add(new TextBlock
         {
             FontSize = 9,
             Foreground = new SolidColorBrush(Color.Parse("#FF78879B")),
-            [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(IncomingTransfer.Size))
+            [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(FileAttachment.Size))
         });
 
         var downloadText = new TextBlock

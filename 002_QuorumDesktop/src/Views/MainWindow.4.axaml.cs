@@ -11,9 +11,9 @@ public sealed partial class MainWindow : Window
 {
     /// <summary>
     /// Builds the conclusion card entirely in code. Every bound text and command resolves against
-    /// the DataContext inherited from wherever the card is placed, so that context must expose
-    /// Headline, Body, Consequence, DraftPreview, PreviewText, WorkTitle, WhatPauses, Emphasis,
-    /// Reason, PrimaryCommand and DismissCommand. A missing property produces a binding error and
+    /// the DataContext inherited from wherever the card is placed, an AiCandidateItemViewModel:
+    /// DecisionTitle, DecisionSummary, Rationale, ActionTitle, ActionDescription, ActionPolicy,
+    /// EvidenceSummary, EvidenceCount, Source, StageCommand and DismissCommand. A missing property produces a binding error and
     /// an empty field rather than an exception.
     /// </summary>
     private Control BuildAiNoticeCard()
@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
                         {
                             new Grid
                             {
-                                // With "*,Auto", the right-hand Headline takes only the width it
+                                // With "*,Auto", the right-hand title takes only the width it
                                 // needs and the eyebrow stack gets the rest. A very long headline
                                 // therefore squeezes the eyebrow column rather than wrapping,
                                 // since this TextBlock sets no wrapping.
@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
                                 {
                                     new StackPanel
                                     {
-                                        // The Headline is bound twice: once here as a small tag in
+                                        // DecisionTitle is bound twice: once here as a small tag in
                                         // the header row, and again below at 15pt as the wrapped
                                         // title. Both show the same value.
                                         [Grid.ColumnProperty] = 0,
@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Window
                                     new TextBlock
                                     {
                                         [Grid.ColumnProperty] = 1,
-                                        [!TextBlock.TextProperty] = new Binding("Headline"),
+                                        [!TextBlock.TextProperty] = new Binding("DecisionTitle"),
                                         FontSize = 9,
                                         Foreground = new ImmutableSolidColorBrush(0xFF7DD8CC),
                                         VerticalAlignment = VerticalAlignment.Center
@@ -114,14 +114,14 @@ public sealed partial class MainWindow : Window
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("Headline"),
+                                [!TextBlock.TextProperty] = new Binding("DecisionTitle"),
                                 FontSize = 15,
                                 FontWeight = FontWeight.SemiBold,
                                 TextWrapping = TextWrapping.Wrap
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("Body"),
+                                [!TextBlock.TextProperty] = new Binding("DecisionSummary"),
                                 FontSize = 12,
                                 LineHeight = 18,
                                 Foreground = new ImmutableSolidColorBrush(0xFFC6D0DD),
@@ -129,7 +129,7 @@ public sealed partial class MainWindow : Window
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("Consequence"),
+                                [!TextBlock.TextProperty] = new Binding("Rationale"),
                                 FontSize = 10,
                                 LineHeight = 15,
                                 FontStyle = FontStyle.Italic,
@@ -158,17 +158,17 @@ public sealed partial class MainWindow : Window
                                             {
                                                 new TextBlock
                                                 {
-                                                    // DraftPreview is bound here as the small bold label
+                                                    // ActionTitle is bound here as the small bold label
                                                     // above the preview text, not as the preview itself.
-                                                    // The preview body comes from PreviewText.
-                                                    [!TextBlock.TextProperty] = new Binding("DraftPreview"),
+                                                    // The preview body comes from ActionDescription.
+                                                    [!TextBlock.TextProperty] = new Binding("ActionTitle"),
                                                     FontSize = 9,
                                                     FontWeight = FontWeight.Bold,
                                                     Foreground = new ImmutableSolidColorBrush(0xFF7F91A4)
                                                 },
                                                 new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = new Binding("PreviewText"),
+                                                    [!TextBlock.TextProperty] = new Binding("ActionDescription"),
                                                     FontSize = 10,
                                                     LineHeight = 15,
                                                     Foreground = new ImmutableSolidColorBrush(0xFF9CACBD),
@@ -191,19 +191,19 @@ public sealed partial class MainWindow : Window
                                             {
                                                 new TextBlock
                                                 {
-                                                    // In this panel, WhatPauses is capped at 50 and
-                                                    // PreviewText at 92. At their line heights this
+                                                    // In this panel, EvidenceSummary is capped at 50 and
+                                                    // ActionDescription at 92. At their line heights this
                                                     // allows roughly three lines of what pauses and six
                                                     // lines of preview. Longer text is cut off without
                                                     // an ellipsis, so the full wording has to be
                                                     // available elsewhere.
-                                                    [!TextBlock.TextProperty] = new Binding("WorkTitle"),
+                                                    [!TextBlock.TextProperty] = new Binding("ActionPolicy"),
                                                     FontSize = 11,
                                                     FontWeight = FontWeight.SemiBold
                                                 },
                                                 new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = new Binding("WhatPauses"),
+                                                    [!TextBlock.TextProperty] = new Binding("EvidenceSummary"),
                                                     FontSize = 10,
                                                     Foreground = new ImmutableSolidColorBrush(0xFF9AA8BA),
                                                     TextWrapping = TextWrapping.Wrap,
@@ -211,7 +211,7 @@ public sealed partial class MainWindow : Window
                                                 },
                                                 new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = new Binding("Emphasis"),
+                                                    [!TextBlock.TextProperty] = new Binding("EvidenceCount"),
                                                     FontSize = 9,
                                                     Foreground = new ImmutableSolidColorBrush(0xFF9188FF),
                                                     TextWrapping = TextWrapping.Wrap
@@ -230,7 +230,7 @@ public sealed partial class MainWindow : Window
                                     new Button
                                     {
                                         // The two buttons use Auto columns so they keep their
-                                        // natural width. The Reason text takes the remaining star
+                                        // natural width. The Source text takes the remaining star
                                         // column and is trimmed with an ellipsis instead of
                                         // pushing the buttons off the card. If a bound command is
                                         // null, the button stays clickable and does nothing. If
@@ -238,7 +238,7 @@ public sealed partial class MainWindow : Window
                                         // disabled.
                                         [Grid.ColumnProperty] = 0,
                                         Classes = { "ai" },
-                                        [!Button.CommandProperty] = new Binding("PrimaryCommand"),
+                                        [!Button.CommandProperty] = new Binding("StageCommand"),
                                         Content = "Stage for approval"
                                     },
                                     new Button
@@ -251,7 +251,7 @@ public sealed partial class MainWindow : Window
                                     new TextBlock
                                     {
                                         [Grid.ColumnProperty] = 2,
-                                        [!TextBlock.TextProperty] = new Binding("Reason"),
+                                        [!TextBlock.TextProperty] = new Binding("Source"),
                                         HorizontalAlignment = HorizontalAlignment.Right,
                                         VerticalAlignment = VerticalAlignment.Center,
                                         FontSize = 9,

@@ -8,8 +8,6 @@ using Avalonia.Labs.Gif;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Quorum.Contracts.Messages;
-using Quorum.Contracts.Models;
 using Quorum.Desktop.Services;
 using Quorum.Desktop.ViewModels;
 using System.Text.Json;
@@ -21,8 +19,8 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Builds one approval step card entirely in code. It holds no data of its own: every binding
     /// uses a plain path against the DataContext, so the card only shows content once it is placed
-    /// under an item whose DataContext carries StepLabel, BadgeText, Payload, ApproveCommand and
-    /// the other named members.
+    /// under an ActionItemViewModel, which carries WorkflowLabel, Status, ParameterPreview,
+    /// ApproveCommand and the other named members.
     /// </summary>
     private Control BuildApprovalStepCard()
     {
@@ -56,7 +54,7 @@ public sealed partial class MainWindow : Window
         // The label shares the header row with the badge. The star column lets the label take the
         // free width and pushes the badge to the right edge at its natural size.
         Grid.SetColumn(stepLabel, 0);
-        stepLabel.Bind(TextBlock.TextProperty, new Binding("StepLabel"));
+        stepLabel.Bind(TextBlock.TextProperty, new Binding("WorkflowLabel"));
 
         var badgeText = new TextBlock
         {
@@ -64,7 +62,7 @@ public sealed partial class MainWindow : Window
             FontWeight = FontWeight.Bold,
             Foreground = new ImmutableSolidColorBrush(0xFFE3BC70)
         };
-        badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Status"));
         var badge = new Border
         {
             Padding = new Thickness(7, 3),
@@ -85,10 +83,10 @@ public sealed partial class MainWindow : Window
             FontWeight = FontWeight.Bold,
             Foreground = new ImmutableSolidColorBrush(0xFF61D7C7)
         };
-        // Hiding the line when HasToolName is false keeps StackPanel spacing from leaving a gap
-        // where an empty tool name would sit.
-        toolName.Bind(Visual.IsVisibleProperty, new Binding("HasToolName"));
-        toolName.Bind(TextBlock.TextProperty, new Binding("ToolName"));
+        // Hiding the line when HasDependencyGraph is false keeps StackPanel spacing from leaving a
+        // gap where an empty dependency line would sit.
+        toolName.Bind(Visual.IsVisibleProperty, new Binding("HasDependencyGraph"));
+        toolName.Bind(TextBlock.TextProperty, new Binding("DependencyGraph"));
 
         var title = new TextBlock
         {
@@ -105,7 +103,7 @@ public sealed partial class MainWindow : Window
             Foreground = new ImmutableSolidColorBrush(0xFFC6D0DD),
             TextWrapping = TextWrapping.Wrap
         };
-        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("Description"));
 
         var rationale = new TextBlock
         {
@@ -113,7 +111,7 @@ public sealed partial class MainWindow : Window
             Foreground = new ImmutableSolidColorBrush(0xFFA99FFF),
             TextWrapping = TextWrapping.Wrap
         };
-        rationale.Bind(TextBlock.TextProperty, new Binding("Rationale"));
+        rationale.Bind(TextBlock.TextProperty, new Binding("Policy"));
 
         var payloadLabel = new TextBlock
         {
@@ -130,7 +128,7 @@ public sealed partial class MainWindow : Window
             Foreground = new ImmutableSolidColorBrush(0xFFB7C3D3),
             TextWrapping = TextWrapping.NoWrap
         };
-        payload.Bind(TextBlock.TextProperty, new Binding("Payload"));
+        payload.Bind(TextBlock.TextProperty, new Binding("ParameterPreview"));
 
         // Payload lines never wrap, so long lines scroll sideways. The height is capped at 150 so
         // that a large request cannot stretch the card; at the line height of 14 that leaves room
@@ -163,7 +161,7 @@ public sealed partial class MainWindow : Window
             Foreground = new ImmutableSolidColorBrush(0xFF8492A6),
             TextWrapping = TextWrapping.Wrap
         };
-        footnote.Bind(TextBlock.TextProperty, new Binding("Footnote"));
+        footnote.Bind(TextBlock.TextProperty, new Binding("ApprovalHistory"));
 
         // The brush is looked up once, when the card is built, so a later change to the
         // SuccessBrush resource does not reach cards that already exist. If no such resource is
@@ -189,7 +187,7 @@ public sealed partial class MainWindow : Window
             Foreground = new ImmutableSolidColorBrush(0xFF718F86),
             TextWrapping = TextWrapping.Wrap
         };
-        receiptDetail.Bind(TextBlock.TextProperty, new Binding("ReceiptDetail"));
+        receiptDetail.Bind(TextBlock.TextProperty, new Binding("ReceiptReference"));
 
         var receiptStack = new StackPanel { Spacing = 2 };
         receiptStack.Children.Add(receiptTitle);
@@ -230,7 +228,7 @@ public sealed partial class MainWindow : Window
         };
         // Both buttons sit inside this grid, so they appear and disappear together while approval
         // is pending; neither button has a visibility rule of its own.
-        actions.Bind(Visual.IsVisibleProperty, new Binding("IsAwaitingApproval"));
+        actions.Bind(Visual.IsVisibleProperty, new Binding("CanReview"));
         actions.Children.Add(approveButton);
         actions.Children.Add(rejectButton);
 

@@ -4,8 +4,8 @@ using Avalonia.Layout;
 namespace Quorum.Desktop.Views;
 
 /// <summary>
-/// Layout, shortcuts and card templates live in MainWindow.axaml, bound to MainViewModel.
+/// Layout and the named templates live in MainWindow.axaml, bound to MainWindowViewModel.
 /// </summary>
-public sealed class MainWindow : Window
+public sealed partial class MainWindow : Window
 {
 }

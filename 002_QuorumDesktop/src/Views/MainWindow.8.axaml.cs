@@ -10,8 +10,9 @@ public sealed partial class MainWindow : Window
 {
     /// <summary>
     /// Builds one suggestion card whose text and commands all come from bindings, so the card shows
-    /// nothing until its DataContext provides ConfidenceLabel, Title, Summary, Rationale, the
-    /// change and impact fields, StageCommand, DismissCommand and SourceLabel.
+    /// nothing until its DataContext, an AiCandidateItemViewModel, provides Confidence,
+    /// DecisionTitle, DecisionSummary, Rationale, the action and evidence fields, StageCommand,
+    /// DismissCommand and Source.
     /// </summary>
     private Control BuildAiSuggestionCard()
     {
@@ -41,7 +42,7 @@ public sealed partial class MainWindow : Window
             Foreground = new ImmutableSolidColorBrush(0xFF7DD8CC),
         };
         Grid.SetColumn(confidence, 1);
-        confidence.Bind(TextBlock.TextProperty, new Binding("ConfidenceLabel"));
+        confidence.Bind(TextBlock.TextProperty, new Binding("Confidence"));
         header.Children.Add(confidence);
 
         var title = new TextBlock
@@ -50,7 +51,7 @@ public sealed partial class MainWindow : Window
             FontWeight = FontWeight.SemiBold,
             TextWrapping = TextWrapping.Wrap,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("DecisionTitle"));
         content.Children.Add(title);
 
         var summary = new TextBlock
@@ -60,7 +61,7 @@ public sealed partial class MainWindow : Window
             Foreground = new ImmutableSolidColorBrush(0xFFC6D0DD),
             TextWrapping = TextWrapping.Wrap,
         };
-        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("DecisionSummary"));
         content.Children.Add(summary);
 
         var rationale = new TextBlock
@@ -91,7 +92,7 @@ public sealed partial class MainWindow : Window
             FontWeight = FontWeight.Bold,
             Foreground = new ImmutableSolidColorBrush(0xFF7F91A4),
         };
-        changeLabel.Bind(TextBlock.TextProperty, new Binding("ProposedChangeLabel"));
+        changeLabel.Bind(TextBlock.TextProperty, new Binding("ActionTitle"));
         changePanel.Children.Add(changeLabel);
 
         var change = new TextBlock
@@ -102,7 +103,7 @@ public sealed partial class MainWindow : Window
             TextWrapping = TextWrapping.Wrap,
             MaxHeight = 92,
         };
-        change.Bind(TextBlock.TextProperty, new Binding("ProposedChange"));
+        change.Bind(TextBlock.TextProperty, new Binding("ActionDescription"));
         changePanel.Children.Add(change);
 
         var impactBox = new Border
@@ -121,7 +122,7 @@ public sealed partial class MainWindow : Window
             FontSize = 11,
             FontWeight = FontWeight.SemiBold,
         };
-        impactTitle.Bind(TextBlock.TextProperty, new Binding("ImpactTitle"));
+        impactTitle.Bind(TextBlock.TextProperty, new Binding("EvidenceCount"));
         impactPanel.Children.Add(impactTitle);
 
         var impactDetail = new TextBlock
@@ -131,7 +132,7 @@ public sealed partial class MainWindow : Window
             TextWrapping = TextWrapping.Wrap,
             MaxHeight = 50,
         };
-        impactDetail.Bind(TextBlock.TextProperty, new Binding("ImpactDetail"));
+        impactDetail.Bind(TextBlock.TextProperty, new Binding("EvidenceSummary"));
         impactPanel.Children.Add(impactDetail);
 
         var impactNote = new TextBlock
@@ -140,7 +141,7 @@ public sealed partial class MainWindow : Window
             Foreground = new ImmutableSolidColorBrush(0xFF9188FF),
             TextWrapping = TextWrapping.Wrap,
         };
-        impactNote.Bind(TextBlock.TextProperty, new Binding("ImpactNote"));
+        impactNote.Bind(TextBlock.TextProperty, new Binding("ActionPolicy"));
         impactPanel.Children.Add(impactNote);
 
         var actions = new Grid
@@ -170,7 +171,7 @@ public sealed partial class MainWindow : Window
             Foreground = new ImmutableSolidColorBrush(0xFF59687A),
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        source.Bind(TextBlock.TextProperty, new Binding("SourceLabel"));
+        source.Bind(TextBlock.TextProperty, new Binding("Source"));
         content.Children.Add(source);
 
         return card;

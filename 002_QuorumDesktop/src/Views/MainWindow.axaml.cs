@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using System;
@@ -31,6 +32,19 @@ public sealed partial class MainWindow : Window
         TimelineScrollViewer.ScrollChanged += TimelineScrollViewer_OnScrollChanged;
         DataContextChanged += MainWindow_OnDataContextChanged;
         Closed += MainWindow_OnClosed;
+        // The timeline holds messages, AI candidates and actions side by side, and a message
+        // lists its files; each type gets its code-built card from these window templates. A typed
+        // FuncDataTemplate also matches null content, so each one refuses null: otherwise an empty
+        // ComboBox or ContentControl in the window would show a message card.
+        DataTemplates.Add(new FuncDataTemplate<MessageItemViewModel>(item => item is not null, (_, _) => (Control)XamlClosure_3.Build_16(null!)));
+        DataTemplates.Add(new FuncDataTemplate<FileAttachment>(item => item is not null, (_, _) => BuildIncomingDownloadView()));
+        DataTemplates.Add(new FuncDataTemplate<AiCandidateItemViewModel>(item => item is not null, (_, _) => BuildAiNoticeCard()));
+        DataTemplates.Add(new FuncDataTemplate<ActionItemViewModel>(item => item is not null, (_, _) => BuildApprovalStepCard()));
+        // The rail shows the same candidates as suggestion cards instead of timeline notices.
+        AiCandidatesList.ItemTemplate = new FuncDataTemplate<AiCandidateItemViewModel>((_, _) => BuildAiSuggestionCard());
+        // The view model receives the window itself, so it can call back into members such as
+        // FocusSend. It is set last, so the DataContextChanged handler above sees it.
+        DataContext = new MainWindowViewModel(this);
     }
 
     private void Composer_OnKeyDown(object? sender, KeyEventArgs eventArgs)
@@ -252,11 +266,13 @@ public sealed partial class MainWindow : Window
         ScheduleScrollToLatest();
     }
 
-    private void MainWindow_OnClosed(object? sender, EventArgs eventArgs)
+    private async void MainWindow_OnClosed(object? sender, EventArgs eventArgs)
     {
         if (_viewModel is not null)
         {
             _viewModel.PropertyChanged -= ViewModel_OnPropertyChanged;
+            // The realtime connection and pending loads end with the window.
+            await _viewModel.DisposeAsync();
         }
     }
 }

@@ -6,7 +6,7 @@ namespace Quorum.Desktop.Views;
 public sealed partial class ReactionPickerView : UserControl
 {
         /// <summary>
-        /// Loads the markup; menu items find ReactCommand on the DataContext at runtime.
+        /// Loads the markup; menu items find ToggleReactionCommand on the DataContext at runtime.
         /// </summary>
         public ReactionPickerView() => InitializeComponent();
 }
