@@ -184,7 +184,7 @@ public sealed partial class MainWindow : Window
                 MinHeight = 52,
                 MaxHeight = 140
             };
-            // TwoWay pushes keystrokes back into EditText, which is what
+            // TwoWay pushes keystrokes back into EditText, which is presumably what
             // SaveEditCommand reads. CancelEditCommand works against the same property.
             editBox.Bind(TextBox.TextProperty, new Binding("EditText") { Mode = BindingMode.TwoWay });
             editor.Children.Add(editBox);

@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window
         // itself and clicks bubbling up from its content.
         root.AddHandler(Button.ClickEvent, DownloadFile_OnClick, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         // Passes the row's own data item as CommandParameter so the click handler can tell which
-        // file was clicked.
+        // transfer was clicked.
         root.Bind(Button.CommandParameterProperty, new Avalonia.Data.Binding("."));
 
         var grid = new Grid
