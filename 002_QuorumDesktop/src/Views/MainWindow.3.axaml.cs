@@ -5,6 +5,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Microsoft.AspNetCore.SignalR.Client;
+using Quorum.Contracts;
 using Quorum.Desktop.Services;
 using Quorum.Desktop.ViewModels;
 
@@ -13,8 +14,8 @@ namespace Quorum.Desktop.Views;
 public sealed partial class MainWindow : Window
 {
     /// <summary>
-    /// Builds the row template for one incoming transfer; every binding resolves against the row's
-    /// DataContext, which is assumed to be an IncomingTransfer.
+    /// Builds the row template for one file of a message; every binding resolves against the row's
+    /// DataContext, which is a FileAttachment.
     /// </summary>
     private Control BuildIncomingDownloadView()
     {
@@ -69,13 +70,13 @@ public sealed partial class MainWindow : Window
             FontWeight = FontWeight.SemiBold,
             MaxWidth = 360,
             TextTrimming = TextTrimming.CharacterEllipsis,
-            [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(IncomingTransfer.FileName))
+            [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(FileAttachment.FileName))
         });
         text.Children.Add(new TextBlock
         {
             FontSize = 9,
             Foreground = new SolidColorBrush(Color.Parse("#FF78879B")),
-            [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(IncomingTransfer.Size))
+            [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(FileAttachment.Size))
         });
 
         var downloadText = new TextBlock
