@@ -31,7 +31,7 @@ public sealed class QuorumApiClient : IAsyncDisposable
 
         // Every request goes through AccessTokenHandler, so each call gets the current bearer
         // token and, for SSO sessions, triggers a refresh when it is due.
-        _httpClient = new HttpClient(new AccessTokenHandler(GetValidAccessTokenAsync))
+        _httpClient = new HttpClient(new AccessTokenHandler(GetValidAccessTokenAsync) { InnerHandler = new SocketsHttpHandler() })
         {
             BaseAddress = normalizedBase,
             Timeout = TimeSpan.FromMinutes(2)
