@@ -29,106 +29,357 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private bool _isWindowActive = true;
     private readonly Dictionary<Guid, string> _lastSubmittedComposerText = new();
 
-    [ObservableProperty] private string _workspaceName = "Research Operations";
-    [ObservableProperty] private string _currentUserName = "Participant";
-    [ObservableProperty] private string _currentUserInitials = "P";
-    [ObservableProperty] private string _currentPresenceText = "Active";
-    [ObservableProperty] private string _currentPresenceColor = "#9A548A";
-    [ObservableProperty] private string _statusText = "Checking server…";
-    [ObservableProperty] private bool _isConnected;
-    [ObservableProperty] private bool _isBusy;
-    [ObservableProperty] private bool _isAuthenticated;
-    [ObservableProperty] private bool _requiresBootstrap;
-    [ObservableProperty] private bool _isRegistrationMode;
-    [ObservableProperty] private bool _isAdmin;
-    [ObservableProperty] private bool _isLocalAuthenticationEnabled;
-    [ObservableProperty] private RoomItemViewModel? _selectedRoom;
-    [ObservableProperty] private RoomItemViewModel? _selectedChannelRoom;
-    [ObservableProperty] private RoomItemViewModel? _selectedDirectRoom;
-    [ObservableProperty] private string _composerText = string.Empty;
-    [ObservableProperty] private string _newRoomName = string.Empty;
-    [ObservableProperty] private bool _isRoomAdministrationOpen;
-    [ObservableProperty] private bool _isCreatingRoom;
-    [ObservableProperty] private string _roomAdministrationTitle = string.Empty;
-    [ObservableProperty] private string _roomAdministrationTopic = string.Empty;
-    [ObservableProperty] private bool _roomAdministrationIsPrivate;
-    [ObservableProperty] private string _roomAdministrationStatus = "Select a room to manage its name and access.";
-    [ObservableProperty] private string _authDisplayName = string.Empty;
-    [ObservableProperty] private string _authEmail = string.Empty;
-    [ObservableProperty] private string _authPassword = string.Empty;
-    [ObservableProperty] private bool _isPasswordVisible;
-    [ObservableProperty] private string _bootstrapCode = string.Empty;
-    [ObservableProperty] private string _invitationCode = string.Empty;
-    [ObservableProperty] private string? _createdInvitationCode;
-    [ObservableProperty] private string _invitationStatus = "Registration requires an administrator invitation.";
-    [ObservableProperty] private string _decisionTitle = string.Empty;
-    [ObservableProperty] private string _decisionSummary = string.Empty;
-    [ObservableProperty] private bool _isDeleteRoomConfirmationPending;
-    [ObservableProperty] private DecisionItemViewModel? _selectedActionDecision;
-    [ObservableProperty] private string _actionTitle = string.Empty;
-    [ObservableProperty] private string _actionDescription = string.Empty;
-    [ObservableProperty] private string _actionCapability = "system.notify";
-    [ObservableProperty] private string _actionParametersJson = "{}";
-    [ObservableProperty] private ActionRisk _selectedActionRisk = ActionRisk.Low;
-    [ObservableProperty] private ExecutionMode _selectedActionExecutionMode = ExecutionMode.ApprovalRequired;
-    [ObservableProperty] private bool _isAiObserverConfigured;
-    [ObservableProperty] private string _aiObserverName = "Quorum AI";
-    [ObservableProperty] private string _automaticObservationText = "Automatic observation unavailable";
-    [ObservableProperty] private string _mailboxMonitorText = "Mailbox monitor unavailable";
-    [ObservableProperty] private bool _isAiObserving;
-    [ObservableProperty] private bool _isAiAsking;
-    [ObservableProperty] private bool _isMcpConnected;
-    [ObservableProperty] private string _mcpStatusText = "MCP unavailable";
-    [ObservableProperty] private bool _isDecisionComposerOpen;
-    [ObservableProperty] private bool _isActionComposerOpen;
-    [ObservableProperty] private bool _isProfileMenuOpen;
-    [ObservableProperty] private bool _isConnectorSettingsOpen;
-    [ObservableProperty] private bool _isAutomationManagerOpen;
-    [ObservableProperty] private string _automationStatus = "Select a Desktop room or channel, then create an automation.";
-    [ObservableProperty] private Guid? _editingAutomationId;
-    [ObservableProperty] private string _automationName = string.Empty;
-    [ObservableProperty] private AutomationKind _selectedAutomationKind = AutomationKind.McpInvocation;
-    [ObservableProperty] private AutomationTriggerKind _selectedAutomationTriggerKind = AutomationTriggerKind.Interval;
-    [ObservableProperty] private string _automationIntervalSeconds = "900";
-    [ObservableProperty] private string _automationCronExpression = string.Empty;
-    [ObservableProperty] private string _automationRunAt = string.Empty;
-    [ObservableProperty] private string _automationReminderText = string.Empty;
-    [ObservableProperty] private string _automationMcpActionsJson = "[]";
-    [ObservableProperty] private bool _automationEnabled = true;
-    [ObservableProperty] private string _selectedAutomationRunsTitle = "Select an automation to show recent runs.";
-    [ObservableProperty] private string _connectorSettingsStatus = "No Zoho account is connected yet.";
-    [ObservableProperty] private string _connectorAccountId = "my-zoho";
-    [ObservableProperty] private string _connectorDisplayName = "My Zoho Mail";
-    [ObservableProperty] private ConnectorProvider _selectedConnectorProvider = ConnectorProvider.Zoho;
-    [ObservableProperty] private string _connectorAddress = string.Empty;
-    [ObservableProperty] private ConnectorOwnerKind _selectedConnectorOwner = ConnectorOwnerKind.Personal;
-    [ObservableProperty] private ToolAuthorityMode _connectorReadMailAuthority = ToolAuthorityMode.AuthorizedAutomatic;
-    [ObservableProperty] private ToolAuthorityMode _connectorInternalMailAuthority = ToolAuthorityMode.ApprovalRequired;
-    [ObservableProperty] private ToolAuthorityMode _connectorExternalMailAuthority = ToolAuthorityMode.ApprovalRequired;
-    [ObservableProperty] private ToolAuthorityMode _connectorBulkMailAuthority = ToolAuthorityMode.ApprovalRequired;
-    [ObservableProperty] private ToolAuthorityMode _connectorCalendarAuthority = ToolAuthorityMode.ApprovalRequired;
-    [ObservableProperty] private ToolAuthorityMode _connectorOtherChangesAuthority = ToolAuthorityMode.ApprovalRequired;
-    [ObservableProperty] private string _connectorBulkRecipientThreshold = "10";
-    [ObservableProperty] private string _connectorMaximumRecipients = "250";
-    [ObservableProperty] private string _connectorInternalDomains = string.Empty;
-    [ObservableProperty] private Guid? _editingConnectorAccountId;
-    [ObservableProperty] private ConnectorOwnerUserOption? _selectedConnectorOwnerUser;
-    [ObservableProperty] private bool _connectorIsDefault;
-    [ObservableProperty] private bool _connectorIsEnabled = true;
-    [ObservableProperty] private string _connectorEndpoint = "https://mail.example.com/mcp";
-    [ObservableProperty] private string _connectorPort = "993";
-    [ObservableProperty] private string _connectorSecurity = "TLS";
-    [ObservableProperty] private string _connectorUsername = string.Empty;
-    [ObservableProperty] private string _connectorPassword = string.Empty;
-    [ObservableProperty] private bool _isConnectorPasswordVisible;
-    [ObservableProperty] private string _connectorAllowedDomains = string.Empty;
-    [ObservableProperty] private bool _connectorAllowInsecureHttp;
-    [ObservableProperty] private ToolAuthorityMode _workReadMailAuthority = ToolAuthorityMode.AuthorizedAutomatic;
-    [ObservableProperty] private ToolAuthorityMode _workInternalMailAuthority = ToolAuthorityMode.ApprovalRequired;
-    [ObservableProperty] private ToolAuthorityMode _workExternalMailAuthority = ToolAuthorityMode.ApprovalRequired;
-    [ObservableProperty] private ToolAuthorityMode _workBulkMailAuthority = ToolAuthorityMode.ApprovalRequired;
-    [ObservableProperty] private ToolAuthorityMode _workCalendarAuthority = ToolAuthorityMode.ApprovalRequired;
-    [ObservableProperty] private ToolAuthorityMode _workOtherChangesAuthority = ToolAuthorityMode.ApprovalRequired;
+    [ObservableProperty]
+    public partial string WorkspaceName { get; set; } = "The Quorum";
+
+    [ObservableProperty]
+    public partial string CurrentUserName { get; set; } = "Alex Rivera";
+
+    [ObservableProperty]
+    public partial string CurrentUserInitials { get; set; } = "AR";
+
+    [ObservableProperty]
+    public partial string CurrentPresenceText { get; set; } = "Friendly";
+
+    [ObservableProperty]
+    public partial string CurrentPresenceColor { get; set; } = "#22C55E";
+
+    [ObservableProperty]
+    public partial string StatusText { get; set; } = "Connect to a QuorumApp server, create a space, and start shipping.";
+
+    [ObservableProperty]
+    public partial bool IsConnected { get; set; }
+
+    [ObservableProperty]
+    public partial bool IsBusy { get; set; }
+
+    [ObservableProperty]
+    public partial bool IsAuthenticated { get; set; }
+
+    [ObservableProperty]
+    public partial bool RequiresBootstrap { get; set; }
+
+    [ObservableProperty]
+    public partial bool IsRegistrationMode { get; set; }
+
+    [ObservableProperty]
+    public partial bool IsAdmin { get; set; }
+
+    [ObservableProperty]
+    public partial bool IsLocalAuthenticationEnabled { get; set; }
+
+    [ObservableProperty]
+    public partial RoomItemViewModel? SelectedRoom { get; set; }
+
+    [ObservableProperty]
+    public partial RoomItemViewModel? SelectedChannelRoom { get; set; }
+
+    [ObservableProperty]
+    public partial RoomItemViewModel? SelectedDirectRoom { get; set; }
+
+    [ObservableProperty]
+    public partial string ComposerText { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial string NewRoomName { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial bool IsRoomAdministrationOpen { get; set; }
+
+    [ObservableProperty]
+    public partial bool IsCreatingRoom { get; set; }
+
+    [ObservableProperty]
+    public partial string RoomAdministrationTitle { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial string RoomAdministrationTopic { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial bool RoomAdministrationIsPrivate { get; set; }
+
+    [ObservableProperty]
+    public partial string RoomAdministrationStatus { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial string AuthDisplayName { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial string AuthEmail { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial string AuthPassword { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial bool IsPasswordVisible { get; set; }
+
+    [ObservableProperty]
+    public partial string BootstrapCode { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial string InvitationCode { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial string CreatedInvitationCode { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial string InvitationStatus { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    private string _decisionTitle = string.Empty;
+
+    [ObservableProperty]
+    private string _decisionSummary = string.Empty;
+
+    [ObservableProperty]
+    private bool _isDeleteRoomConfirmationPending;
+
+    [ObservableProperty]
+    private DecisionItemViewModel? _selectedActionDecision;
+
+    [ObservableProperty]
+    private string _actionTitle = string.Empty;
+
+    [ObservableProperty]
+    private string _actionDescription = string.Empty;
+
+    [ObservableProperty]
+    private string _actionCapability = "Git";
+
+    /// <summary>
+    /// An empty JSON object, meaning no parameters.
+    /// </summary>
+    [ObservableProperty]
+    private string _actionParametersJson = "{}";
+
+    [ObservableProperty]
+    private ActionRisk _selectedActionRisk = ActionRisk.Low;
+
+    [ObservableProperty]
+    private ExecutionMode _selectedActionExecutionMode = ExecutionMode.Automatic;
+
+    [ObservableProperty]
+    private bool _isAiObserverConfigured;
+
+    [ObservableProperty]
+    private string _aiObserverName = "AI observer";
+
+    [ObservableProperty]
+    private string _automaticObservationText = "Automatic AI observation is off.";
+
+    [ObservableProperty]
+    private string _mailboxMonitorText = "Message monitor is idle.";
+
+    [ObservableProperty]
+    private bool _isAiObserving;
+
+    [ObservableProperty]
+    private bool _isAiAsking;
+
+    [ObservableProperty]
+    private bool _isMcpConnected;
+
+    [ObservableProperty]
+    private string _mcpStatusText = "MCP setup is off for the selected project.";
+
+    [ObservableProperty]
+    private bool _isDecisionComposerOpen;
+
+    [ObservableProperty]
+    private bool _isActionComposerOpen;
+
+    [ObservableProperty]
+    private bool _isProfileMenuOpen;
+
+    [ObservableProperty]
+    private bool _isConnectorSettingsOpen;
+
+    [ObservableProperty]
+    private bool _isAutomationManagerOpen;
+
+    [ObservableProperty]
+    private string _automationStatus = "No automations yet.";
+
+    [ObservableProperty]
+    private Guid? _editingAutomationId;
+
+    [ObservableProperty]
+    private string _automationName = string.Empty;
+
+    [ObservableProperty]
+    private AutomationKind _selectedAutomationKind = AutomationKind.Reminder;
+
+    [ObservableProperty]
+    private AutomationTriggerKind _selectedAutomationTriggerKind = AutomationTriggerKind.Interval;
+
+    /// <summary>
+    /// Held as text for binding, so it must be parsed before use; 3600 seconds is one hour.
+    /// </summary>
+    [ObservableProperty]
+    private string _automationIntervalSeconds = "3600";
+
+    /// <summary>
+    /// Five-field cron: minute 0 of every hour, so it fires at the top of each hour.
+    /// </summary>
+    [ObservableProperty]
+    private string _automationCronExpression = "0 * * * *";
+
+    /// <summary>
+    /// Computed once when the view model is built, so the default stays one hour after construction
+    /// and does not move forward. The "o" round-trip format keeps the local offset, e.g.
+    /// 2025-...T15:00:00.0000000+02:00.
+    /// </summary>
+    [ObservableProperty]
+    private string _automationRunAt = DateTimeOffset.Now.AddHours(1).ToString("o");
+
+    [ObservableProperty]
+    private string _automationReminderText = "Check the project status.";
+
+    /// <summary>
+    /// The raw string literal drops the indentation of its closing quotes, so the stored JSON
+    /// starts at column zero.
+    /// </summary>
+    [ObservableProperty]
+    private string _automationMcpActionsJson = """
+    [
+      {
+        "ToolName": "system.notify",
+        "Parameters": {}
+      }
+    ]
+    """;
+
+    [ObservableProperty]
+    private bool _automationEnabled = true;
+
+    /// <summary>
+    /// Breadcrumb title for the automation runs view; null when no run list is selected, so
+    /// bindings must tolerate a missing title.
+    /// </summary>
+    [ObservableProperty]
+    public partial string? SelectedAutomationRunsTitle { get; set; }
+
+    [ObservableProperty]
+    public partial string ConnectorSettingsStatus { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial string ConnectorAccountId { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial string ConnectorDisplayName { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial ConnectorProvider SelectedConnectorProvider { get; set; } = ConnectorProvider.Smtp;
+
+    [ObservableProperty]
+    public partial string ConnectorAddress { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial ConnectorOwnerKind SelectedConnectorOwner { get; set; } = ConnectorOwnerKind.Workspace;
+
+    /// <summary>
+    /// Every action type starts Disabled, so a new connector grants assistants nothing until a
+    /// level is chosen explicitly.
+    /// </summary>
+    [ObservableProperty]
+    public partial ToolAuthorityMode ConnectorReadMailAuthority { get; set; } = ToolAuthorityMode.Disabled;
+
+    [ObservableProperty]
+    public partial ToolAuthorityMode ConnectorInternalMailAuthority { get; set; } = ToolAuthorityMode.Disabled;
+
+    [ObservableProperty]
+    public partial ToolAuthorityMode ConnectorExternalMailAuthority { get; set; } = ToolAuthorityMode.Disabled;
+
+    [ObservableProperty]
+    public partial ToolAuthorityMode ConnectorBulkMailAuthority { get; set; } = ToolAuthorityMode.Disabled;
+
+    [ObservableProperty]
+    public partial ToolAuthorityMode ConnectorCalendarAuthority { get; set; } = ToolAuthorityMode.Disabled;
+
+    [ObservableProperty]
+    public partial ToolAuthorityMode ConnectorOtherChangesAuthority { get; set; } = ToolAuthorityMode.Disabled;
+
+    /// <summary>
+    /// Held as text so the form can show partial or invalid input; it must be parsed to a number
+    /// before use, and it starts at 2.
+    /// </summary>
+    [ObservableProperty]
+    public partial string ConnectorBulkRecipientThreshold { get; set; } = "2";
+
+    /// <summary>
+    /// Also raw text, starting at 8; it is parsed separately from the bulk threshold, so no
+    /// ordering between the two is enforced here.
+    /// </summary>
+    [ObservableProperty]
+    public partial string ConnectorMaximumRecipients { get; set; } = "8";
+
+    [ObservableProperty]
+    public partial string ConnectorInternalDomains { get; set; } = "@quorum.local";
+
+    /// <summary>
+    /// Null means the form describes a new account; a value means the form edits that existing
+    /// account.
+    /// </summary>
+    [ObservableProperty]
+    public partial Guid? EditingConnectorAccountId { get; set; }
+
+    [ObservableProperty]
+    public partial ConnectorOwnerUserOption? SelectedConnectorOwnerUser { get; set; }
+
+    [ObservableProperty]
+    public partial bool ConnectorIsDefault { get; set; }
+
+    [ObservableProperty]
+    public partial bool ConnectorIsEnabled { get; set; } = true;
+
+    [ObservableProperty]
+    public partial string ConnectorEndpoint { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Port is text so that empty or non-numeric entries can be shown; 443 pairs with the SSL
+    /// default below.
+    /// </summary>
+    [ObservableProperty]
+    public partial string ConnectorPort { get; set; } = "443";
+
+    [ObservableProperty]
+    public partial string ConnectorSecurity { get; set; } = "SSL";
+
+    [ObservableProperty]
+    public partial string ConnectorUsername { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial string ConnectorPassword { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial bool IsConnectorPasswordVisible { get; set; }
+
+    [ObservableProperty]
+    public partial string ConnectorAllowedDomains { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Defaults to false, so plain HTTP endpoints are off unless this is set.
+    /// </summary>
+    [ObservableProperty]
+    public partial bool ConnectorAllowInsecureHttp { get; set; }
+
+    /// <summary>
+    /// The Work authority set is held apart from the Connector set, and it also starts Disabled.
+    /// </summary>
+    [ObservableProperty]
+    public partial ToolAuthorityMode WorkReadMailAuthority { get; set; } = ToolAuthorityMode.Disabled;
+
+    [ObservableProperty]
+    public partial ToolAuthorityMode WorkInternalMailAuthority { get; set; } = ToolAuthorityMode.Disabled;
+
+    [ObservableProperty]
+    public partial ToolAuthorityMode WorkExternalMailAuthority { get; set; } = ToolAuthorityMode.Disabled;
+
+    [ObservableProperty]
+    public partial ToolAuthorityMode WorkBulkMailAuthority { get; set; } = ToolAuthorityMode.Disabled;
+
+    [ObservableProperty] private ToolAuthorityMode _workCalendarAuthority = ToolAuthorityMode.RequireApproval;
+    [ObservableProperty] private ToolAuthorityMode _workOtherChangesAuthority = ToolAuthorityMode.RequireApproval;
     [ObservableProperty] private string _workBulkRecipientThreshold = "10";
     [ObservableProperty] private string _workMaximumRecipients = "250";
     [ObservableProperty] private string _workInternalDomains = string.Empty;
@@ -174,7 +425,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         EditingAutomationId = null;
         AutomationName = string.Empty;
-        SelectedAutomationKind = AutomationKind.McpInvocation;
+        SelectedAutomationKind = AutomationKind.McpActionChain;
         SelectedAutomationTriggerKind = AutomationTriggerKind.Interval;
         AutomationIntervalSeconds = "900";
         AutomationCronExpression = string.Empty;
@@ -1189,5 +1440,40 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             await OpenRoomAsync(roomId);
             await Dispatcher.UIThread.InvokeAsync(() => RoomAdministrationStatus = "Room settings saved.");
         });
+    }
+
+    /// <summary>
+    /// Rebuilds the member picker from the workspace user list and marks users found in members as
+    /// selected. Members missing from the workspace list get no option.
+    /// </summary>
+    private void PopulateRoomMemberOptions(IReadOnlyList<RoomMemberEntry> members)
+    {
+        // Keyed by user id for lookup. ToDictionary throws if members holds the same user id
+        // twice.
+        var selectedMembersById = members.ToDictionary(member => member.User.Id);
+        // The list is cleared first so that repeated calls replace the options instead of adding
+        // to them.
+        RoomMemberOptions.Clear();
+
+        // The AI user is left out, so it can never be picked or made owner through this list.
+        foreach (var user in _workspaceUsers.Where(user => user.Id != QuorumDefaults.AiUserId))
+        {
+            var option = new RoomMemberOptionViewModel(user);
+            if (selectedMembersById.TryGetValue(user.Id, out var selectedMember))
+            {
+                option.IsSelected = true;
+                // Any role other than Owner leaves the option selected as a plain member.
+                option.IsOwner = selectedMember.Role == RoomMemberRole.Owner;
+            }
+            else if (IsCreatingRoom && user.Id == _currentUserId)
+            {
+                // A new room starts with the current user selected as owner. If members already
+                // lists that user, the branch above runs and their stored role is used instead.
+                option.IsSelected = true;
+                option.IsOwner = true;
+            }
+
+            RoomMemberOptions.Add(option);
+        }
     }
 }
