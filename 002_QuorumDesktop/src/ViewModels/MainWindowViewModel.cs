@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Net.Http.Json;
 using System.Net.Sockets;
@@ -10,6 +11,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Quorum.Contracts;
 using Quorum.Desktop.Services;
+using Quorum.Desktop.Views;
 
 namespace Quorum.Desktop.ViewModels;
 
@@ -28,6 +30,20 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private IReadOnlyList<UserSummary> _workspaceUsers = Array.Empty<UserSummary>();
     private bool _isWindowActive = true;
     private readonly Dictionary<Guid, string> _lastSubmittedComposerText = new();
+    /// <summary>
+    /// Set while the hub reconnects on its own: the server forgets the groups of the lost
+    /// connection, so the open room is joined again once it is back.
+    /// </summary>
+    private bool _hubReconnecting;
+    /// <summary>
+    /// Counts history loads, so a load that a later room switch overtook drops its result instead
+    /// of filling the newer room's timeline.
+    /// </summary>
+    private int _historyLoadVersion;
+    /// <summary>GetMessagesAsync asks for at most this many messages; a full page may have older ones.</summary>
+    private const int InitialHistoryLimit = 200;
+    /// <summary>How long ConnectZoho waits for the browser authorization to connect an account.</summary>
+    private static readonly TimeSpan ZohoAuthorizationTimeLimit = TimeSpan.FromMinutes(5);
 
     [ObservableProperty]
     public partial string WorkspaceName { get; set; } = "The Quorum";
@@ -63,12 +79,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     public partial bool IsRegistrationMode { get; set; }
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowAdvancedConnector), nameof(CanSaveConnectorAuthority), nameof(CanSaveWorkAuthority))]
     public partial bool IsAdmin { get; set; }
 
     [ObservableProperty]
     public partial bool IsLocalAuthenticationEnabled { get; set; }
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanDeleteSelectedRoom), nameof(CanEditDetails))]
     public partial RoomItemViewModel? SelectedRoom { get; set; }
 
     [ObservableProperty]
@@ -87,6 +105,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     public partial bool IsRoomAdministrationOpen { get; set; }
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanEditDetails), nameof(SaveButtonText))]
     public partial bool IsCreatingRoom { get; set; }
 
     [ObservableProperty]
@@ -201,15 +220,18 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private string _automationStatus = "No automations yet.";
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(AutomationEditorLabel))]
     private Guid? _editingAutomationId;
 
     [ObservableProperty]
     private string _automationName = string.Empty;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(MessageEditorVisible), nameof(OrchestrationEditorVisible))]
     private AutomationKind _selectedAutomationKind = AutomationKind.Reminder;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IntervalEditorVisible), nameof(CronEditorVisible), nameof(OnceEditorVisible))]
     private AutomationTriggerKind _selectedAutomationTriggerKind = AutomationTriggerKind.Interval;
 
     /// <summary>
@@ -269,12 +291,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     public partial string ConnectorDisplayName { get; set; } = string.Empty;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsSmtpConnector))]
     public partial ConnectorProvider SelectedConnectorProvider { get; set; } = ConnectorProvider.Smtp;
 
     [ObservableProperty]
     public partial string ConnectorAddress { get; set; } = string.Empty;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsPersonalConnectorOwnership))]
     public partial ConnectorOwnerKind SelectedConnectorOwner { get; set; } = ConnectorOwnerKind.Workspace;
 
     /// <summary>
@@ -321,6 +345,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// account.
     /// </summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanSaveConnectorAuthority))]
     public partial Guid? EditingConnectorAccountId { get; set; }
 
     [ObservableProperty]
@@ -352,6 +377,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     public partial string ConnectorPassword { get; set; } = string.Empty;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ConnectorPasswordChar))]
     public partial bool IsConnectorPasswordVisible { get; set; }
 
     [ObservableProperty]
@@ -384,7 +410,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [ObservableProperty] private string _workMaximumRecipients = "250";
     [ObservableProperty] private string _workInternalDomains = string.Empty;
     [ObservableProperty] private string _workAllowedRecipientDomains = string.Empty;
+    [NotifyPropertyChangedFor(nameof(CanSaveWorkAuthority))]
     [ObservableProperty] private Guid? _editingWorkAccountId;
+    [NotifyPropertyChangedFor(nameof(ConnectWorkplaceButtonText))]
     [ObservableProperty] private bool _isConnectingZoho;
     [ObservableProperty] private bool _isAiRailSelected;
     [ObservableProperty] private bool _isGifPickerOpen;
@@ -405,6 +433,67 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [ObservableProperty] private string _messageSearchStatus = "Search visible metadata and text converted to Markdown.";
     [ObservableProperty] private bool _notificationsEnabled;
     [ObservableProperty] private bool _closeToTray;
+
+    [ObservableProperty]
+    public partial IReadOnlyList<UserSummary> WorkspaceUsers { get; set; } = Array.Empty<UserSummary>();
+
+    public ObservableCollection<RoomItemViewModel> Rooms { get; } = [];
+    public ObservableCollection<RoomItemViewModel> ChannelRooms { get; } = [];
+    public ObservableCollection<RoomItemViewModel> DirectRooms { get; } = [];
+    public ObservableCollection<PresenceUserItemViewModel> People { get; } = [];
+    public ObservableCollection<DecisionItemViewModel> Decisions { get; } = [];
+    public ObservableCollection<ActionItemViewModel> Actions { get; } = [];
+    public ObservableCollection<AiCandidateItemViewModel> AiCandidates { get; } = [];
+    public ObservableCollection<RoomMemberOptionViewModel> RoomMemberOptions { get; } = [];
+    public ObservableCollection<GifResultItemViewModel> Gifs { get; } = [];
+    public ObservableCollection<AutomationItemViewModel> Automations { get; } = [];
+    public ObservableCollection<AutomationRunItemViewModel> AutomationRuns { get; } = [];
+    public ObservableCollection<ConnectorAccountItemViewModel> ConnectorAccounts { get; } = [];
+    public ObservableCollection<WorkAccountItemViewModel> WorkAccounts { get; } = [];
+    public ObservableCollection<ConnectorOwnerUserOption> ConnectorOwnerCandidates { get; } = [];
+
+    /// <summary>The window's launcher, taken once at construction; ConnectZoho opens the browser with it.</summary>
+    public ILauncher Launcher { get; }
+
+    /// <summary>
+    /// The organisation sign-in waiting in the browser; SignOut clears it with the rest of the
+    /// session.
+    /// </summary>
+    private Task? PendingInteractive { get; set; }
+
+    /// <summary>The bootstrap that answered the last organisation sign-in.</summary>
+    private BootstrapResponse? AuthenticationReturned { get; set; }
+
+    public bool CanDeleteSelectedRoom => SelectedRoom?.CanDelete == true;
+    /// <summary>A direct conversation has no name, topic or privacy of its own to edit.</summary>
+    public bool CanEditDetails => IsCreatingRoom || SelectedRoom?.IsDirect == false;
+    public string SaveButtonText => IsCreatingRoom ? "Create room" : "Save room";
+
+    /// <summary>The mailbox monitor is built in, so only reminders and action chains are created here.</summary>
+    public IReadOnlyList<AutomationKind> AutomationKinds { get; } = [AutomationKind.Reminder, AutomationKind.McpActionChain];
+    public IReadOnlyList<AutomationTriggerKind> ScheduleKinds { get; } = Enum.GetValues<AutomationTriggerKind>();
+    public bool IntervalEditorVisible => SelectedAutomationTriggerKind == AutomationTriggerKind.Interval;
+    public bool CronEditorVisible => SelectedAutomationTriggerKind == AutomationTriggerKind.Cron;
+    public bool OnceEditorVisible => SelectedAutomationTriggerKind == AutomationTriggerKind.OneTime;
+    public bool MessageEditorVisible => SelectedAutomationKind == AutomationKind.Reminder;
+    public bool OrchestrationEditorVisible => SelectedAutomationKind == AutomationKind.McpActionChain;
+    public string AutomationEditorLabel => EditingAutomationId is null ? "Create automation" : "Save automation";
+
+    public string ConnectWorkplaceButtonText => IsConnectingZoho ? "Waiting for Zoho authorization…" : "Connect Zoho Workplace";
+    public bool HasWorkAccounts => WorkAccounts.Count > 0;
+    public bool HasConnectorAccounts => ConnectorAccounts.Count > 0;
+    public bool CanSaveWorkAuthority => IsAdmin && EditingWorkAccountId is not null;
+    /// <summary>The null character shows the password as typed.</summary>
+    public char ConnectorPasswordChar => IsConnectorPasswordVisible ? '\0' : '•';
+    /// <summary>Connector accounts are workspace settings, so only administrators see the form.</summary>
+    public bool ShowAdvancedConnector => IsAdmin;
+    public IReadOnlyList<ConnectorProvider> ConnectorProviders { get; } = Enum.GetValues<ConnectorProvider>();
+    public IReadOnlyList<ConnectorOwnerKind> ConnectorOwnershipOptions { get; } = Enum.GetValues<ConnectorOwnerKind>();
+    public bool IsPersonalConnectorOwnership => SelectedConnectorOwner == ConnectorOwnerKind.User;
+    public bool CanSaveConnectorAuthority => IsAdmin && EditingConnectorAccountId is not null;
+    /// <summary>Port and security apply to SMTP only; CalDAV takes a URL.</summary>
+    public bool IsSmtpConnector => SelectedConnectorProvider == ConnectorProvider.Smtp;
+    public IReadOnlyList<ToolAuthorityMode> AiAuthorityOptions { get; } = Enum.GetValues<ToolAuthorityMode>();
 
 
     [RelayCommand]
@@ -466,9 +555,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         }
         try
         {
-            // Round-tripping the id through its "D" string always succeeds for a Guid, so this
-            // branch is not reached even when no user is signed in and the id is Guid.Empty.
-            if (!Guid.TryParse(_currentUserId.ToString("D"), out var currentUserId))
+            // SignOut resets the id to Guid.Empty, so an empty id means no one is signed in and the
+            // server would refuse the request anyway.
+            if (_currentUserId == Guid.Empty)
             {
                 AutomationStatus = "Sign in before saving an automation.";
                 return;
@@ -484,20 +573,27 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 AutomationTriggerKind.OneTime => string.IsNullOrWhiteSpace(AutomationRunAt) ? throw new InvalidOperationException("Enter a future local time for the reminder.") : DateTimeOffset.Parse(AutomationRunAt, CultureInfo.CurrentCulture).ToString("O", CultureInfo.InvariantCulture),
                 _ => string.Empty
             };
-            // The draft always uses "UTC" as its time zone, whatever local time was entered.
-            var draft = new AutomationDraft(_joinedRoomId, AutomationName, SelectedAutomationKind, SelectedAutomationTriggerKind, triggerValue, AutomationEnabled, AutomationMcpActionsJson, AutomationReminderText, "UTC", currentUserId);
+            // The trigger carries only the value its kind uses; MCP steps are sent only for an
+            // action chain, parsed from the editor's JSON (a parse error lands in the catch below).
+            var draft = new SaveAutomationRequest(AutomationName, SelectedAutomationKind,
+                new AutomationTrigger(SelectedAutomationTriggerKind,
+                    SelectedAutomationTriggerKind == AutomationTriggerKind.Interval ? int.Parse(triggerValue, CultureInfo.InvariantCulture) : null,
+                    SelectedAutomationTriggerKind == AutomationTriggerKind.Cron ? triggerValue : null,
+                    SelectedAutomationTriggerKind == AutomationTriggerKind.OneTime ? DateTimeOffset.Parse(triggerValue, CultureInfo.InvariantCulture) : null),
+                AutomationEnabled, AutomationReminderText,
+                SelectedAutomationKind == AutomationKind.McpActionChain ? JsonSerializer.Deserialize<List<McpAutomationStep>>(AutomationMcpActionsJson) : null);
             if (EditingAutomationId is { } id)
             {
-                await _apiClient.UpdateAutomationAsync(new AutomationUpdateRequest(draft, _currentUserId)).ConfigureAwait(false);
+                await _apiClient.UpdateAutomationAsync(id, draft).ConfigureAwait(false);
                 AutomationStatus = "Automation saved.";
             }
             else
             {
                 await _apiClient.CreateAutomationAsync(draft).ConfigureAwait(false);
                 AutomationStatus = draft.Kind == AutomationKind.Reminder ? "Reminder created." : "Automation created.";
-                // Reminders are refreshed only after a create; updates refresh the automation list
-                // alone.
-                await RefreshReminders().ConfigureAwait(false);
+                // Reminders live in the automation list, so a create refreshes that list here and
+                // again below; updates refresh it once.
+                await RefreshAutomations().ConfigureAwait(false);
             }
             EditingAutomationId = null;
             AutomationName = string.Empty;
@@ -520,8 +616,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         if (automation is null) return;
         var enabled = !automation.Enabled;
-        await _apiClient.SetAutomationEnabledAsync(automation.Id, new AutomationEnabledChange(enabled)).ConfigureAwait(false);
+        await _apiClient.SetAutomationEnabledAsync(automation.Id, enabled).ConfigureAwait(false);
         AutomationStatus = enabled ? "Automation enabled." : "Automation paused.";
+        await RefreshAutomations().ConfigureAwait(false);
     }
 
     [RelayCommand]
@@ -541,6 +638,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         await _apiClient.DeleteAutomationAsync(automation.Id).ConfigureAwait(false);
         // Capitalises the first letter, so "reminder" becomes "Reminder deleted.".
         AutomationStatus = char.ToUpperInvariant(kind[0]) + kind[1..] + " deleted.";
+        await RefreshAutomations().ConfigureAwait(false);
     }
 
     [RelayCommand]
@@ -575,7 +673,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// </summary>
     partial void OnSelectedRoomChanged(RoomItemViewModel? value)
     {
-        value?.ResetUnreadCount();
+        value?.MarkRead();
         SaveLastRoomSelection();
         _ = LoadSelectedRoomHistoryAsync();
     }
@@ -680,20 +778,16 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             return;
         }
 
-        if (string.IsNullOrWhiteSpace(ConnectorAddress))
-        {
-            ConnectorSettingsStatus = "Enter the Zoho email address.";
-            return;
-        }
-
         IsConnectingZoho = true;
         ConnectorSettingsStatus = "Requesting Zoho OAuth permissions…";
         try
         {
-            // The return URL carries the escaped address, so characters such as "+" or "@" survive
-            // as query data.
-            var returnUrl = $"quorum://connectors/zoho?email={Uri.EscapeDataString(ConnectorAddress.Trim())}";
-            var (endpoint, token, _) = await _apiClient.StartZohoAuthorizationAsync(returnUrl).ConfigureAwait(false);
+            // The account is chosen on Zoho's own page, so the request carries only the authority
+            // the new account starts with, taken from the Work* fields.
+            var (endpoint, token, _) = await _apiClient.BeginZohoConnectionAsync(new ToolAuthorityPolicy(WorkReadMailAuthority,
+                WorkInternalMailAuthority, WorkExternalMailAuthority, WorkBulkMailAuthority, WorkCalendarAuthority, WorkOtherChangesAuthority,
+                ParsePositiveThreshold(WorkBulkRecipientThreshold, 10), ParsePositiveThreshold(WorkMaximumRecipients, 250),
+                WorkInternalDomains, WorkAllowedRecipientDomains)).ConfigureAwait(false);
             await Launcher.LaunchUriAsync(endpoint).ConfigureAwait(false);
             // The browser is launched first, then this waits for the authorization tied to the
             // token returned by the start call.
@@ -745,23 +839,25 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
             // A port that does not parse as an integer is sent as null rather than rejected.
             // Thresholds fall back to 10 and 250 through ParsePositiveThreshold.
-            var draft = new ConnectorAccountDraft(ConnectorAccountId.Trim(), SelectedConnectorProvider.ToString(), ConnectorDisplayName.Trim(),
-                ConnectorAddress.Trim(), ConnectorEndpoint.Trim(), ConnectorUsername.Trim(), ConnectorIsDefault, ConnectorIsEnabled, Security: ConnectorSecurity.Trim(),
+            var draft = new SaveConnectorAccountRequest(ConnectorAccountId.Trim(), ConnectorDisplayName.Trim(), SelectedConnectorProvider,
+                ConnectorAddress.Trim(), Endpoint: ConnectorEndpoint.Trim(), Username: ConnectorUsername.Trim(), IsDefault: ConnectorIsDefault, IsEnabled: ConnectorIsEnabled, Security: ConnectorSecurity.Trim(),
                 Port: int.TryParse(ConnectorPort, out var port) ? port : null,
                 OwnerKind: SelectedConnectorOwner, OwnerUserId: ownerId.Value,
-                ReadMailAuthority: ConnectorReadMailAuthority, InternalMailAuthority: ConnectorInternalMailAuthority,
-                ExternalMailAuthority: ConnectorExternalMailAuthority, BulkMailAuthority: ConnectorBulkMailAuthority,
-                CalendarAuthority: ConnectorCalendarAuthority, OtherChangesAuthority: ConnectorOtherChangesAuthority,
+                Authority: new ToolAuthorityPolicy(ReadMail: ConnectorReadMailAuthority, SendInternalMail: ConnectorInternalMailAuthority,
+                SendExternalMail: ConnectorExternalMailAuthority, SendBulkMail: ConnectorBulkMailAuthority,
+                CalendarChanges: ConnectorCalendarAuthority, OtherChanges: ConnectorOtherChangesAuthority,
                 BulkRecipientThreshold: ParsePositiveThreshold(ConnectorBulkRecipientThreshold, 10), MaximumRecipients: ParsePositiveThreshold(ConnectorMaximumRecipients, 250),
-                InternalDomains: ConnectorInternalDomains);
+                InternalDomains: ConnectorInternalDomains),
+                Password: ConnectorPassword, AllowedDomains: ConnectorAllowedDomains.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+                AllowInsecureHttp: ConnectorAllowInsecureHttp);
             if (EditingConnectorAccountId is { } accountId)
             {
-                await _apiClient.UpdateConnectorAccountAsync(accountId, new ConnectorAccountUpdateRequest(draft, Password: ConnectorPassword)).ConfigureAwait(false);
+                await _apiClient.UpdateConnectorAccountAsync(accountId, draft).ConfigureAwait(false);
                 ConnectorSettingsStatus = "Email account settings saved.";
             }
             else
             {
-                await _apiClient.SaveConnectorAccountAsync(draft, ConnectorPassword).ConfigureAwait(false);
+                await _apiClient.CreateConnectorAccountAsync(draft).ConfigureAwait(false);
                 ConnectorSettingsStatus = "Email account connected.";
             }
 
@@ -794,7 +890,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         try
         {
-            await _apiClient.SetConnectorAccountAuthorityAsync(accountId, new ConnectorAccountAuthorityUpdateRequest(ConnectorReadMailAuthority,
+            await _apiClient.UpdateConnectorAuthorityAsync(accountId, new ToolAuthorityPolicy(ConnectorReadMailAuthority,
                 ConnectorInternalMailAuthority, ConnectorExternalMailAuthority, ConnectorBulkMailAuthority, ConnectorCalendarAuthority,
                 ConnectorOtherChangesAuthority, ParsePositiveThreshold(ConnectorBulkRecipientThreshold, 10), ParsePositiveThreshold(ConnectorMaximumRecipients, 250), ConnectorInternalDomains)).ConfigureAwait(false);
             ConnectorSettingsStatus = "Zoho authority saved.";
@@ -814,7 +910,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         if (!IsAdmin || EditingWorkAccountId is not Guid accountId) return;
         try
         {
-            await _apiClient.SetWorkAccountAuthorityAsync(accountId, new WorkAccountAuthorityUpdateRequest(WorkReadMailAuthority,
+            await _apiClient.UpdateWorkAccountAuthorityAsync(accountId, new ToolAuthorityPolicy(WorkReadMailAuthority,
                 WorkInternalMailAuthority, WorkExternalMailAuthority, WorkBulkMailAuthority, WorkCalendarAuthority, WorkOtherChangesAuthority,
                 ParsePositiveThreshold(WorkBulkRecipientThreshold, 10), ParsePositiveThreshold(WorkMaximumRecipients, 250),
                 WorkInternalDomains, WorkAllowedRecipientDomains)).ConfigureAwait(false);
@@ -859,7 +955,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             IsSearchingMessages = true;
             MessageSearchStatus = "Searching…";
-            var results = await _apiClient.SearchMessagesAsync(roomId, query).ConfigureAwait(false);
+            var results = (await _apiClient.SearchMessagesAsync(query, roomId).ConfigureAwait(false)).Messages;
 
             // Results are applied only if the searched room is still selected, since the user may
             // switch rooms while the request runs.
@@ -876,22 +972,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 selected.Messages.Clear();
                 foreach (var message in results)
                 {
-                    var viewModel = new MessageItemViewModel(
-                        message.Id,
-                        message.RoomId,
-                        message.AuthorType,
-                        message.AuthorName,
-                        message.SenderParticipantId,
-                        message.Text,
-                        message.CreatedAt,
-                        message.Attachments,
-                        message.Sensitivity,
-                        message.GovernedContent is null,
-                        message.ReplyToMessageId,
-                        _apiClient.BaseUrl,
-                        message.ProcessingState,
-                        message.ProcessingMessage);
-                    viewModel.SetGovernedContent(message.GovernedContent);
+                    var viewModel = CreateMessageItem(message);
                     selected.Messages.Add(viewModel);
                 }
                 CanLoadEarlier = false;
@@ -920,20 +1001,30 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         GifSearchStatus = "Searching…";
         try
         {
-            var result = await _apiClient.SearchGifsAsync(GifSearchText.Trim()).ConfigureAwait(false);
+            // The provider's status decides the labels; a provider that is not configured is not
+            // searched at all.
+            var status = await _apiClient.GetGifProviderStatusAsync().ConfigureAwait(false);
+            var result = status.IsConfigured
+                ? await _apiClient.SearchGifsAsync(GifSearchText.Trim()).ConfigureAwait(false)
+                : new GifSearchResponse([], null);
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
-                IsGifProviderConfigured = result.IsConfigured;
-                GifProviderName = result.ProviderName;
-                GifAttribution = result.Attribution;
-                GifSearchPlaceholder = result.SearchPlaceholder;
-                GifContentPolicy = result.ContentPolicy;
-                GifSearchStatus = result.IsConfigured ? "Choose a GIF to insert as a message." : "GIPHY API key is not configured on the server.";
-                // The GIF list is replaced, not appended, on every search.
-                Gifs.Clear();
-                foreach (var gif in result.Gifs)
+                IsGifProviderConfigured = status.IsConfigured;
+                GifProviderName = status.Provider;
+                GifAttribution = status.Attribution;
+                GifSearchPlaceholder = status.SearchPlaceholder;
+                GifContentPolicy = status.ContentPolicy;
+                GifSearchStatus = status.IsConfigured ? "Choose a GIF to insert as a message." : "GIPHY API key is not configured on the server.";
+                // The GIF list is replaced, not appended, on every search; the old items stop
+                // loading their previews.
+                foreach (var gif in Gifs)
                 {
-                    Gifs.Add(new GifItemViewModel(gif));
+                    gif.Dispose();
+                }
+                Gifs.Clear();
+                foreach (var gif in result.Results)
+                {
+                    Gifs.Add(new GifResultItemViewModel(gif, SendGifAsync));
                 }
             });
         }
@@ -987,11 +1078,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             SaveLastRoomSelection();
             _preferences.Logout();
-            await _apiClient.DisconnectAsync().ConfigureAwait(false);
+            await _apiClient.StopRealtimeAsync().ConfigureAwait(false);
             // The phase key joins installation id, base URL without a trailing slash and user id,
             // so drafts of other users or other servers on this machine are left alone; for a base
             // URL ending in "/" the slash is dropped before joining.
-            var phase = $"{AppConfiguration.Default.InstallationId}:{_apiClient.BaseUrl.TrimEnd('/')}:{_currentUserId:D}";
+            var phase = $"{AppConfiguration.Default.InstallationId}:{_apiClient.ServerBaseAddress.AbsoluteUri.TrimEnd('/')}:{_currentUserId:D}";
             await _draftStore.ClearDraftPhaseAsync(phase).ConfigureAwait(false);
             // Only the first stored connection key ending with this phase is cleared; the loop
             // stops after one match.
@@ -1070,7 +1161,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
             // The post-authentication steps run in order: users and rooms load before joining a
             // room, and the realtime connection starts last.
-            var response = await _apiClient.BootstrapAdministratorAsync(new BootstrapAdministratorRequest(BootstrapCode.Trim(), currentUserId));
+            var response = await _apiClient.BootstrapAdministratorAsync(BootstrapCode.Trim(), AuthDisplayName.Trim(), AuthEmail.Trim(), AuthPassword);
             ApplyAuthentication(response);
             await Dispatcher.UIThread.InvokeAsync(() => BootstrapCode = string.Empty);
             await RefreshWorkspaceUsers();
@@ -1087,7 +1178,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         await Run(async () =>
         {
-            var response = await _apiClient.LoginAsync(new LoginRequest(AuthEmail.Trim(), AuthPassword));
+            var response = await _apiClient.LoginAsync(AuthEmail.Trim(), AuthPassword);
             ApplyAuthentication(response);
             await Dispatcher.UIThread.InvokeAsync(() => AuthPassword = string.Empty);
             await RefreshWorkspaceUsers();
@@ -1105,38 +1196,20 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         await Run(async () =>
         {
             var provider = _oidcProvider;
-            if (provider is null || !provider.IsConfigured)
+            if (provider is null)
             {
                 throw new InvalidOperationException("The single sign-on provider is not configured.");
             }
 
-            var client = new OidcClient(new OidcClientOptions(
-                Issuer: provider.Issuer,
-                ClientId: provider.ClientId,
-                RedirectUri: provider.RedirectUri,
-                Scope: provider.Scope));
-
-            // The OIDC login result must carry both success and a user; a missing identity token
-            // is reported separately because the server exchange needs it.
-            var result = await client.LoginAsync(new LoginRequest(Policy: new OidcPolicy()));
-            if (!result.IsSuccess || result.User is null)
-            {
-                var reason = result.ErrorDescription ?? result.Error ?? "The sign-in could not be completed.";
-                await Dispatcher.UIThread.InvokeAsync(() => StatusText = $"Sign-in failed: {reason}");
-                return;
-            }
-
-            var idToken = result.User.Tokens.IdToken;
-            if (string.IsNullOrWhiteSpace(idToken))
-            {
-                await Dispatcher.UIThread.InvokeAsync(() => StatusText = "Sign-in did not return an identity token.");
-                return;
-            }
-
-            // Only the identity token is sent to the server, which returns the Quorum session
-            // applied below.
-            var response = await _apiClient.ExchangeOidcTokenAsync(idToken);
-            ApplyAuthentication(response);
+            // The client runs the browser sign-in (authorization code with PKCE) and keeps the
+            // tokens, refreshing them itself; no token passes through here. A failed or abandoned
+            // sign-in throws, and Run shows the reason.
+            PendingInteractive = _apiClient.SignInWithOidcAsync(provider);
+            await PendingInteractive;
+            // The organisation's token is a Quorum session, so the bootstrap names the user and
+            // whether they administer the workspace.
+            AuthenticationReturned = await _apiClient.GetBootstrapAsync();
+            ApplySignedInUser(AuthenticationReturned.CurrentUser, AuthenticationReturned.IsAdmin);
             await RefreshWorkspaceUsers();
             await RefreshRooms();
             await RefreshInvitations();
@@ -1153,7 +1226,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             // Registration does not refresh invitations or Zoho status, unlike the other sign-in
             // paths.
-            var response = await _apiClient.RegisterAsync(new RegisterRequest(InvitationCode.Trim(), AuthDisplayName.Trim(), AuthEmail.Trim(), AuthPassword));
+            var response = await _apiClient.RegisterAsync(InvitationCode.Trim(), AuthDisplayName.Trim(), AuthEmail.Trim(), AuthPassword);
             ApplyAuthentication(response);
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
@@ -1193,7 +1266,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         await Run(async () =>
         {
-            var invitation = await _apiClient.CreateInvitationAsync(_currentUserId);
+            var invitation = await _apiClient.CreateInvitationAsync();
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 CreatedInvitationCode = invitation.Code;
@@ -1229,7 +1302,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         // Body and reply target are captured before the awaited work, so edits to the composer or
         // reply selection during the send do not change what is sent.
         var body = ComposerText.Trim();
-        var replyTo = ReplyingToMessage?.MessageId;
+        var replyTo = ReplyingToMessage?.Id;
         await Run(async () =>
         {
             try
@@ -1268,10 +1341,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         var title = DecisionTitle.Trim();
         var summary = DecisionSummary.Trim();
+        // The evidence is the messages ticked in the open timeline when the decision is captured.
+        var evidence = SelectedRoom?.Messages.OfType<MessageItemViewModel>().Where(message => message.IsEvidenceSelected).Select(message => message.Id).ToList() ?? [];
         await Run(async () =>
         {
             await EnsureHubAsync().ConfigureAwait(false);
-            await _apiClient.CaptureDecisionAsync(roomId, title, summary, _currentUserId);
+            await _apiClient.CreateDecisionAsync(roomId, title, summary, evidence);
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 DecisionTitle = string.Empty;
@@ -1295,15 +1370,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         await Run(async () =>
         {
             await EnsureHubAsync().ConfigureAwait(false);
-            var decisionId = SelectedActionDecision?.Id;
+            var decisionId = SelectedActionDecision?.Id ?? throw new InvalidOperationException("Choose the decision this action carries out.");
             var title = ActionTitle.Trim();
             var description = ActionDescription.Trim();
             var capability = ActionCapability.Trim();
-            var parameters = ActionParametersJson.Trim();
+            var parameters = ParseActionParameters(ActionParametersJson.Trim());
             var risk = SelectedActionRisk;
             var mode = SelectedActionExecutionMode;
-            var participantId = _currentUserId;
-            await _apiClient.ProposeActionAsync(roomId, decisionId, title, description, capability, parameters, risk, mode, participantId);
+            await _apiClient.CreateActionAsync(decisionId, title, description, capability, parameters, risk, mode);
             await Dispatcher.UIThread.InvokeAsync(() => IsActionComposerOpen = false);
             await RefreshActionsAndApprovals();
             await RefreshMessages();
@@ -1319,12 +1393,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             return;
         }
 
+        IsAiObserving = true;
         await Run(async () =>
         {
             await EnsureHubAsync().ConfigureAwait(false);
-            await _apiClient.ObserveRoomAsync(roomId, _currentUserId);
+            await _apiClient.ObserveRoomAsync(roomId);
             await RefreshMessages();
         });
+        await Dispatcher.UIThread.InvokeAsync(() => IsAiObserving = false);
     }
 
     [RelayCommand]
@@ -1343,8 +1419,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         RoomAdministrationTopic = string.Empty;
         RoomAdministrationIsPrivate = false;
         RoomAdministrationStatus = "Name the room and confirm whether it is private.";
-        // The user list is refreshed without awaiting so the panel opens immediately.
-        _ = Run(RefreshWorkspaceUsers);
+        // The user list, and from it the member picker, is refreshed without awaiting so the
+        // panel opens immediately.
+        _ = Run(async () => { await RefreshWorkspaceUsers(); await Dispatcher.UIThread.InvokeAsync(() => PopulateRoomMemberOptions([])); });
     }
 
     [RelayCommand]
@@ -1356,9 +1433,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             return;
         }
 
-        // Non-administrators may manage a room only when they are the user recorded in
-        // ModifiedById.
-        if (!IsAdmin && SelectedRoom.ModifiedById != _currentUserId)
+        // Non-administrators may manage a room only when the server says they can manage its
+        // members (its owners).
+        if (!IsAdmin && !SelectedRoom.Room.CanManageMembers)
         {
             StatusText = "Only the room creator or an administrator can manage private-room people.";
             return;
@@ -1366,12 +1443,19 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         IsCreatingRoom = false;
         IsRoomAdministrationOpen = true;
-        RoomAdministrationTitle = SelectedRoom.Title;
+        RoomAdministrationTitle = SelectedRoom.Name;
         RoomAdministrationTopic = SelectedRoom.Topic;
         // Direct-message rooms are never shown as private rooms in the editor.
-        RoomAdministrationIsPrivate = SelectedRoom.IsPrivate && !SelectedRoom.IsDirectMessage;
+        RoomAdministrationIsPrivate = SelectedRoom.IsPrivate && !SelectedRoom.IsDirect;
         RoomAdministrationStatus = "Edit this private room or manage people after the server confirms the current title.";
+        var roomId = SelectedRoom.Id;
         await Run(RefreshWorkspaceUsers).ConfigureAwait(false);
+        // The picker marks the room's current members once the user list it is built from is in.
+        await Run(async () =>
+        {
+            var members = await _apiClient.GetRoomMembersAsync(roomId);
+            await Dispatcher.UIThread.InvokeAsync(() => PopulateRoomMemberOptions(members));
+        }).ConfigureAwait(false);
     }
 
     [RelayCommand]
@@ -1408,7 +1492,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             if (IsCreatingRoom)
             {
-                var room = await _apiClient.CreateRoomAsync(name, _currentUserId, RoomAdministrationIsPrivate, RoomAdministrationTopic.Trim());
+                var room = await _apiClient.CreateRoomAsync(name, RoomAdministrationTopic.Trim(), RoomAdministrationIsPrivate, RoomMemberOptions.Where(option => option.IsSelected).Select(option => option.Id).ToList());
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     IsCreatingRoom = false;
@@ -1429,17 +1513,1174 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
             // This check repeats the one in OpenSelectedRoomMembers because the selection can
             // change while the panel is open.
-            if (!IsAdmin && SelectedRoom?.ModifiedById != _currentUserId)
+            if (!IsAdmin && SelectedRoom?.Room.CanManageMembers != true)
             {
                 await Dispatcher.UIThread.InvokeAsync(() => StatusText = "Only the room creator or an administrator can manage private-room people.");
                 return;
             }
 
-            await _apiClient.UpdateRoomAsync(roomId, name, _currentUserId, RoomAdministrationIsPrivate, RoomAdministrationTopic.Trim());
+            await _apiClient.UpdateRoomAsync(roomId, name, RoomAdministrationIsPrivate, RoomAdministrationTopic.Trim());
+            // Only a private room has a member list of its own; a public room is open to everyone.
+            if (RoomAdministrationIsPrivate)
+            {
+                await _apiClient.UpdateRoomMembersAsync(roomId, RoomMemberOptions.Where(option => option.IsSelected).Select(option => option.Id).ToList());
+            }
             await RefreshRooms();
             await OpenRoomAsync(roomId);
             await Dispatcher.UIThread.InvokeAsync(() => RoomAdministrationStatus = "Room settings saved.");
         });
+    }
+
+    /// <summary>
+    /// Wires the client to this window and starts the server check; until it answers, the sign-in
+    /// form shows "Checking server…"-style status text.
+    /// </summary>
+    public MainWindowViewModel(MainWindow window)
+    {
+        Launcher = window.Launcher;
+        _apiClient = new QuorumApiClient(AppConfiguration.Default.ServerBaseAddress);
+        _draftStore = new LocalDraftStore();
+        _preferences = new DesktopPreferences();
+        NotificationsEnabled = _preferences.NotificationsEnabled;
+        CloseToTray = _preferences.CloseToTray;
+
+        // The client raises its events on the hub's threads; each handler runs on the UI thread,
+        // where the bound collections and properties may change.
+        _apiClient.MessageReceived += message => Dispatcher.UIThread.Post(() => OnMessageReceived(message));
+        _apiClient.MessageChanged += change => Dispatcher.UIThread.Post(() => SelectedRoom?.Messages.OfType<MessageItemViewModel>().FirstOrDefault(item => item.Id == change.Message.Id)?.Update(change.Message));
+        _apiClient.RoomCreated += room => Dispatcher.UIThread.Post(() => AddRoom(room));
+        _apiClient.DirectConversationOpened += room => Dispatcher.UIThread.Post(() => AddRoom(room));
+        _apiClient.RoomDeleted += deleted => Dispatcher.UIThread.Post(() => RemoveRoom(deleted.RoomId));
+        _apiClient.RoomTopicChanged += change => Dispatcher.UIThread.Post(() => Rooms.FirstOrDefault(room => room.Id == change.RoomId)?.UpdateTopic(change.Topic));
+        _apiClient.RoomActivity += activity => Dispatcher.UIThread.Post(() => OnRoomActivity(activity));
+        _apiClient.LedgerChanged += change => Dispatcher.UIThread.Post(() => OnLedgerChanged(change.RoomId));
+        _apiClient.PresenceChanged += snapshot => Dispatcher.UIThread.Post(() => ApplyPresence(snapshot.Users));
+        _apiClient.ConnectionStateChanged += state => Dispatcher.UIThread.Post(() => OnConnectionStateChanged(state));
+        WorkAccounts.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasWorkAccounts));
+        ConnectorAccounts.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasConnectorAccounts));
+        window.Activated += (_, _) => OnWindowActivated();
+        window.Deactivated += (_, _) => _isWindowActive = false;
+
+        _ = CheckServerAsync();
+    }
+
+    /// <summary>
+    /// Asks the server how to sign in. A server that cannot be reached leaves the sign-in form as
+    /// it is, with the reason in StatusText.
+    /// </summary>
+    private async Task CheckServerAsync()
+    {
+        try
+        {
+            var status = await _apiClient.GetAuthStatusAsync();
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                RequiresBootstrap = status.RequiresBootstrap;
+                IsLocalAuthenticationEnabled = status.LocalAuthenticationEnabled;
+                _oidcProvider = status.OidcProvider;
+                StatusText = status.RequiresBootstrap
+                    ? "Enter the bootstrap code the server printed, then create the first administrator."
+                    : "Sign in with your Quorum password or continue with your organisation account.";
+            });
+        }
+        catch (Exception exception)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => StatusText = $"The server at {_apiClient.ServerBaseAddress} cannot be reached: {exception.Message}");
+        }
+    }
+
+    partial void OnNotificationsEnabledChanged(bool value) => _preferences.NotificationsEnabled = value;
+
+    partial void OnCloseToTrayChanged(bool value) => _preferences.CloseToTray = value;
+
+    public async ValueTask DisposeAsync()
+    {
+        await _apiClient.DisposeAsync();
+    }
+
+    /// <summary>
+    /// Runs a server operation with the busy flag set. A failure becomes the status line instead
+    /// of an exception, so no command can take the window down.
+    /// </summary>
+    private async Task Run(Func<Task> operation)
+    {
+        await Dispatcher.UIThread.InvokeAsync(() => IsBusy = true);
+        try
+        {
+            await operation();
+        }
+        catch (Exception exception)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => StatusText = exception.Message);
+        }
+        finally
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => IsBusy = false);
+        }
+    }
+
+    /// <summary>A password session: the client sends this token from now on.</summary>
+    private void ApplyAuthentication(AuthSessionResponse response)
+    {
+        _apiClient.SetAccessToken(response.AccessToken);
+        ApplySignedInUser(response.User, response.IsAdmin);
+    }
+
+    /// <summary>
+    /// Makes the user the signed-in one. Preferences and drafts are kept per user; the draft phase
+    /// is the same key SignOut clears. The properties are set before this returns, because the
+    /// sign-in steps that follow read IsAdmin.
+    /// </summary>
+    private void ApplySignedInUser(UserSummary user, bool isAdmin)
+    {
+        _currentUserId = user.Id;
+        _preferences.CurrentUserId = user.Id;
+        _draftStore.Phase = $"{AppConfiguration.Default.InstallationId}:{_apiClient.ServerBaseAddress.AbsoluteUri.TrimEnd('/')}:{user.Id:D}";
+        Dispatcher.UIThread.Invoke(() =>
+        {
+            IsAdmin = isAdmin;
+            CurrentUserName = user.DisplayName;
+            CurrentUserInitials = user.Initials;
+            RequiresBootstrap = false;
+            IsAuthenticated = true;
+            StatusText = $"Signed in as {user.DisplayName}.";
+        });
+    }
+
+    /// <summary>
+    /// Loads the workspace users with their presence into People, and the owners a personal
+    /// connector account may have.
+    /// </summary>
+    private async Task RefreshWorkspaceUsers()
+    {
+        var users = await _apiClient.GetWorkspaceUsersAsync();
+        var presence = await _apiClient.GetPresenceAsync();
+        await Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            _workspaceUsers = users;
+            ApplyPresence(presence.Users);
+            // Clearing the list clears the owner picked in the form, so it is put back afterwards.
+            var owner = SelectedConnectorOwnerUser;
+            ConnectorOwnerCandidates.Clear();
+            foreach (var user in _workspaceUsers.Where(user => user.Id != QuorumDefaults.AiUserId))
+            {
+                ConnectorOwnerCandidates.Add(new ConnectorOwnerUserOption(user.Id, user.DisplayName));
+            }
+            SelectedConnectorOwnerUser = owner;
+        });
+    }
+
+    /// <summary>
+    /// Lays a presence snapshot over the workspace users and rebuilds People. Users the snapshot
+    /// does not name keep their last known presence; users it names that are not known yet (just
+    /// registered) are added.
+    /// </summary>
+    private void ApplyPresence(IReadOnlyList<UserSummary> presence)
+    {
+        var known = _workspaceUsers.Select(user => presence.FirstOrDefault(current => current.Id == user.Id) ?? user);
+        var joined = presence.Where(current => _workspaceUsers.All(user => user.Id != current.Id));
+        _workspaceUsers = known.Concat(joined).ToList();
+        WorkspaceUsers = _workspaceUsers;
+        People.Clear();
+        foreach (var user in _workspaceUsers)
+        {
+            var person = new PresenceUserItemViewModel(user, user.Id == _currentUserId, OpenDirectConversationAsync);
+            People.Add(person);
+            if (person.IsCurrentUser)
+            {
+                CurrentPresenceColor = person.StatusColor;
+                CurrentPresenceText = (user.Availability switch
+                {
+                    PresenceAvailability.Away => "Away",
+                    PresenceAvailability.Busy => "Busy",
+                    _ => "Active"
+                }) + (string.IsNullOrWhiteSpace(user.StatusMessage) ? string.Empty : $" · {user.StatusMessage}");
+            }
+        }
+    }
+
+    private Task OpenDirectConversationAsync(Guid userId) => Run(() => OpenDirectRoomAsync(userId));
+
+    /// <summary>
+    /// Opens (creating it on first use) the direct conversation with a user and shows it. The AI
+    /// has a route of its own.
+    /// </summary>
+    private async Task<RoomSummary> OpenDirectRoomAsync(Guid userId)
+    {
+        var room = userId == QuorumDefaults.AiUserId
+            ? await _apiClient.OpenAiConversationAsync()
+            : await _apiClient.OpenDirectConversationAsync(userId);
+        await Dispatcher.UIThread.InvokeAsync(() => AddRoom(room));
+        await OpenRoomAsync(room.Id);
+        return room;
+    }
+
+    /// <summary>
+    /// Reloads the room lists, workspace name and role from the bootstrap, with the AI and MCP
+    /// status the rail shows. The lists are rebuilt, so every caller opens a room afterwards.
+    /// </summary>
+    private async Task RefreshRooms()
+    {
+        var bootstrap = await _apiClient.GetBootstrapAsync();
+        var ai = await _apiClient.GetAiObserverStatusAsync();
+        var mcp = await _apiClient.GetMcpStatusAsync();
+        await Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            WorkspaceName = bootstrap.WorkspaceName;
+            IsAdmin = bootstrap.IsAdmin;
+            Rooms.Clear();
+            ChannelRooms.Clear();
+            DirectRooms.Clear();
+            foreach (var room in bootstrap.Rooms)
+            {
+                AddRoom(room);
+            }
+
+            IsAiObserverConfigured = ai.IsConfigured;
+            AiObserverName = ai.DisplayName;
+            AutomaticObservationText = ai.AutomaticObservationEnabled
+                ? $"Observes a room after {ai.AutomaticObservationIdleSeconds}s of quiet and {ai.AutomaticObservationMinimumMessages} new messages."
+                : "Automatic AI observation is off.";
+            MailboxMonitorText = ai.MailboxMonitoringEnabled
+                ? $"Checks the mailbox every {ai.MailboxMonitoringPollSeconds}s."
+                : "Message monitor is idle.";
+            IsMcpConnected = mcp.IsConnected;
+            McpStatusText = mcp.Message;
+        });
+    }
+
+    private void AddRoom(RoomSummary summary)
+    {
+        if (Rooms.Any(room => room.Id == summary.Id))
+        {
+            return;
+        }
+
+        var room = new RoomItemViewModel(summary, _currentUserId);
+        Rooms.Add(room);
+        (room.IsDirect ? DirectRooms : ChannelRooms).Add(room);
+    }
+
+    /// <summary>A room that goes while open is replaced by the first channel, or the first direct room.</summary>
+    private void RemoveRoom(Guid roomId)
+    {
+        var room = Rooms.FirstOrDefault(candidate => candidate.Id == roomId);
+        if (room is null)
+        {
+            return;
+        }
+
+        Rooms.Remove(room);
+        ChannelRooms.Remove(room);
+        DirectRooms.Remove(room);
+        if (SelectedRoom == room)
+        {
+            SelectedRoom = ChannelRooms.FirstOrDefault() ?? DirectRooms.FirstOrDefault();
+        }
+    }
+
+    /// <summary>
+    /// The server keeps no list of invitations, so this resets the invitation panel for the role
+    /// just loaded: an administrator creates codes, anyone else needs one.
+    /// </summary>
+    private async Task RefreshInvitations()
+    {
+        await Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            CreatedInvitationCode = string.Empty;
+            InvitationStatus = IsAdmin
+                ? "Create an invitation code for each new member; it expires after 72 hours."
+                : "Registration requires an administrator invitation.";
+        });
+    }
+
+    /// <summary>
+    /// Loads the connector and work accounts. Only administrators manage them, so for anyone else
+    /// both lists stay empty.
+    /// </summary>
+    private async Task RefreshZohoStatus()
+    {
+        var connectorAccounts = IsAdmin ? await _apiClient.GetConnectorAccountsAsync() : Array.Empty<ConnectorAccountEntry>();
+        var workAccounts = IsAdmin ? await _apiClient.GetWorkAccountsAsync() : Array.Empty<WorkAccountEntry>();
+        await Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            ConnectorAccounts.Clear();
+            foreach (var account in connectorAccounts)
+            {
+                // The row hands back only itself; the form needs the whole entry, captured here.
+                ConnectorAccounts.Add(new ConnectorAccountItemViewModel(account, IsAdmin, _ => EditConnectorAccount(account), DeleteConnectorAccountAsync));
+            }
+
+            WorkAccounts.Clear();
+            foreach (var account in workAccounts)
+            {
+                WorkAccounts.Add(new WorkAccountItemViewModel(account, EditWorkAccountAuthority, DisconnectWorkAccountAsync));
+            }
+        });
+    }
+
+    /// <summary>Loads an account into the connector form, so saving updates it instead of adding one.</summary>
+    private void EditConnectorAccount(ConnectorAccountEntry account)
+    {
+        EditingConnectorAccountId = account.Id;
+        ConnectorAccountId = account.AccountId;
+        ConnectorDisplayName = account.DisplayName;
+        SelectedConnectorProvider = account.Provider;
+        ConnectorAddress = account.Address;
+        SelectedConnectorOwner = account.OwnerKind;
+        SelectedConnectorOwnerUser = ConnectorOwnerCandidates.FirstOrDefault(option => option.Id == account.OwnerUser?.Id);
+        ConnectorReadMailAuthority = account.Authority.ReadMail;
+        ConnectorInternalMailAuthority = account.Authority.SendInternalMail;
+        ConnectorExternalMailAuthority = account.Authority.SendExternalMail;
+        ConnectorBulkMailAuthority = account.Authority.SendBulkMail;
+        ConnectorCalendarAuthority = account.Authority.CalendarChanges;
+        ConnectorOtherChangesAuthority = account.Authority.OtherChanges;
+        ConnectorBulkRecipientThreshold = account.Authority.BulkRecipientThreshold.ToString(CultureInfo.InvariantCulture);
+        ConnectorMaximumRecipients = account.Authority.MaximumRecipients.ToString(CultureInfo.InvariantCulture);
+        ConnectorInternalDomains = account.Authority.InternalDomains;
+        ConnectorIsDefault = account.IsDefault;
+        ConnectorIsEnabled = account.IsEnabled;
+        ConnectorEndpoint = account.Endpoint;
+        ConnectorUsername = account.Username;
+        // The server never sends a password back, so the field starts empty.
+        ConnectorPassword = string.Empty;
+        ConnectorAllowedDomains = string.Join(", ", account.AllowedDomains);
+        ConnectorSettingsStatus = $"Editing {account.DisplayName}.";
+    }
+
+    private async Task DeleteConnectorAccountAsync(ConnectorAccountItemViewModel account)
+    {
+        try
+        {
+            await _apiClient.DeleteConnectorAccountAsync(account.Id);
+            await RefreshZohoStatus();
+            await Dispatcher.UIThread.InvokeAsync(() => ConnectorSettingsStatus = $"{account.DisplayName} removed.");
+        }
+        catch (Exception exception)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => ConnectorSettingsStatus = $"Account removal failed: {exception.Message}");
+        }
+    }
+
+    /// <summary>Loads a work account's authority into the Work* fields that SaveWorkAccountAuthority sends.</summary>
+    private void EditWorkAccountAuthority(WorkAccountItemViewModel account)
+    {
+        var authority = account.Account.Authority;
+        WorkReadMailAuthority = authority.ReadMail;
+        WorkInternalMailAuthority = authority.SendInternalMail;
+        WorkExternalMailAuthority = authority.SendExternalMail;
+        WorkBulkMailAuthority = authority.SendBulkMail;
+        WorkCalendarAuthority = authority.CalendarChanges;
+        WorkOtherChangesAuthority = authority.OtherChanges;
+        WorkBulkRecipientThreshold = authority.BulkRecipientThreshold.ToString(CultureInfo.InvariantCulture);
+        WorkMaximumRecipients = authority.MaximumRecipients.ToString(CultureInfo.InvariantCulture);
+        WorkInternalDomains = authority.InternalDomains;
+        WorkAllowedRecipientDomains = authority.AutomaticRecipientDomains;
+        EditingWorkAccountId = account.Id;
+        ConnectorSettingsStatus = $"Editing the AI authority of {account.Title}.";
+    }
+
+    private async Task DisconnectWorkAccountAsync(WorkAccountItemViewModel account)
+    {
+        try
+        {
+            await _apiClient.DeleteWorkAccountAsync(account.Id);
+            await RefreshZohoStatus();
+            await Dispatcher.UIThread.InvokeAsync(() => ConnectorSettingsStatus = $"{account.Title} disconnected.");
+        }
+        catch (Exception exception)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => ConnectorSettingsStatus = $"Disconnect failed: {exception.Message}");
+        }
+    }
+
+    /// <summary>
+    /// Waits for the browser authorization that ConnectZoho opened. The server connects the account
+    /// the token names, but work account entries do not carry the token, so this watches for a
+    /// connected account that was not connected before (as last loaded: the browser may finish
+    /// before the first poll). Gives up after the time limit.
+    /// </summary>
+    private async Task AwaitZohoAuthorizationAsync(string token)
+    {
+        var connectedBefore = WorkAccounts.Where(account => account.Account.Status == WorkAccountStatus.Connected).Select(account => account.Id).ToHashSet();
+        await Dispatcher.UIThread.InvokeAsync(() => ConnectorSettingsStatus = "Finish the Zoho authorization in your browser…");
+        var deadline = DateTimeOffset.UtcNow + ZohoAuthorizationTimeLimit;
+        while (DateTimeOffset.UtcNow < deadline)
+        {
+            await Task.Delay(TimeSpan.FromSeconds(2));
+            var accounts = await _apiClient.GetWorkAccountsAsync();
+            var connected = accounts.FirstOrDefault(account => account.Status == WorkAccountStatus.Connected && !connectedBefore.Contains(account.Id));
+            if (connected is not null)
+            {
+                await RefreshZohoStatus();
+                await Dispatcher.UIThread.InvokeAsync(() => ConnectorSettingsStatus = $"Zoho account {connected.Email} connected.");
+                return;
+            }
+        }
+
+        await Dispatcher.UIThread.InvokeAsync(() => ConnectorSettingsStatus = "The Zoho authorization did not finish in time; connect again to retry.");
+    }
+
+    /// <summary>Opens the room this user had open last on this machine, or else the first channel.</summary>
+    private async Task JoinSelectedRoom()
+    {
+        var lastRoomId = _preferences.LastRoomId;
+        var room = await Dispatcher.UIThread.InvokeAsync(() => Rooms.FirstOrDefault(candidate => candidate.Id == lastRoomId) ?? ChannelRooms.FirstOrDefault());
+        if (room is not null)
+        {
+            await OpenRoomAsync(room.Id);
+        }
+    }
+
+    /// <summary>
+    /// Starts realtime updates after sign-in. The workspace still works through requests without
+    /// them, so a hub that does not start is reported, not fatal.
+    /// </summary>
+    private async Task EnsureRealtimeConnectionAsync()
+    {
+        try
+        {
+            await EnsureHubAsync();
+        }
+        catch (Exception exception)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => StatusText = $"Realtime updates unavailable: {exception.Message}");
+        }
+    }
+
+    /// <summary>
+    /// Starts the hub once per session and joins the open room's group, which gets the room's
+    /// messages and ledger changes. The flag is set before the start, so a caller arriving during
+    /// the start does not start it twice; a failed start clears it for the next try.
+    /// </summary>
+    private async Task EnsureHubAsync()
+    {
+        if (_realtimeStarted)
+        {
+            return;
+        }
+
+        _realtimeStarted = true;
+        try
+        {
+            await _apiClient.StartRealtimeAsync();
+        }
+        catch
+        {
+            _realtimeStarted = false;
+            throw;
+        }
+
+        if (_joinedRoomId is { } roomId)
+        {
+            await _apiClient.JoinRoomAsync(roomId);
+        }
+    }
+
+    /// <summary>
+    /// Shows a room: selecting it in its list routes through SelectedRoom, which loads its
+    /// history. A room already open stays as it is.
+    /// </summary>
+    private async Task OpenRoomAsync(Guid roomId)
+    {
+        await Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            var room = Rooms.FirstOrDefault(candidate => candidate.Id == roomId);
+            if (room is null)
+            {
+                return;
+            }
+
+            if (room.IsDirect)
+            {
+                SelectedDirectRoom = room;
+            }
+            else
+            {
+                SelectedChannelRoom = room;
+            }
+            SelectedRoom = room;
+        });
+    }
+
+    /// <summary>
+    /// Loads the selected room: moves the hub group from the previous room, fills the timeline
+    /// with the latest messages and the room's ledger, and marks the room read. The selection
+    /// handlers can start this twice for one click; each load counts, and only the newest one
+    /// fills the timeline.
+    /// </summary>
+    private async Task LoadSelectedRoomHistoryAsync()
+    {
+        var room = SelectedRoom;
+        var version = ++_historyLoadVersion;
+        var previousRoomId = _joinedRoomId;
+        _joinedRoomId = room?.Id;
+        if (_realtimeStarted && previousRoomId != _joinedRoomId)
+        {
+            try
+            {
+                if (previousRoomId is { } previous)
+                {
+                    await _apiClient.LeaveRoomAsync(previous);
+                }
+                if (room is not null)
+                {
+                    await _apiClient.JoinRoomAsync(room.Id);
+                }
+            }
+            catch (Exception)
+            {
+                // The hub may still be starting or already stopped; EnsureHubAsync joins the
+                // open room once it is up.
+            }
+        }
+
+        if (room is null)
+        {
+            Decisions.Clear();
+            Actions.Clear();
+            AiCandidates.Clear();
+            CanLoadEarlier = false;
+            return;
+        }
+
+        try
+        {
+            var messages = await _apiClient.GetMessagesAsync(room.Id);
+            var ledger = await _apiClient.GetLedgerAsync(room.Id);
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                if (version != _historyLoadVersion)
+                {
+                    return;
+                }
+
+                ClearTimeline(room);
+                foreach (var message in messages)
+                {
+                    InsertIntoTimeline(room, CreateMessageItem(message));
+                }
+                ApplyLedger(room, ledger);
+                // A full first page may have older messages behind it.
+                CanLoadEarlier = messages.Count >= InitialHistoryLimit;
+                room.MarkRead();
+            });
+            await MarkRoomReadAsync(room.Id, messages.MaxBy(message => message.SentAt)?.Id);
+        }
+        catch (Exception exception)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => StatusText = $"{room.Name} could not be loaded: {exception.Message}");
+        }
+    }
+
+    /// <summary>Loads the page of messages before the oldest one in the timeline.</summary>
+    private async Task LoadOlderMessagesAsync()
+    {
+        var room = SelectedRoom;
+        var oldest = room?.Messages.OfType<MessageItemViewModel>().FirstOrDefault();
+        if (room is null || oldest is null)
+        {
+            return;
+        }
+
+        await Dispatcher.UIThread.InvokeAsync(() => IsLoadingHistory = true);
+        try
+        {
+            var history = await _apiClient.GetMessageHistoryAsync(room.Id, oldest.Id);
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                if (SelectedRoom != room)
+                {
+                    return;
+                }
+
+                foreach (var message in history.Messages)
+                {
+                    AddOrUpdateTimelineMessage(message);
+                }
+                CanLoadEarlier = history.NextBeforeMessageId is not null;
+            });
+        }
+        catch (Exception exception)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => StatusText = $"Earlier messages could not be loaded: {exception.Message}");
+        }
+        finally
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => IsLoadingHistory = false);
+        }
+    }
+
+    /// <summary>
+    /// Brings the open timeline up to date: new and changed messages are merged in, earlier pages
+    /// already loaded stay, and the ledger rows are refreshed with them.
+    /// </summary>
+    private async Task RefreshMessages()
+    {
+        var room = SelectedRoom;
+        if (room is null)
+        {
+            return;
+        }
+
+        var messages = await _apiClient.GetMessagesAsync(room.Id);
+        await Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            foreach (var message in messages)
+            {
+                AddOrUpdateTimelineMessage(message);
+            }
+        });
+        await RefreshLedgerAsync();
+    }
+
+    private Task RefreshDecisions() => RefreshLedgerAsync();
+
+    private Task RefreshActionsAndApprovals() => RefreshLedgerAsync();
+
+    /// <summary>Decisions, actions and AI candidates all come from the open room's ledger.</summary>
+    private async Task RefreshLedgerAsync()
+    {
+        var room = SelectedRoom;
+        if (room is null)
+        {
+            return;
+        }
+
+        var ledger = await _apiClient.GetLedgerAsync(room.Id);
+        await Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            if (SelectedRoom == room)
+            {
+                ApplyLedger(room, ledger);
+            }
+        });
+    }
+
+    /// <summary>
+    /// Puts a ledger in the rail (decisions, actions, pending AI candidates) and replaces the
+    /// action and candidate rows of the timeline with the same entries.
+    /// </summary>
+    private void ApplyLedger(RoomItemViewModel room, RoomLedgerResponse ledger)
+    {
+        // The decision picked for a new action is an item of the old list; it is picked again by id.
+        var selectedDecisionId = SelectedActionDecision?.Id;
+        Decisions.Clear();
+        foreach (var decision in ledger.Decisions)
+        {
+            Decisions.Add(new DecisionItemViewModel(decision));
+        }
+        SelectedActionDecision = Decisions.FirstOrDefault(decision => decision.Id == selectedDecisionId);
+
+        Actions.Clear();
+        AiCandidates.Clear();
+        foreach (var row in room.Messages.Where(row => row is not MessageItemViewModel).ToList())
+        {
+            room.Messages.Remove(row);
+        }
+        foreach (var action in ledger.Actions)
+        {
+            var item = new ActionItemViewModel(action, _currentUserId, ApproveActionAsync, RejectActionAsync);
+            Actions.Add(item);
+            InsertIntoTimeline(room, item);
+        }
+        foreach (var candidate in ledger.Candidates.Where(candidate => candidate.Status == AiCandidateStatus.Pending))
+        {
+            var item = new AiCandidateItemViewModel(candidate, StageCandidateAsync, DismissCandidateAsync);
+            AiCandidates.Add(item);
+            InsertIntoTimeline(room, item);
+        }
+    }
+
+    private Task ApproveActionAsync(Guid actionId) => Run(async () =>
+    {
+        await _apiClient.ReviewActionAsync(actionId, ApprovalVerdict.Approve);
+        await RefreshActionsAndApprovals();
+    });
+
+    private Task RejectActionAsync(Guid actionId) => Run(async () =>
+    {
+        await _apiClient.ReviewActionAsync(actionId, ApprovalVerdict.Reject);
+        await RefreshActionsAndApprovals();
+    });
+
+    private Task StageCandidateAsync(Guid candidateId) => Run(async () =>
+    {
+        await _apiClient.StageAiCandidateAsync(candidateId);
+        await RefreshActionsAndApprovals();
+    });
+
+    private Task DismissCandidateAsync(Guid candidateId) => Run(async () =>
+    {
+        await _apiClient.DismissAiCandidateAsync(candidateId);
+        await RefreshActionsAndApprovals();
+    });
+
+    private MessageItemViewModel CreateMessageItem(ChatMessage message)
+        => new(message, _currentUserId, item => ReplyingToMessage = item, EditMessageAsync, DeleteMessageAsync, ToggleReactionAsync);
+
+    private Task EditMessageAsync(MessageItemViewModel message, string body)
+        => Run(async () => message.Update(await _apiClient.EditMessageAsync(message.Id, body)));
+
+    private Task DeleteMessageAsync(MessageItemViewModel message)
+        => Run(async () => message.Update(await _apiClient.DeleteMessageAsync(message.Id)));
+
+    /// <summary>A reaction the user already gave is taken back; any other is added.</summary>
+    private Task ToggleReactionAsync(MessageItemViewModel message, string emoji)
+        => Run(async () => message.Update(message.Message.Reactions?.Any(reaction => reaction.Emoji == emoji && reaction.ReactedByCurrentUser) == true
+            ? await _apiClient.RemoveReactionAsync(message.Id, emoji)
+            : await _apiClient.AddReactionAsync(message.Id, emoji)));
+
+    /// <summary>
+    /// Shows a message in the open room's timeline once: a message already there (the sender's own
+    /// copy arriving again through the hub, or a newer version) is updated in place. Messages of
+    /// other rooms are left to RoomActivity.
+    /// </summary>
+    private void AddOrUpdateTimelineMessage(ChatMessage message)
+    {
+        if (SelectedRoom is not { } room || room.Id != message.RoomId)
+        {
+            return;
+        }
+
+        var existing = room.Messages.OfType<MessageItemViewModel>().FirstOrDefault(item => item.Id == message.Id);
+        if (existing is not null)
+        {
+            existing.Update(message);
+        }
+        else
+        {
+            InsertIntoTimeline(room, CreateMessageItem(message));
+        }
+    }
+
+    /// <summary>Inserts a row after every row that is not later than it, so the timeline stays in SortTimestamp order.</summary>
+    private static void InsertIntoTimeline(RoomItemViewModel room, object row)
+    {
+        var timestamp = SortTimestampOf(row);
+        var index = room.Messages.Count;
+        while (index > 0 && SortTimestampOf(room.Messages[index - 1]) > timestamp)
+        {
+            index--;
+        }
+        room.Messages.Insert(index, row);
+    }
+
+    private static DateTimeOffset SortTimestampOf(object row) => row switch
+    {
+        MessageItemViewModel message => message.SortTimestamp,
+        ActionItemViewModel action => action.SortTimestamp,
+        AiCandidateItemViewModel candidate => candidate.SortTimestamp,
+        _ => DateTimeOffset.MinValue
+    };
+
+    /// <summary>Empties a timeline; message rows stop loading their GIFs.</summary>
+    private static void ClearTimeline(RoomItemViewModel room)
+    {
+        foreach (var message in room.Messages.OfType<MessageItemViewModel>())
+        {
+            message.Dispose();
+        }
+        room.Messages.Clear();
+    }
+
+    private void OnMessageReceived(ChatMessage message)
+    {
+        AddOrUpdateTimelineMessage(message);
+        if (message.RoomId == _joinedRoomId && _isWindowActive)
+        {
+            _ = MarkRoomReadAsync(message.RoomId, message.Id);
+        }
+    }
+
+    /// <summary>
+    /// Counts a message towards a room's unread badge, unless the user wrote it or is looking at
+    /// that room (open, in the active window).
+    /// </summary>
+    private void OnRoomActivity(RoomActivityEvent activity)
+    {
+        if (activity.AuthorUserId == _currentUserId || (activity.RoomId == _joinedRoomId && _isWindowActive))
+        {
+            return;
+        }
+
+        Rooms.FirstOrDefault(room => room.Id == activity.RoomId)?.IncrementUnread();
+    }
+
+    /// <summary>What arrived in the open room while the window was in the background is read now.</summary>
+    private void OnWindowActivated()
+    {
+        _isWindowActive = true;
+        if (SelectedRoom is { HasUnread: true } room)
+        {
+            room.MarkRead();
+            _ = MarkRoomReadAsync(room.Id, room.Messages.OfType<MessageItemViewModel>().LastOrDefault()?.Id);
+        }
+    }
+
+    private void OnLedgerChanged(Guid roomId)
+    {
+        if (roomId == _joinedRoomId)
+        {
+            _ = Run(RefreshActionsAndApprovals);
+        }
+    }
+
+    /// <summary>
+    /// Mirrors the hub state. After an automatic reconnect the server has forgotten this
+    /// connection's groups, so the open room is joined again; a hub that stopped (sign-out, or
+    /// reconnecting given up) is started afresh by the next EnsureHubAsync.
+    /// </summary>
+    private void OnConnectionStateChanged(string state)
+    {
+        IsConnected = state == "Connected";
+        if (IsAuthenticated)
+        {
+            StatusText = state switch
+            {
+                "Connected" => "Connected · realtime updates on.",
+                "Reconnecting" => "Connection lost · reconnecting…",
+                _ => "Realtime updates stopped."
+            };
+        }
+
+        switch (state)
+        {
+            case "Reconnecting":
+                _hubReconnecting = true;
+                break;
+            case "Connected" when _hubReconnecting:
+                _hubReconnecting = false;
+                if (_joinedRoomId is { } roomId)
+                {
+                    _ = Run(() => _apiClient.JoinRoomAsync(roomId));
+                }
+                break;
+            case "Disconnected":
+                _hubReconnecting = false;
+                _realtimeStarted = false;
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Tells the server how far the user has read. Only the unread badges depend on it and the next
+    /// visit marks the room again, so a failure is not shown.
+    /// </summary>
+    private async Task MarkRoomReadAsync(Guid roomId, Guid? throughMessageId)
+    {
+        try
+        {
+            await _apiClient.MarkRoomReadAsync(roomId, throughMessageId);
+        }
+        catch (Exception)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Sends what the composer held to a room. A slash command (the Insert*Command buttons) does
+    /// its own work instead of posting the text; anything else is a plain message with its reply
+    /// target. The composer empties at once; SendMessage brings the text back from the draft store
+    /// if this throws.
+    /// </summary>
+    private async Task SendRoomMessageAsync(Guid roomId, string body, Guid? replyTo)
+    {
+        await Dispatcher.UIThread.InvokeAsync(() => ComposerText = string.Empty);
+        var separator = body.IndexOf(' ');
+        var command = body.StartsWith('/') ? (separator < 0 ? body : body[..separator]).ToLowerInvariant() : string.Empty;
+        var argument = separator < 0 ? string.Empty : body[(separator + 1)..].Trim();
+        switch (command)
+        {
+            case "/me":
+                var action = await _apiClient.SendMessageAsync(roomId, argument, MessageKind.Action);
+                await Dispatcher.UIThread.InvokeAsync(() => AddOrUpdateTimelineMessage(action));
+                break;
+            case "/away":
+                await SetPresenceAsync(PresenceAvailability.Away, argument);
+                break;
+            case "/busy":
+                await SetPresenceAsync(PresenceAvailability.Busy, argument);
+                break;
+            case "/back":
+                await SetPresenceAsync(PresenceAvailability.Online, string.Empty);
+                break;
+            case "/topic":
+                var topic = await _apiClient.UpdateRoomTopicAsync(roomId, argument);
+                await Dispatcher.UIThread.InvokeAsync(() => Rooms.FirstOrDefault(room => room.Id == topic.RoomId)?.UpdateTopic(topic.Topic));
+                break;
+            case "/ai":
+                await AskAiAsync(roomId, argument);
+                break;
+            case "/gif" or "/meme":
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    IsGifPickerOpen = true;
+                    GifSearchText = argument;
+                });
+                await SearchGifs();
+                break;
+            case "/msg":
+                await SendDirectMessageAsync(argument);
+                break;
+            case "/clear":
+                // Only the visible timeline goes; the messages stay on the server.
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    if (SelectedRoom is { } room && room.Id == roomId)
+                    {
+                        ClearTimeline(room);
+                    }
+                });
+                break;
+            default:
+                var message = await _apiClient.SendMessageAsync(roomId, body, MessageKind.Text, replyTo);
+                await Dispatcher.UIThread.InvokeAsync(() => AddOrUpdateTimelineMessage(message));
+                break;
+        }
+    }
+
+    private async Task SetPresenceAsync(PresenceAvailability availability, string statusMessage)
+    {
+        var snapshot = await _apiClient.UpdatePresenceAsync(availability, statusMessage);
+        await Dispatcher.UIThread.InvokeAsync(() => ApplyPresence(snapshot.Users));
+    }
+
+    /// <summary>The question and the AI's answer both arrive as messages of the room.</summary>
+    private async Task AskAiAsync(Guid roomId, string question)
+    {
+        await Dispatcher.UIThread.InvokeAsync(() => IsAiAsking = true);
+        try
+        {
+            var answer = await _apiClient.AskAiAsync(roomId, question);
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                AddOrUpdateTimelineMessage(answer.RequestMessage);
+                AddOrUpdateTimelineMessage(answer.ReplyMessage);
+            });
+        }
+        finally
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => IsAiAsking = false);
+        }
+    }
+
+    /// <summary>
+    /// "/msg name text": the name is the longest display name the argument starts with, or else its
+    /// first word as an email address or the part before the "@". The direct conversation with
+    /// that user opens, and the text (if any) is sent there.
+    /// </summary>
+    private async Task SendDirectMessageAsync(string argument)
+    {
+        var firstWord = argument.Split(' ', 2)[0];
+        var byName = _workspaceUsers
+            .OrderByDescending(user => user.DisplayName.Length)
+            .FirstOrDefault(user => argument.Equals(user.DisplayName, StringComparison.OrdinalIgnoreCase)
+                || argument.StartsWith(user.DisplayName + " ", StringComparison.OrdinalIgnoreCase));
+        var recipient = byName
+            ?? _workspaceUsers.FirstOrDefault(user => firstWord.Equals(user.Email, StringComparison.OrdinalIgnoreCase)
+                || firstWord.Equals(user.Email.Split('@')[0], StringComparison.OrdinalIgnoreCase))
+            ?? throw new InvalidOperationException($"No one in this workspace is called {firstWord}.");
+        var text = argument[(byName is not null ? recipient.DisplayName.Length : firstWord.Length)..].Trim();
+        var room = await OpenDirectRoomAsync(recipient.Id);
+        if (text.Length > 0)
+        {
+            var message = await _apiClient.SendMessageAsync(room.Id, text);
+            await Dispatcher.UIThread.InvokeAsync(() => AddOrUpdateTimelineMessage(message));
+        }
+    }
+
+    /// <summary>Sends a GIF picked in the picker to the open room and closes the picker.</summary>
+    private async Task SendGifAsync(GifResultItemViewModel gif)
+    {
+        if (_joinedRoomId is not { } roomId || gif.Result.SelectionToken is not { } selectionToken)
+        {
+            return;
+        }
+
+        try
+        {
+            var message = await _apiClient.SendGifAsync(roomId, selectionToken);
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                AddOrUpdateTimelineMessage(message);
+                IsGifPickerOpen = false;
+            });
+        }
+        catch (Exception exception)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => GifSearchStatus = $"GIF could not be sent: {exception.Message}");
+        }
+    }
+
+    /// <summary>
+    /// Puts a room's stored draft back into the composer. After a failed send it holds the text
+    /// that did not go out (also queued in the outbox), with the error.
+    /// </summary>
+    private async Task RefreshDraftFromServerAsync(Guid roomId)
+    {
+        var draft = _draftStore.GetDraft(roomId);
+        if (draft is null)
+        {
+            return;
+        }
+
+        await Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            if (_joinedRoomId != roomId)
+            {
+                return;
+            }
+
+            ComposerText = draft.Body;
+            StatusText = draft.State == DraftState.Failed ? $"Not sent, kept in the outbox: {draft.Error}" : "Sending…";
+        });
+    }
+
+    /// <summary>Remembers the open room for this user, so their next sign-in opens it again.</summary>
+    private void SaveLastRoomSelection()
+    {
+        if (SelectedRoom is { } room)
+        {
+            _preferences.LastRoomId = room.Id;
+        }
+    }
+
+    private async Task DeleteSelectedRoomAsync()
+    {
+        var room = SelectedRoom;
+        if (room is null)
+        {
+            return;
+        }
+
+        await Run(async () =>
+        {
+            await _apiClient.DeleteRoomAsync(room.Id);
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                IsDeleteRoomConfirmationPending = false;
+                IsRoomAdministrationOpen = false;
+                RemoveRoom(room.Id);
+                StatusText = $"{room.Name} deleted.";
+            });
+        });
+    }
+
+    private async Task RefreshAutomations()
+    {
+        try
+        {
+            var automations = await _apiClient.GetAutomationsAsync();
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                Automations.Clear();
+                foreach (var automation in automations)
+                {
+                    Automations.Add(new AutomationItemViewModel(automation));
+                }
+            });
+        }
+        catch (Exception exception)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => AutomationStatus = $"Automations could not be loaded: {exception.Message}");
+        }
+    }
+
+    private async Task RefreshAutomationRuns(Guid automationId)
+    {
+        try
+        {
+            var runs = await _apiClient.GetAutomationRunsAsync(automationId);
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                AutomationRuns.Clear();
+                foreach (var run in runs)
+                {
+                    AutomationRuns.Add(new AutomationRunItemViewModel(run));
+                }
+                var name = Automations.FirstOrDefault(automation => automation.Id == automationId)?.Name ?? "this automation";
+                SelectedAutomationRunsTitle = runs.Count == 0 ? $"No runs of {name} yet." : $"Recent runs · {name}";
+            });
+        }
+        catch (Exception exception)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => AutomationStatus = $"Runs could not be loaded: {exception.Message}");
+        }
+    }
+
+    /// <summary>
+    /// Splits a stored trigger value into the editor's interval and cron fields: whole seconds go
+    /// to the interval, a run-at time to neither (EditAutomation shows it), anything else is a cron
+    /// expression. A field the trigger does not use gets the new-automation interval or stays empty.
+    /// </summary>
+    private static (string Interval, string Cron) ParseTriggerForEditor(string trigger)
+    {
+        if (int.TryParse(trigger, NumberStyles.None, CultureInfo.InvariantCulture, out _))
+        {
+            return (trigger, string.Empty);
+        }
+
+        return DateTimeOffset.TryParse(trigger, CultureInfo.InvariantCulture, DateTimeStyles.None, out _)
+            ? ("900", string.Empty)
+            : ("900", trigger);
+    }
+
+    /// <summary>Reads a recipient limit typed as text; anything but a positive whole number gives the fallback.</summary>
+    private static int ParsePositiveThreshold(string text, int fallback)
+        => int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) && value > 0 ? value : fallback;
+
+    /// <summary>The action's parameters are typed as JSON; a typing error says so in the status line.</summary>
+    private static JsonElement ParseActionParameters(string json)
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<JsonElement>(json);
+        }
+        catch (JsonException exception)
+        {
+            throw new InvalidOperationException($"The action parameters are not valid JSON: {exception.Message}", exception);
+        }
+    }
+
+    /// <summary>
+    /// Shares files in the open room as one message. The window owns the streams and closes them
+    /// once this returns, so the upload has finished by then.
+    /// </summary>
+    public async Task UploadFilesAsync(IReadOnlyList<QuorumUploadFile> files)
+    {
+        if (_joinedRoomId is not { } roomId)
+        {
+            StatusText = "Select a room before sharing files.";
+            return;
+        }
+
+        await Run(async () =>
+        {
+            var message = await _apiClient.UploadFilesAsync(roomId, string.Empty, files);
+            await Dispatcher.UIThread.InvokeAsync(() => AddOrUpdateTimelineMessage(message));
+        });
+    }
+
+    public async Task DownloadFileAsync(FileAttachment file, Stream destination)
+    {
+        await Run(async () =>
+        {
+            await _apiClient.DownloadFileAsync(file.Id, destination);
+            await Dispatcher.UIThread.InvokeAsync(() => StatusText = $"Saved {file.FileName}.");
+        });
+    }
+
+    /// <summary>The Up key in an empty composer brings back the text last sent to the open room.</summary>
+    public bool RestoreLastSubmittedComposerText()
+    {
+        if (_joinedRoomId is not { } roomId || !_lastSubmittedComposerText.TryGetValue(roomId, out var text))
+        {
+            return false;
+        }
+
+        ComposerText = text;
+        return true;
     }
 
     /// <summary>
