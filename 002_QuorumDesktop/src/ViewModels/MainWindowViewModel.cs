@@ -1532,8 +1532,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     /// <summary>
-    /// Wires the client to this window and starts the server check; until it answers, the sign-in
-    /// form shows "Checking server…"-style status text.
+    /// Wires the client, drafts and preferences to this window and starts the server check, whose
+    /// answer decides which sign-in form shows.
     /// </summary>
     public MainWindowViewModel(MainWindow window)
     {
@@ -2069,7 +2069,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         }
         catch (Exception exception)
         {
-            await Dispatcher.UIThread.InvokeAsync(() => StatusText = $"{room.Name} could not be loaded: {exception.Message}");
+            // A load that a newer one overtook (the room may be gone by now) has nothing to report.
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                if (version == _historyLoadVersion)
+                {
+                    StatusText = $"{room.Name} could not be loaded: {exception.Message}";
+                }
+            });
         }
     }
 
