@@ -1003,26 +1003,26 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             // The provider's status decides the labels; a provider that is not configured is not
             // searched at all.
-            var status = await _apiClient.GetGifProviderStatusAsync().ConfigureAwait(false);
-            var result = status.IsConfigured
+            var result = await _apiClient.GetGifProviderStatusAsync().ConfigureAwait(false);
+            var search = result.IsConfigured
                 ? await _apiClient.SearchGifsAsync(GifSearchText.Trim()).ConfigureAwait(false)
                 : new GifSearchResponse([], null);
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
-                IsGifProviderConfigured = status.IsConfigured;
-                GifProviderName = status.Provider;
-                GifAttribution = status.Attribution;
-                GifSearchPlaceholder = status.SearchPlaceholder;
-                GifContentPolicy = status.ContentPolicy;
-                GifSearchStatus = status.IsConfigured ? "Choose a GIF to insert as a message." : "GIPHY API key is not configured on the server.";
-                // The GIF list is replaced, not appended, on every search; the old items stop
-                // loading their previews.
+                IsGifProviderConfigured = result.IsConfigured;
+                GifProviderName = result.Provider;
+                GifAttribution = result.Attribution;
+                GifSearchPlaceholder = result.SearchPlaceholder;
+                GifContentPolicy = result.ContentPolicy;
+                GifSearchStatus = result.IsConfigured ? "Choose a GIF to insert as a message." : "GIPHY API key is not configured on the server.";
+                // The GIF list is replaced, not appended, on every search.
+                // The old items stop loading their previews.
                 foreach (var gif in Gifs)
                 {
                     gif.Dispose();
                 }
                 Gifs.Clear();
-                foreach (var gif in result.Results)
+                foreach (var gif in search.Results)
                 {
                     Gifs.Add(new GifResultItemViewModel(gif, SendGifAsync));
                 }
@@ -1370,14 +1370,16 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         await Run(async () =>
         {
             await EnsureHubAsync().ConfigureAwait(false);
-            var decisionId = SelectedActionDecision?.Id ?? throw new InvalidOperationException("Choose the decision this action carries out.");
+            var decisionId = SelectedActionDecision?.Id;
             var title = ActionTitle.Trim();
             var description = ActionDescription.Trim();
             var capability = ActionCapability.Trim();
-            var parameters = ParseActionParameters(ActionParametersJson.Trim());
+            var parameters = ActionParametersJson.Trim();
             var risk = SelectedActionRisk;
             var mode = SelectedActionExecutionMode;
-            await _apiClient.CreateActionAsync(decisionId, title, description, capability, parameters, risk, mode);
+            // An action carries out a decision, so one must be chosen; the parameters must be JSON.
+            await _apiClient.CreateActionAsync(decisionId ?? throw new InvalidOperationException("Choose the decision this action carries out."),
+                title, description, capability, ParseActionParameters(parameters), risk, mode);
             await Dispatcher.UIThread.InvokeAsync(() => IsActionComposerOpen = false);
             await RefreshActionsAndApprovals();
             await RefreshMessages();
@@ -1419,9 +1421,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         RoomAdministrationTopic = string.Empty;
         RoomAdministrationIsPrivate = false;
         RoomAdministrationStatus = "Name the room and confirm whether it is private.";
-        // The user list, and from it the member picker, is refreshed without awaiting so the
-        // panel opens immediately.
-        _ = Run(async () => { await RefreshWorkspaceUsers(); await Dispatcher.UIThread.InvokeAsync(() => PopulateRoomMemberOptions([])); });
+        // The member picker starts from the users loaded at sign-in (presence adds anyone who
+        // joined since), with the current user as owner.
+        PopulateRoomMemberOptions([]);
+        // The user list is refreshed without awaiting so the panel opens immediately.
+        _ = Run(RefreshWorkspaceUsers);
     }
 
     [RelayCommand]
