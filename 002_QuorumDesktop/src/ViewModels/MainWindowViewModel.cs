@@ -716,23 +716,22 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     /// <summary>
-    /// Despite its name, this toggles the connector settings panel for administrators and always
-    /// closes the action composer.
+    /// Toggles the action composer for administrators; opening it closes the other panels.
     /// </summary>
     [RelayCommand]
     private void ToggleActionComposer()
     {
         if (!IsAdmin)
         {
-            StatusText = "Only administrators can manage Zoho accounts.";
+            StatusText = "Only administrators can propose actions.";
             IsActionComposerOpen = false;
             IsDecisionComposerOpen = false;
             IsConnectorSettingsOpen = false;
             return;
         }
 
-        IsConnectorSettingsOpen = !IsConnectorSettingsOpen;
-        IsActionComposerOpen = false;
+        IsActionComposerOpen = !IsActionComposerOpen;
+        IsConnectorSettingsOpen = false;
         IsDecisionComposerOpen = false;
     }
 
