@@ -23,15 +23,8 @@ public sealed class AuthJobTests
     public async Task Bootstrap_makes_the_first_administrator()
     {
         await using var server = await StartServerAsync();
-        var (window, vm) = await OpenDesktopAsync();
+        var (window, vm) = await BootstrapAdminAsync(server);
 
-        vm.BootstrapCode = server.BootstrapCode;
-        vm.AuthDisplayName = "Ada Admin";
-        vm.AuthEmail = "ada@quorum.local";
-        vm.AuthPassword = "correct horse";
-        await vm.BootstrapAdministratorCommand.ExecuteAsync(null);
-
-        Assert.True(vm.IsAuthenticated);
         Assert.True(vm.IsAdmin);
         Assert.Equal("Ada Admin", vm.CurrentUserName);
         Assert.Contains(vm.ChannelRooms, room => room.Name == "general");

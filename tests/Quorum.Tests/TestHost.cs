@@ -63,6 +63,40 @@ public static class TestHost
         return (window, viewModel);
     }
 
+    /// <summary>
+    /// A desktop whose user bootstrapped the workspace, as the first administrator does it.
+    /// </summary>
+    public static async Task<(MainWindow Window, MainWindowViewModel ViewModel)> BootstrapAdminAsync(
+        StandInServer server, string name = "Ada Admin", string email = "ada@quorum.local", string password = "correct horse")
+    {
+        var (window, vm) = await OpenDesktopAsync();
+        vm.BootstrapCode = server.BootstrapCode;
+        vm.AuthDisplayName = name;
+        vm.AuthEmail = email;
+        vm.AuthPassword = password;
+        await vm.BootstrapAdministratorCommand.ExecuteAsync(null);
+        Assert.True(vm.IsAuthenticated, vm.StatusText);
+        return (window, vm);
+    }
+
+    /// <summary>
+    /// A second desktop whose user registered with an invitation the administrator created.
+    /// </summary>
+    public static async Task<(MainWindow Window, MainWindowViewModel ViewModel)> RegisterMemberAsync(
+        MainWindowViewModel admin, string name, string email, string password = "member pass")
+    {
+        await admin.CreateInvitationCommand.ExecuteAsync(null);
+        var (window, vm) = await OpenDesktopAsync();
+        vm.ShowRegistrationCommand.Execute(null);
+        vm.InvitationCode = admin.CreatedInvitationCode;
+        vm.AuthDisplayName = name;
+        vm.AuthEmail = email;
+        vm.AuthPassword = password;
+        await vm.RegisterCommand.ExecuteAsync(null);
+        Assert.True(vm.IsAuthenticated, vm.StatusText);
+        return (window, vm);
+    }
+
     public static async Task Until(Func<bool> condition, int timeoutMilliseconds = 10_000)
     {
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMilliseconds);
