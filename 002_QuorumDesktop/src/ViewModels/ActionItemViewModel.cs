@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.Input;
 using Quorum.Contracts;
@@ -11,8 +12,10 @@ public sealed class ActionItemViewModel
     /// Shared by every row so the options object is built only once. Rebuilding
     /// JsonSerializerOptions for each call is costly, and indented output puts each field on its
     /// own line.
+    /// The preview is only shown, never embedded in HTML, so characters such as "·", "é" or "+"
+    /// are written as they are rather than as \u escapes.
     /// </summary>
-    private static readonly JsonSerializerOptions PrettyJson = new() { WriteIndented = true };
+    private static readonly JsonSerializerOptions PrettyJson = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     /// <summary>
     /// Every label is fixed here from the entry; a changed action needs a new row. approve and
