@@ -113,7 +113,7 @@ public sealed class LedgerRuleTests
             ? new ExecutionReceipt(Guid.NewGuid(), Guid.NewGuid(), ReceiptOutcome.Success, "Ran Git", "stand-in:1", default, Actor(null), DateTimeOffset.UtcNow)
             : null;
         var action = new ActionEntry(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), "Tag", "Tag it", "Git",
-            JsonSerializer.SerializeToElement(new { tag = "v1" }), policyTail.EndsWith("/2 approvals") ? ActionRisk.High : ActionRisk.Low,
+            JsonSerializer.SerializeToElement(new { tag = "v1 · café+" }), policyTail.EndsWith("/2 approvals") ? ActionRisk.High : ActionRisk.Low,
             ExecutionMode.RequireApproval, status, policyTail.EndsWith("/2 approvals") ? 2 : 1,
             Actor(@case == "awaiting, my own" ? Me : Guid.NewGuid()), DateTimeOffset.UtcNow, approvals, receipt, "deploy", ["build", "test"]);
         var approved = new List<Guid>();
@@ -127,7 +127,7 @@ public sealed class LedgerRuleTests
         Assert.Equal(receipt is null ? "" : "Success · Ran Git", row.ReceiptSummary);
         Assert.Equal("Step deploy", row.WorkflowLabel);
         Assert.Equal("after build, test", row.DependencyGraph);
-        Assert.Contains("\"tag\": \"v1\"", row.ParameterPreview);
+        Assert.Contains("\"tag\": \"v1 · café+\"", row.ParameterPreview);
         Assert.Equal(canReview, row.ApproveCommand.CanExecute(null));
         if (canReview)
         {
