@@ -616,18 +616,33 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         if (automation is null) return;
         var enabled = !automation.Enabled;
-        await _apiClient.SetAutomationEnabledAsync(automation.Id, enabled).ConfigureAwait(false);
-        AutomationStatus = enabled ? "Automation enabled." : "Automation paused.";
-        await RefreshAutomations().ConfigureAwait(false);
+        // A server error is shown in the status line; thrown out of the command it would end the program.
+        try
+        {
+            await _apiClient.SetAutomationEnabledAsync(automation.Id, enabled).ConfigureAwait(false);
+            AutomationStatus = enabled ? "Automation enabled." : "Automation paused.";
+            await RefreshAutomations().ConfigureAwait(false);
+        }
+        catch (Exception exception)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => AutomationStatus = $"Automation could not be changed: {exception.Message}");
+        }
     }
 
     [RelayCommand]
     private async Task RunAutomationNow(AutomationItemViewModel? automation)
     {
         if (automation is null) return;
-        var run = await _apiClient.RunAutomationNowAsync(automation.Id).ConfigureAwait(false);
-        AutomationStatus = run.Status == AutomationRunStatus.Succeeded ? "Automation completed." : $"Automation {run.Status}: {run.Error}";
-        await RefreshAutomationRuns(automation.Id).ConfigureAwait(false);
+        try
+        {
+            var run = await _apiClient.RunAutomationNowAsync(automation.Id).ConfigureAwait(false);
+            AutomationStatus = run.Status == AutomationRunStatus.Succeeded ? "Automation completed." : $"Automation {run.Status}: {run.Error}";
+            await RefreshAutomationRuns(automation.Id).ConfigureAwait(false);
+        }
+        catch (Exception exception)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => AutomationStatus = $"Automation could not run: {exception.Message}");
+        }
     }
 
     [RelayCommand]
@@ -635,10 +650,17 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         if (automation is null) return;
         var kind = automation.Kind == AutomationKind.Reminder ? "reminder" : "automation";
-        await _apiClient.DeleteAutomationAsync(automation.Id).ConfigureAwait(false);
-        // Capitalises the first letter, so "reminder" becomes "Reminder deleted.".
-        AutomationStatus = char.ToUpperInvariant(kind[0]) + kind[1..] + " deleted.";
-        await RefreshAutomations().ConfigureAwait(false);
+        try
+        {
+            await _apiClient.DeleteAutomationAsync(automation.Id).ConfigureAwait(false);
+            // Capitalises the first letter, so "reminder" becomes "Reminder deleted.".
+            AutomationStatus = char.ToUpperInvariant(kind[0]) + kind[1..] + " deleted.";
+            await RefreshAutomations().ConfigureAwait(false);
+        }
+        catch (Exception exception)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => AutomationStatus = $"The {kind} could not be deleted: {exception.Message}");
+        }
     }
 
     [RelayCommand]
