@@ -935,6 +935,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 WorkInternalMailAuthority, WorkExternalMailAuthority, WorkBulkMailAuthority, WorkCalendarAuthority, WorkOtherChangesAuthority,
                 ParsePositiveThreshold(WorkBulkRecipientThreshold, 10), ParsePositiveThreshold(WorkMaximumRecipients, 250),
                 WorkInternalDomains, WorkAllowedRecipientDomains)).ConfigureAwait(false);
+            // The row shows the authority it was built with, so the list is reloaded to show the new one.
+            await RefreshZohoStatus().ConfigureAwait(false);
             await Dispatcher.UIThread.InvokeAsync(() => ConnectorSettingsStatus = "Work account authority saved.");
         }
         catch (Exception exception)
