@@ -687,6 +687,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         if (value is not null)
         {
             SelectedRoom = value;
+            // The other list lets go of its room, or clicking that room again would not select it.
+            SelectedDirectRoom = null;
         }
         SaveLastRoomSelection();
         _ = LoadSelectedRoomHistoryAsync();
@@ -700,6 +702,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         if (value is not null)
         {
             SelectedRoom = value;
+            SelectedChannelRoom = null;
         }
         SaveLastRoomSelection();
         _ = LoadSelectedRoomHistoryAsync();
