@@ -2061,8 +2061,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                     return;
                 }
 
+                // A message the hub delivered after the server answered is newer than the page;
+                // it stays, or it would be lost until the room is opened again.
+                var newest = messages.Count > 0 ? messages.Max(message => message.SentAt) : DateTimeOffset.MinValue;
+                var arrived = room.Messages.OfType<MessageItemViewModel>().Where(item => item.SortTimestamp > newest).Select(item => item.Message).ToList();
                 ClearTimeline(room);
-                foreach (var message in messages)
+                foreach (var message in messages.Concat(arrived))
                 {
                     InsertIntoTimeline(room, CreateMessageItem(message));
                 }
