@@ -709,6 +709,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         if (value is not null)
         {
             SelectedRoom = value;
+            // The other list lets go of its room, or clicking that room again would not select it.
+            SelectedDirectRoom = null;
         }
         SaveLastRoomSelection();
         _ = LoadSelectedRoomHistoryAsync();
@@ -722,6 +724,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         if (value is not null)
         {
             SelectedRoom = value;
+            SelectedChannelRoom = null;
         }
         SaveLastRoomSelection();
         _ = LoadSelectedRoomHistoryAsync();
@@ -2082,8 +2085,12 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                     return;
                 }
 
+                // A message the hub delivered after the server answered is newer than the page;
+                // it stays, or it would be lost until the room is opened again.
+                var newest = messages.Count > 0 ? messages.Max(message => message.SentAt) : DateTimeOffset.MinValue;
+                var arrived = room.Messages.OfType<MessageItemViewModel>().Where(item => item.SortTimestamp > newest).Select(item => item.Message).ToList();
                 ClearTimeline(room);
-                foreach (var message in messages)
+                foreach (var message in messages.Concat(arrived))
                 {
                     InsertIntoTimeline(room, CreateMessageItem(message));
                 }
