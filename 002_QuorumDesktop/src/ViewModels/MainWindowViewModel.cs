@@ -23,6 +23,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private readonly QuorumApiClient _apiClient;
     private readonly LocalDraftStore _draftStore;
     private readonly DesktopPreferences _preferences;
+    private readonly MainWindow _window;
     private Guid? _joinedRoomId;
     private bool _realtimeStarted;
     private OidcProviderInfo? _oidcProvider;
@@ -1076,9 +1077,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand] private void InsertAiCommand() => InsertCommand("/ai ");
 
     /// <summary>
-    /// Inserting a command replaces whatever is already in the composer.
+    /// Inserting a command replaces whatever is already in the composer, which then takes the focus
+    /// so the user can type the command's argument.
     /// </summary>
-    private void InsertCommand(string? command) => ComposerText = command ?? string.Empty;
+    private void InsertCommand(string? command)
+    {
+        ComposerText = command ?? string.Empty;
+        _window.FocusSend();
+    }
 
     [RelayCommand]
     private async Task SignOut()
@@ -1567,6 +1573,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// </summary>
     public MainWindowViewModel(MainWindow window)
     {
+        _window = window;
         Launcher = window.Launcher;
         _apiClient = new QuorumApiClient(AppConfiguration.Default.ServerBaseAddress);
         _draftStore = new LocalDraftStore();

@@ -24,6 +24,10 @@ public sealed partial class MainWindow : Window
         // does nothing.
         var box = this.FindControl<TextBox>("Composer");
         box?.Focus();
+        // The caret goes after the inserted text, where the command's argument is typed; posted so
+        // it runs once the new text has reached the box.
+        if (box is not null)
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => box.CaretIndex = box.Text?.Length ?? 0);
     }
 
     protected override void OnKeyDown(KeyEventArgs e)
