@@ -157,7 +157,7 @@ public sealed class SettingsJobTests
         await Until(() => vm.SelectedRoom is not null);
         var roomId = vm.SelectedRoom!.Id;
 
-        await StopAsync(server);
+        await server.DisposeAsync();
         vm.ComposerText = "lost in transit";
         await vm.SendMessageCommand.ExecuteAsync(null);
         Assert.Equal("lost in transit", vm.ComposerText);
@@ -202,7 +202,7 @@ public sealed class SettingsJobTests
         again.Close();
         Assert.True(closed);
         window.Close();
-        await StopAsync(server);
+        await server.DisposeAsync();
     }
 
     [AvaloniaFact]
@@ -228,14 +228,6 @@ public sealed class SettingsJobTests
         vm.AutomationReminderText = reminder;
         vm.AutomationMcpActionsJson = steps;
         await vm.SaveAutomationCommand.ExecuteAsync(null);
-    }
-
-    /// <summary>Stops the server without waiting out the open realtime connections of the desktops.</summary>
-    internal static async Task StopAsync(StandInServer server)
-    {
-        using var soon = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
-        await server.App.StopAsync(soon.Token);
-        await server.DisposeAsync();
     }
 
     private static void FillConnector(MainWindowViewModel vm, string id, string name, ConnectorProvider provider)

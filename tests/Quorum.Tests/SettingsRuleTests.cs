@@ -136,7 +136,7 @@ public sealed class SettingsRuleTests
         var (window, vm) = await BootstrapAdminAsync(server);
         var row = new AutomationItemViewModel(new AutomationEntry(Guid.NewGuid(), Guid.Empty, "x", AutomationKind.Reminder,
             new AutomationTrigger(AutomationTriggerKind.Interval, 60), true, "Ping", null, null, null, null, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow));
-        await SettingsJobTests.StopAsync(server);
+        await server.DisposeAsync();
 
         await vm.ToggleAutomationCommand.ExecuteAsync(row);
         Assert.StartsWith("Automation could not be changed:", vm.AutomationStatus);

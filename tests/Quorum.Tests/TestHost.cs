@@ -120,9 +120,14 @@ public static class TestHost
 
 public sealed record StandInServer(WebApplication App, string BootstrapCode) : IAsyncDisposable
 {
+    /// <summary>
+    /// Stops without waiting out the desktops' open realtime connections, which a graceful stop
+    /// would wait for until its timeout.
+    /// </summary>
     public async ValueTask DisposeAsync()
     {
-        await App.StopAsync();
+        using var soon = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
+        await App.StopAsync(soon.Token);
         await App.DisposeAsync();
     }
 }
