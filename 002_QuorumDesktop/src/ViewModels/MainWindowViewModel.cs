@@ -809,10 +809,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             // The account is chosen on Zoho's own page, so the request carries only the authority
             // the new account starts with, taken from the Work* fields.
-            var (endpoint, token, _) = await _apiClient.BeginZohoConnectionAsync(new ToolAuthorityPolicy(WorkReadMailAuthority,
-                WorkInternalMailAuthority, WorkExternalMailAuthority, WorkBulkMailAuthority, WorkCalendarAuthority, WorkOtherChangesAuthority,
-                ParsePositiveThreshold(WorkBulkRecipientThreshold, 10), ParsePositiveThreshold(WorkMaximumRecipients, 250),
-                WorkInternalDomains, WorkAllowedRecipientDomains)).ConfigureAwait(false);
+            var (endpoint, token, _) = await _apiClient.BeginZohoConnectionAsync(WorkAuthorityPolicy()).ConfigureAwait(false);
             await Launcher.LaunchUriAsync(endpoint).ConfigureAwait(false);
             // The browser is launched first, then this waits for the authorization tied to the
             // token returned by the start call.
@@ -868,11 +865,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 ConnectorAddress.Trim(), Endpoint: ConnectorEndpoint.Trim(), Username: ConnectorUsername.Trim(), IsDefault: ConnectorIsDefault, IsEnabled: ConnectorIsEnabled, Security: ConnectorSecurity.Trim(),
                 Port: int.TryParse(ConnectorPort, out var port) ? port : null,
                 OwnerKind: SelectedConnectorOwner, OwnerUserId: ownerId.Value,
-                Authority: new ToolAuthorityPolicy(ReadMail: ConnectorReadMailAuthority, SendInternalMail: ConnectorInternalMailAuthority,
-                SendExternalMail: ConnectorExternalMailAuthority, SendBulkMail: ConnectorBulkMailAuthority,
-                CalendarChanges: ConnectorCalendarAuthority, OtherChanges: ConnectorOtherChangesAuthority,
-                BulkRecipientThreshold: ParsePositiveThreshold(ConnectorBulkRecipientThreshold, 10), MaximumRecipients: ParsePositiveThreshold(ConnectorMaximumRecipients, 250),
-                InternalDomains: ConnectorInternalDomains),
+                Authority: ConnectorAuthorityPolicy(),
                 Password: ConnectorPassword, AllowedDomains: ConnectorAllowedDomains.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
                 AllowInsecureHttp: ConnectorAllowInsecureHttp);
             if (EditingConnectorAccountId is { } accountId)
@@ -915,9 +908,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
         try
         {
-            await _apiClient.UpdateConnectorAuthorityAsync(accountId, new ToolAuthorityPolicy(ConnectorReadMailAuthority,
-                ConnectorInternalMailAuthority, ConnectorExternalMailAuthority, ConnectorBulkMailAuthority, ConnectorCalendarAuthority,
-                ConnectorOtherChangesAuthority, ParsePositiveThreshold(ConnectorBulkRecipientThreshold, 10), ParsePositiveThreshold(ConnectorMaximumRecipients, 250), ConnectorInternalDomains)).ConfigureAwait(false);
+            await _apiClient.UpdateConnectorAuthorityAsync(accountId, ConnectorAuthorityPolicy()).ConfigureAwait(false);
             ConnectorSettingsStatus = "Zoho authority saved.";
             await RefreshZohoStatus().ConfigureAwait(false);
         }
@@ -935,10 +926,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         if (!IsAdmin || EditingWorkAccountId is not Guid accountId) return;
         try
         {
-            await _apiClient.UpdateWorkAccountAuthorityAsync(accountId, new ToolAuthorityPolicy(WorkReadMailAuthority,
-                WorkInternalMailAuthority, WorkExternalMailAuthority, WorkBulkMailAuthority, WorkCalendarAuthority, WorkOtherChangesAuthority,
-                ParsePositiveThreshold(WorkBulkRecipientThreshold, 10), ParsePositiveThreshold(WorkMaximumRecipients, 250),
-                WorkInternalDomains, WorkAllowedRecipientDomains)).ConfigureAwait(false);
+            await _apiClient.UpdateWorkAccountAuthorityAsync(accountId, WorkAuthorityPolicy()).ConfigureAwait(false);
             // The row shows the authority it was built with, so the list is reloaded to show the new one.
             await RefreshZohoStatus().ConfigureAwait(false);
             await Dispatcher.UIThread.InvokeAsync(() => ConnectorSettingsStatus = "Work account authority saved.");
@@ -2673,6 +2661,17 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             ? ("900", string.Empty)
             : ("900", trigger);
     }
+
+    /// <summary>The AI authority the connector form describes; unreadable limits fall back to 10 and 250.</summary>
+    private ToolAuthorityPolicy ConnectorAuthorityPolicy() => new(ConnectorReadMailAuthority,
+        ConnectorInternalMailAuthority, ConnectorExternalMailAuthority, ConnectorBulkMailAuthority, ConnectorCalendarAuthority,
+        ConnectorOtherChangesAuthority, ParsePositiveThreshold(ConnectorBulkRecipientThreshold, 10), ParsePositiveThreshold(ConnectorMaximumRecipients, 250), ConnectorInternalDomains);
+
+    /// <summary>The AI authority the work account fields describe, for a new connection or a saved one.</summary>
+    private ToolAuthorityPolicy WorkAuthorityPolicy() => new(WorkReadMailAuthority,
+        WorkInternalMailAuthority, WorkExternalMailAuthority, WorkBulkMailAuthority, WorkCalendarAuthority, WorkOtherChangesAuthority,
+        ParsePositiveThreshold(WorkBulkRecipientThreshold, 10), ParsePositiveThreshold(WorkMaximumRecipients, 250),
+        WorkInternalDomains, WorkAllowedRecipientDomains);
 
     /// <summary>Reads a recipient limit typed as text; anything but a positive whole number gives the fallback.</summary>
     private static int ParsePositiveThreshold(string text, int fallback)
