@@ -164,11 +164,6 @@ public sealed class AutomationRunner(ServerState state, Realtime realtime)
                     else
                         result = steps.Count == 0 ? "No steps to run." : "Ran " + string.Join(", ", steps.Select(step => step.ToolName)) + ".";
                     break;
-                case AutomationKind.MailboxMonitor:
-                    var connected = state.WorkAccounts.Values.Count(record =>
-                        record.OwnerUserId == entry.OwnerUserId && record.Entry.Status == WorkAccountStatus.Connected);
-                    result = $"Checked {connected} connected work account(s).";
-                    break;
             }
 
             var finishedAt = DateTimeOffset.UtcNow;
