@@ -1,4 +1,5 @@
 // Stand-in for the Quorum workspace server: each user's automations, their runs, and the loop that runs them when due.
+using Cronos;
 using Quorum.Contracts;
 
 namespace QuorumServer;
@@ -113,6 +114,8 @@ public static class AutomationEndpoints
                 throw ApiException.BadRequest("An interval needs a number of seconds greater than zero.");
             case AutomationTriggerKind.Cron when string.IsNullOrWhiteSpace(body.Trigger.CronExpression):
                 throw ApiException.BadRequest("A cron schedule needs a cron expression.");
+            case AutomationTriggerKind.Cron when !CronExpression.TryParse(body.Trigger.CronExpression, out _):
+                throw ApiException.BadRequest("The cron expression does not parse; give five fields: minute, hour, day of month, month, day of week.");
             case AutomationTriggerKind.OneTime when body.Trigger.RunAt is null:
                 throw ApiException.BadRequest("A one-time automation needs the time to run.");
         }
@@ -127,13 +130,14 @@ public sealed class AutomationRunner(ServerState state, Realtime realtime)
     /// <summary>The tools the MCP stand-in offers.</summary>
     public static readonly string[] McpTools = ["system.notify", "mail.send", "calendar.create"];
 
-    /// <summary>Cron expressions are kept but never scheduled by the stand-in.</summary>
+    /// <summary>The next run from now; a cron trigger is read in UTC, as the desktop labels it.</summary>
     public static DateTimeOffset? FirstRun(AutomationEntry entry, DateTimeOffset now)
         => !entry.Enabled ? null
             : entry.Trigger.Kind switch
             {
                 AutomationTriggerKind.Interval => now.AddSeconds(entry.Trigger.IntervalSeconds ?? 0),
                 AutomationTriggerKind.OneTime => entry.Trigger.RunAt,
+                AutomationTriggerKind.Cron => CronExpression.Parse(entry.Trigger.CronExpression!).GetNextOccurrence(now, TimeZoneInfo.Utc),
                 _ => null,
             };
 
@@ -171,7 +175,7 @@ public sealed class AutomationRunner(ServerState state, Realtime realtime)
                 startedAt, finishedAt, isManual, 1, error, result);
             state.AutomationRuns.Add(run);
             var next = isManual ? entry.NextRunAt
-                : entry.Trigger.Kind == AutomationTriggerKind.Interval ? finishedAt.AddSeconds(entry.Trigger.IntervalSeconds ?? 0)
+                : entry.Trigger.Kind is AutomationTriggerKind.Interval or AutomationTriggerKind.Cron ? FirstRun(entry, finishedAt)
                 : null;
             state.Automations[id] = entry with { LastRunAt = startedAt, LastError = error, NextRunAt = next };
         }
@@ -191,7 +195,7 @@ public sealed class AutomationRunner(ServerState state, Realtime realtime)
             var now = DateTimeOffset.UtcNow;
             due = state.Automations.Values
                 .Where(entry => entry.Enabled && entry.NextRunAt <= now
-                                && entry.Trigger.Kind is AutomationTriggerKind.Interval or AutomationTriggerKind.OneTime)
+                                && entry.Trigger.Kind is AutomationTriggerKind.Interval or AutomationTriggerKind.OneTime or AutomationTriggerKind.Cron)
                 .Select(entry => entry.Id)
                 .ToList();
         }
