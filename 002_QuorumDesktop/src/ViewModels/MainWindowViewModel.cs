@@ -1149,6 +1149,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             SelectedChannelRoom = null;
             SelectedDirectRoom = null;
             ComposerText = string.Empty;
+            // Up in an empty composer must not hand the next person this user's last message.
+            _lastSubmittedComposerText.Clear();
             AuthPassword = string.Empty;
             PendingInteractive = null;
             AuthenticationReturned = null;
