@@ -2553,7 +2553,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
 
     /// <summary>
     /// Puts a room's stored draft back into the composer. After a failed send it holds the text
-    /// that did not go out (also queued in the outbox), with the error.
+    /// that did not go out (also queued in the outbox); Run reports the error.
     /// </summary>
     private async Task RefreshDraftFromServerAsync(Guid roomId)
     {
@@ -2571,7 +2571,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             }
 
             ComposerText = draft.Body;
-            StatusText = draft.State == DraftState.Failed ? $"Not sent, kept in the outbox: {draft.Error}" : "Sending…";
         });
     }
 
