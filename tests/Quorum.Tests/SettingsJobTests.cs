@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using Quorum.Contracts;
@@ -164,7 +165,11 @@ public sealed class SettingsJobTests
         var me = vm.People.Single(person => person.IsCurrentUser).Id;
         var store = new LocalDraftStore { Phase = $"{AppConfiguration.Default.InstallationId}:{ServerUrl.AbsoluteUri.TrimEnd('/')}:{me:D}" };
         Assert.Equal(DraftState.Failed, store.GetDraft(roomId)!.State);
-        Assert.Equal("lost in transit", Assert.Single(store.GetOutbox()).Body);
+        using (var file = JsonDocument.Parse(File.ReadAllText(Path.Combine(DataDirectory, "drafts.json"))))
+        {
+            var outbox = file.RootElement.GetProperty("Outbox").GetProperty("outbox:" + store.Phase);
+            Assert.Equal("lost in transit", Assert.Single(outbox.EnumerateArray()).GetProperty("Body").GetString());
+        }
 
         await vm.SignOutCommand.ExecuteAsync(null);
         var after = new LocalDraftStore { Phase = store.Phase };

@@ -48,9 +48,6 @@ public sealed class LocalDraftStore
     public DraftEntry? GetDraft(Guid roomId)
         => Phase is not null && _drafts.TryGetValue(Phase, out var drafts) && drafts.TryGetValue(roomId, out var draft) ? draft : null;
 
-    public IReadOnlyList<OutboxEntry> GetOutbox()
-        => Phase is not null && _outbox.TryGetValue(OutboxPrefix + Phase, out var queue) ? queue.ToArray() : [];
-
     public Task ClearDraftPhaseAsync(string phase) => UpdateAsync(() => _drafts.Remove(phase));
 
     public IReadOnlyList<string> DraftConnectionKeys() => _outbox.Keys.ToArray();
