@@ -33,6 +33,7 @@ public sealed class SettingsJobTests
         Assert.Contains("system.notify", vm.Automations[1].McpActionsJson);
         Assert.StartsWith("Once · May 1", vm.Automations[2].TriggerText);
         Assert.NotEqual("Next: Not scheduled", interval.NextRunText);
+        Assert.NotEqual("Next: Not scheduled", vm.Automations[1].NextRunText);
 
         vm.EditAutomationCommand.Execute(interval);
         vm.AutomationName = "Stretch";
