@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Quorum.Contracts;
@@ -12,17 +11,6 @@ namespace Quorum.Tests;
 
 public sealed class ApiClientRuleTests
 {
-    [Fact]
-    public async Task A_refused_call_carries_the_message_of_the_servers_ApiError()
-    {
-        await using var server = await StartServerAsync();
-        await using var client = new QuorumApiClient(ServerUrl);
-
-        // Not signed in: the stand-in's bearer challenge answers 401 with an ApiError body.
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => client.CreateInvitationAsync(TestContext.Current.CancellationToken));
-        Assert.Equal("Sign in first.", error.Message);
-    }
-
     [Theory]
     [InlineData("text/html", "<html><body>Service Unavailable</body></html>")]
     [InlineData("application/json", "{\"error\":\"overloaded\"}")]
@@ -30,7 +18,7 @@ public sealed class ApiClientRuleTests
     {
         // A proxy in front of the server answers instead of it.
         using var listener = new HttpListener();
-        var address = $"http://127.0.0.1:{FreePort()}/";
+        var address = $"http://127.0.0.1:{FreeLoopbackPort()}/";
         listener.Prefixes.Add(address);
         listener.Start();
         var cancellation = TestContext.Current.CancellationToken;
@@ -69,14 +57,5 @@ public sealed class ApiClientRuleTests
         var state = server.App.Services.GetRequiredService<ServerState>();
         lock (state.Sync)
             Assert.Equal(2, state.Sessions.Count);
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }

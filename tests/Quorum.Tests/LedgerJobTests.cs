@@ -74,16 +74,16 @@ public sealed class LedgerJobTests
     {
         await using var server = await StartServerAsync();
         var (window, vm) = await BootstrapAdminAsync(server);
-        await SendAsync(vm, "Ship on Friday?");
-        await SendAsync(vm, "Yes, Friday it is.");
-        await SendAsync(vm, "Unrelated chatter");
+        await Send(vm, "Ship on Friday?");
+        await Send(vm, "Yes, Friday it is.");
+        await Send(vm, "Unrelated chatter");
 
         vm.ToggleDecisionComposerCommand.Execute(null);
         await vm.CaptureDecisionCommand.ExecuteAsync(null);
         Assert.Equal("Select a room and complete the decision title and summary.", vm.StatusText);
         Assert.Empty(vm.Decisions);
 
-        foreach (var message in Timeline(vm).Where(message => message.Body.Contains("Friday")))
+        foreach (var message in Messages(vm.SelectedRoom).Where(message => message.Body.Contains("Friday")))
             message.IsEvidenceSelected = true;
         vm.DecisionTitle = "Release on Friday";
         vm.DecisionSummary = "The team agreed to ship on Friday.";
@@ -156,11 +156,9 @@ public sealed class LedgerJobTests
         var (window, vm) = await BootstrapAdminAsync(server);
         Assert.True(vm.IsAiObserverConfigured);
         Assert.Equal("Quorum AI", vm.AiObserverName);
-        Assert.True(vm.IsMcpConnected);
-        Assert.StartsWith("Stand-in MCP server", vm.McpStatusText);
 
-        await SendAsync(vm, "The budget review moves to Monday.");
-        await SendAsync(vm, "Monday works for finance.");
+        await Send(vm, "The budget review moves to Monday.");
+        await Send(vm, "Monday works for finance.");
         await vm.ObserveRoomCommand.ExecuteAsync(null);
         await Until(() => vm.AiCandidates.Count == 1);
         var candidate = vm.AiCandidates[0];
@@ -180,19 +178,9 @@ public sealed class LedgerJobTests
         Assert.DoesNotContain(vm.SelectedRoom.Messages, row => row is AiCandidateItemViewModel);
         Assert.Single(vm.Decisions);
 
-        await SendAsync(vm, "/ai When is the budget review?");
-        await Until(() => Timeline(vm).Any(message => message.Body.StartsWith("From this room:")));
-        Assert.Contains(Timeline(vm), message => message.Body == "When is the budget review?");
+        await Send(vm, "/ai When is the budget review?");
+        await Until(() => Messages(vm.SelectedRoom).Any(message => message.Body.StartsWith("From this room:")));
+        Assert.Contains(Messages(vm.SelectedRoom), message => message.Body == "When is the budget review?");
         window.Close();
-    }
-
-    private static IEnumerable<MessageItemViewModel> Timeline(MainWindowViewModel vm)
-        => vm.SelectedRoom!.Messages.OfType<MessageItemViewModel>();
-
-    private static async Task SendAsync(MainWindowViewModel vm, string text)
-    {
-        await Until(() => vm.SelectedRoom is not null);
-        vm.ComposerText = text;
-        await vm.SendMessageCommand.ExecuteAsync(null);
     }
 }

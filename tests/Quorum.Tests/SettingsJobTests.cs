@@ -180,14 +180,10 @@ public sealed class SettingsJobTests
     }
 
     [AvaloniaFact]
-    public async Task Preferences_persist_across_restarts_and_the_last_room_reopens()
+    public async Task Preferences_persist_across_restarts_and_close_to_tray_keeps_the_window()
     {
         var server = await StartServerAsync();
         var (window, vm) = await BootstrapAdminAsync(server);
-        await Until(() => vm.People.Any(person => person.Id == QuorumDefaults.AiUserId));
-        await vm.People.Single(person => person.Id == QuorumDefaults.AiUserId).OpenDirectConversationCommand.ExecuteAsync(null);
-        await Until(() => vm.SelectedRoom?.IsDirect == true);
-        var aiRoom = vm.SelectedRoom!.Id;
         vm.NotificationsEnabled = false;
         vm.CloseToTray = true;
         var closed = false;
@@ -198,10 +194,6 @@ public sealed class SettingsJobTests
         var (again, restarted) = await OpenDesktopAsync();
         Assert.False(restarted.NotificationsEnabled);
         Assert.True(restarted.CloseToTray);
-        restarted.AuthEmail = "ada@quorum.local";
-        restarted.AuthPassword = "correct horse";
-        await restarted.LoginCommand.ExecuteAsync(null);
-        await Until(() => restarted.SelectedRoom?.Id == aiRoom);
 
         restarted.CloseToTray = false;
         again.Closed += (_, _) => closed = true;

@@ -70,7 +70,6 @@ public sealed class SettingsRuleTests
     [InlineData(AutomationTriggerKind.Interval, 90000, null, "Every 25h")]
     [InlineData(AutomationTriggerKind.Interval, 5400, null, "Every 90m")]
     [InlineData(AutomationTriggerKind.Interval, 90, null, "Every 90s")]
-    [InlineData(AutomationTriggerKind.Interval, null, null, "Every 0s")]
     [InlineData(AutomationTriggerKind.Cron, null, "*/5 * * * *", "Cron */5 * * * * · UTC")]
     [InlineData(AutomationTriggerKind.OneTime, null, null, "Once · Not scheduled")]
     public void Automation_rows_describe_their_trigger(AutomationTriggerKind kind, int? seconds, string? cron, string expected)

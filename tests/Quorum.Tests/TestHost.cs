@@ -97,6 +97,18 @@ public static class TestHost
         return (window, vm);
     }
 
+    /// <summary>Types the text into the composer and sends it, as the Send button does.</summary>
+    public static async Task Send(MainWindowViewModel vm, string text)
+    {
+        await Until(() => vm.SelectedRoom is not null);
+        vm.ComposerText = text;
+        await vm.SendMessageCommand.ExecuteAsync(null);
+    }
+
+    /// <summary>The messages of a room's timeline, without its AI candidates and actions.</summary>
+    public static IEnumerable<MessageItemViewModel> Messages(RoomItemViewModel? room)
+        => room?.Messages.OfType<MessageItemViewModel>() ?? [];
+
     public static async Task Until(Func<bool> condition, int timeoutMilliseconds = 10_000)
     {
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMilliseconds);
@@ -108,7 +120,7 @@ public static class TestHost
         }
     }
 
-    private static int FreeLoopbackPort()
+    public static int FreeLoopbackPort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

@@ -257,20 +257,11 @@ public sealed class TimelineJobTests
         Assert.Equal("Ada Admin", bea.SelectedRoom!.Name);
     }
 
-    private static async Task Send(MainWindowViewModel vm, string text)
-    {
-        vm.ComposerText = text;
-        await vm.SendMessageCommand.ExecuteAsync(null);
-    }
-
     private static async Task<MessageItemViewModel> Arrived(MainWindowViewModel vm, string body)
     {
         await Until(() => Messages(vm.SelectedRoom).Any(message => message.Body.Contains(body)));
         return Messages(vm.SelectedRoom).First(message => message.Body.Contains(body));
     }
-
-    private static IEnumerable<MessageItemViewModel> Messages(RoomItemViewModel? room)
-        => room?.Messages.OfType<MessageItemViewModel>() ?? [];
 
     private static List<string> Bodies(RoomItemViewModel room) => Messages(room).Select(message => message.Body).ToList();
 }

@@ -1,6 +1,5 @@
 using Avalonia.Headless.XUnit;
 using Quorum.Desktop.Services;
-using Quorum.Desktop.ViewModels;
 using Xunit;
 using static Quorum.Tests.TestHost;
 
@@ -119,13 +118,4 @@ public sealed class TimelineRuleTests
         mine.BeginEditCommand.Execute(null);
         Assert.False(mine.IsEditing);
     }
-
-    private static async Task Send(MainWindowViewModel vm, string text)
-    {
-        vm.ComposerText = text;
-        await vm.SendMessageCommand.ExecuteAsync(null);
-    }
-
-    private static IEnumerable<MessageItemViewModel> Messages(RoomItemViewModel? room)
-        => room?.Messages.OfType<MessageItemViewModel>() ?? [];
 }
