@@ -194,8 +194,7 @@ public sealed class AutomationRunner(ServerState state, Realtime realtime)
         {
             var now = DateTimeOffset.UtcNow;
             due = state.Automations.Values
-                .Where(entry => entry.Enabled && entry.NextRunAt <= now
-                                && entry.Trigger.Kind is AutomationTriggerKind.Interval or AutomationTriggerKind.OneTime or AutomationTriggerKind.Cron)
+                .Where(entry => entry.Enabled && entry.NextRunAt <= now)
                 .Select(entry => entry.Id)
                 .ToList();
         }
