@@ -143,22 +143,24 @@ public sealed class TimelineJobTests
 
         await Send(ada, "first draft");
         var mine = Messages(ada.SelectedRoom).Single(message => message.Body == "first draft");
-        var theirs = await Arrived(bea, "first draft");
+        await Arrived(bea, "first draft");
+        // Bea's first room load may rebuild her timeline after the hub delivered the message, so her row is read by id each time.
+        var theirs = () => Messages(bea.SelectedRoom).Single(message => message.Id == mine.Id);
         Assert.True(mine.CanModify);
-        Assert.False(theirs.CanModify);
+        Assert.False(theirs().CanModify);
 
         mine.BeginEditCommand.Execute(null);
         mine.EditText = "final text";
         await mine.SaveEditCommand.ExecuteAsync(null);
-        await Until(() => theirs.Body == "final text" && theirs.IsEdited);
+        await Until(() => theirs().Body == "final text" && theirs().IsEdited);
 
-        await theirs.ToggleReactionCommand.ExecuteAsync("👍");
+        await theirs().ToggleReactionCommand.ExecuteAsync("👍");
         await Until(() => mine.ReactionSummary == "👍 1");
-        await theirs.ToggleReactionCommand.ExecuteAsync("👍");
+        await theirs().ToggleReactionCommand.ExecuteAsync("👍");
         await Until(() => !mine.HasReactions);
 
         await mine.DeleteCommand.ExecuteAsync(null);
-        await Until(() => theirs.IsDeleted && theirs.Body == "Message deleted");
+        await Until(() => theirs().IsDeleted && theirs().Body == "Message deleted");
     }
 
     [AvaloniaFact]

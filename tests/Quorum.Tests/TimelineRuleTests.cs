@@ -92,11 +92,12 @@ public sealed class TimelineRuleTests
         await Send(ada, "original");
         var mine = Messages(ada.SelectedRoom).Single(message => message.Body == "original");
         await Until(() => Messages(bea.SelectedRoom).Any(message => message.Body == "original"));
-        var theirs = Messages(bea.SelectedRoom).Single(message => message.Body == "original");
+        // Bea's first room load may rebuild her timeline after the hub delivered the message, so her row is read by id each time.
+        var theirs = () => Messages(bea.SelectedRoom).Single(message => message.Id == mine.Id);
 
         // Someone else's message opens no editor.
-        theirs.BeginEditCommand.Execute(null);
-        Assert.False(theirs.IsEditing);
+        theirs().BeginEditCommand.Execute(null);
+        Assert.False(theirs().IsEditing);
 
         // A blank edit is not sent and leaves the editor open; cancel closes it unchanged.
         mine.BeginEditCommand.Execute(null);
@@ -111,9 +112,9 @@ public sealed class TimelineRuleTests
 
         // A deleted message takes no reaction and no edit.
         await mine.DeleteCommand.ExecuteAsync(null);
-        await Until(() => theirs.IsDeleted);
-        await theirs.ToggleReactionCommand.ExecuteAsync("👍");
-        Assert.False(theirs.HasReactions);
+        await Until(() => theirs().IsDeleted);
+        await theirs().ToggleReactionCommand.ExecuteAsync("👍");
+        Assert.False(theirs().HasReactions);
         Assert.False(mine.CanModify);
         mine.BeginEditCommand.Execute(null);
         Assert.False(mine.IsEditing);
