@@ -213,6 +213,10 @@ public sealed class TimelineJobTests
         await bea.DownloadFileAsync(files[1], saved);
         Assert.Equal(picture, saved.ToArray());
         Assert.Equal("Saved picture.png.", bea.StatusText);
+
+        // A failed download is shown and thrown on to the window, which removes the file it was writing.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => bea.DownloadFileAsync(files[1] with { Id = Guid.NewGuid() }, saved));
+        Assert.Equal("Download failed: The file does not exist.", bea.StatusText);
     }
 
     [AvaloniaFact]

@@ -2710,13 +2710,22 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         });
     }
 
+    /// <summary>
+    /// A failed download is reported and thrown again, so the window can remove the file it was
+    /// writing into.
+    /// </summary>
     public async Task DownloadFileAsync(FileAttachment file, Stream destination)
     {
-        await Run(async () =>
+        try
         {
             await _apiClient.DownloadFileAsync(file.Id, destination);
             await Dispatcher.UIThread.InvokeAsync(() => StatusText = $"Saved {file.FileName}.");
-        });
+        }
+        catch (Exception exception)
+        {
+            await Dispatcher.UIThread.InvokeAsync(() => StatusText = $"Download failed: {exception.Message}");
+            throw;
+        }
     }
 
     /// <summary>The Up key in an empty composer brings back the text last sent to the open room.</summary>

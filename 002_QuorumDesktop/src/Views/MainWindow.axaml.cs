@@ -199,6 +199,9 @@ public sealed partial class MainWindow : Window
         }
         catch
         {
+            // The view model has shown the failure; the partial or empty file is removed.
+            await destination.DisposeAsync();
+            await selectedFile.DeleteAsync();
         }
     }
 
