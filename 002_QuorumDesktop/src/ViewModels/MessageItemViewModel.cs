@@ -44,6 +44,8 @@ public sealed partial class MessageItemViewModel : ObservableObject, IDisposable
     [NotifyPropertyChangedFor(nameof(HasGif))]
     [NotifyPropertyChangedFor(nameof(HasFiles))]
     [NotifyPropertyChangedFor(nameof(Files))]
+    [NotifyPropertyChangedFor(nameof(GifTitle))]
+    [NotifyPropertyChangedFor(nameof(GifAttribution))]
     private ChatMessage _message;
 
     [ObservableProperty]
