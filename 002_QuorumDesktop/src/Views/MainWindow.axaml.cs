@@ -1,11 +1,15 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Layout;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Net.Http;
+using System.Text.Json;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Quorum.Contracts;
@@ -14,6 +18,9 @@ using Quorum.Desktop.ViewModels;
 
 namespace Quorum.Desktop.Views;
 
+/// <summary>
+/// Layout and the named templates live in MainWindow.axaml, bound to MainWindowViewModel.
+/// </summary>
 public sealed partial class MainWindow : Window
 {
     private const double BottomTolerance = 36;
@@ -36,8 +43,8 @@ public sealed partial class MainWindow : Window
         // lists its files; each type gets its code-built card from these window templates. A typed
         // FuncDataTemplate also matches null content, so each one refuses null: otherwise an empty
         // ComboBox or ContentControl in the window would show a message card.
-        DataTemplates.Add(new FuncDataTemplate<MessageItemViewModel>(item => item is not null, (_, _) => (Control)XamlClosure_3.Build_16(null!)));
-        DataTemplates.Add(new FuncDataTemplate<FileAttachment>(item => item is not null, (_, _) => BuildIncomingDownloadView()));
+        DataTemplates.Add(new FuncDataTemplate<MessageItemViewModel>(item => item is not null, (_, _) => CardBuilders.BuildMessageCard()));
+        DataTemplates.Add(new FuncDataTemplate<FileAttachment>(item => item is not null, (_, _) => BuildFileDownloadRow()));
         DataTemplates.Add(new FuncDataTemplate<AiCandidateItemViewModel>(item => item is not null, (_, _) => BuildAiNoticeCard()));
         DataTemplates.Add(new FuncDataTemplate<ActionItemViewModel>(item => item is not null, (_, _) => BuildApprovalStepCard()));
         // The rail shows the same candidates as suggestion cards instead of timeline notices.
@@ -276,6 +283,45 @@ public sealed partial class MainWindow : Window
             _viewModel.PropertyChanged -= ViewModel_OnPropertyChanged;
             // The realtime connection and pending loads end with the window.
             await _viewModel.DisposeAsync();
+        }
+    }
+
+    public void FocusSend()
+    {
+        // The lookup returns null if the name is absent from the markup; in that case the call
+        // does nothing.
+        var box = this.FindControl<TextBox>("Composer");
+        box?.Focus();
+        // The caret goes after the inserted text, where the command's argument is typed; posted so
+        // it runs once the new text has reached the box.
+        if (box is not null)
+            Dispatcher.UIThread.Post(() => box.CaretIndex = box.Text?.Length ?? 0);
+    }
+
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        // Bitwise test so Ctrl+H still matches when Shift or Alt is also held; the event is marked
+        // handled so the key does not reach the base handler or the focused control.
+        if (e.Key == Key.H && (e.KeyModifiers & KeyModifiers.Control) != 0)
+        {
+            Show();
+            Activate();
+            e.Handled = true;
+            return;
+        }
+
+        base.OnKeyDown(e);
+    }
+
+    protected override void OnClosing(WindowClosingEventArgs e)
+    {
+        // Only with close-to-tray on is the close cancelled, which keeps the window instance and
+        // its view model alive; the window then comes back only through Ctrl+H or other code that
+        // calls Show. Otherwise the window closes.
+        if (DataContext is MainWindowViewModel { CloseToTray: true })
+        {
+            e.Cancel = true;
+            Hide();
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Quorum.Desktop.Views;
 
 public sealed partial class MainWindow : Window
 {
-    private partial class XamlClosure_3
+    private partial class CardBuilders
     {
         public static object Build_25(IServiceProvider serviceProvider)
         {

@@ -17,7 +17,7 @@ public sealed partial class MainWindow : Window
     /// Builds the row template for one file of a message; every binding resolves against the row's
     /// DataContext, which is a FileAttachment.
     /// </summary>
-    private Control BuildIncomingDownloadView()
+    private Control BuildFileDownloadRow()
     {
         var root = new Button
         {

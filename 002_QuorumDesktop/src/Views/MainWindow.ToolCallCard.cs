@@ -18,45 +18,6 @@ public sealed partial class MainWindow : Window
     public static IDataTemplate ToolCallCardTemplate { get; } =
         new FuncDataTemplate<object>((_, _) => BuildToolCallCard());
 
-    public void FocusSend()
-    {
-        // The lookup returns null if the name is absent from the markup; in that case the call
-        // does nothing.
-        var box = this.FindControl<TextBox>("Composer");
-        box?.Focus();
-        // The caret goes after the inserted text, where the command's argument is typed; posted so
-        // it runs once the new text has reached the box.
-        if (box is not null)
-            Avalonia.Threading.Dispatcher.UIThread.Post(() => box.CaretIndex = box.Text?.Length ?? 0);
-    }
-
-    protected override void OnKeyDown(KeyEventArgs e)
-    {
-        // Bitwise test so Ctrl+H still matches when Shift or Alt is also held; the event is marked
-        // handled so the key does not reach the base handler or the focused control.
-        if (e.Key == Key.H && (e.KeyModifiers & KeyModifiers.Control) != 0)
-        {
-            Show();
-            Activate();
-            e.Handled = true;
-            return;
-        }
-
-        base.OnKeyDown(e);
-    }
-
-    protected override void OnClosing(WindowClosingEventArgs e)
-    {
-        // Only with close-to-tray on is the close cancelled, which keeps the window instance and
-        // its view model alive; the window then comes back only through Ctrl+H or other code that
-        // calls Show. Otherwise the window closes.
-        if (DataContext is MainWindowViewModel { CloseToTray: true })
-        {
-            e.Cancel = true;
-            Hide();
-        }
-    }
-
     /// <summary>
     /// Binding to the resource observable rather than reading the brush once lets the color follow
     /// theme or resource changes after the card is built.

@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
         header.Children.Add(stepLabel);
         header.Children.Add(badge);
 
-        var toolName = new TextBlock
+        var dependencyGraph = new TextBlock
         {
             FontFamily = new FontFamily("monospace"),
             FontSize = 9,
@@ -85,8 +85,8 @@ public sealed partial class MainWindow : Window
         };
         // Hiding the line when HasDependencyGraph is false keeps StackPanel spacing from leaving a
         // gap where an empty dependency line would sit.
-        toolName.Bind(Visual.IsVisibleProperty, new Binding("HasDependencyGraph"));
-        toolName.Bind(TextBlock.TextProperty, new Binding("DependencyGraph"));
+        dependencyGraph.Bind(Visual.IsVisibleProperty, new Binding("HasDependencyGraph"));
+        dependencyGraph.Bind(TextBlock.TextProperty, new Binding("DependencyGraph"));
 
         var title = new TextBlock
         {
@@ -105,13 +105,13 @@ public sealed partial class MainWindow : Window
         };
         summary.Bind(TextBlock.TextProperty, new Binding("Description"));
 
-        var rationale = new TextBlock
+        var policy = new TextBlock
         {
             FontSize = 9,
             Foreground = new ImmutableSolidColorBrush(0xFFA99FFF),
             TextWrapping = TextWrapping.Wrap
         };
-        rationale.Bind(TextBlock.TextProperty, new Binding("Policy"));
+        policy.Bind(TextBlock.TextProperty, new Binding("Policy"));
 
         var payloadLabel = new TextBlock
         {
@@ -155,13 +155,13 @@ public sealed partial class MainWindow : Window
             Child = payloadStack
         };
 
-        var footnote = new TextBlock
+        var approvalHistory = new TextBlock
         {
             FontSize = 9,
             Foreground = new ImmutableSolidColorBrush(0xFF8492A6),
             TextWrapping = TextWrapping.Wrap
         };
-        footnote.Bind(TextBlock.TextProperty, new Binding("ApprovalHistory"));
+        approvalHistory.Bind(TextBlock.TextProperty, new Binding("ApprovalHistory"));
 
         // The brush is looked up once, when the card is built, so a later change to the
         // SuccessBrush resource does not reach cards that already exist. If no such resource is
@@ -235,12 +235,12 @@ public sealed partial class MainWindow : Window
         var content = new StackPanel { Spacing = 8 };
         Grid.SetColumn(content, 1);
         content.Children.Add(header);
-        content.Children.Add(toolName);
+        content.Children.Add(dependencyGraph);
         content.Children.Add(title);
         content.Children.Add(summary);
-        content.Children.Add(rationale);
+        content.Children.Add(policy);
         content.Children.Add(payloadBox);
-        content.Children.Add(footnote);
+        content.Children.Add(approvalHistory);
         content.Children.Add(receipt);
         content.Children.Add(actions);
 

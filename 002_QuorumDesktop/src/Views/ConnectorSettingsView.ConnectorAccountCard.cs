@@ -40,46 +40,46 @@ public sealed partial class ConnectorSettingsView : UserControl
         header.Children.Add(nameText);
         header.Children.Add(badgeText);
 
-        // Endpoints can be long, so they are cut with an ellipsis on one line instead of wrapping
-        // like the hint.
-        var endpointText = new TextBlock
+        // Addresses can be long, so they are cut with an ellipsis on one line instead of wrapping
+        // like the provider text.
+        var addressText = new TextBlock
         {
             Foreground = new ImmutableSolidColorBrush(0xFFAEB9CA),
             FontSize = 10,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        endpointText.Bind(TextBlock.TextProperty, new Binding("Address"));
+        addressText.Bind(TextBlock.TextProperty, new Binding("Address"));
 
-        var summaryText = new TextBlock
+        var ownerText = new TextBlock
         {
             Foreground = new ImmutableSolidColorBrush(0xFF78869B),
             FontSize = 9
         };
-        summaryText.Bind(TextBlock.TextProperty, new Binding("OwnerText"));
+        ownerText.Bind(TextBlock.TextProperty, new Binding("OwnerText"));
 
-        var hintText = new TextBlock
+        var providerText = new TextBlock
         {
             Foreground = new ImmutableSolidColorBrush(0xFF61D7C7),
             FontSize = 9,
             TextWrapping = TextWrapping.Wrap
         };
-        hintText.Bind(TextBlock.TextProperty, new Binding("ProviderText"));
+        providerText.Bind(TextBlock.TextProperty, new Binding("ProviderText"));
 
-        var scopesText = new TextBlock
+        var authorityText = new TextBlock
         {
             Foreground = new ImmutableSolidColorBrush(0xFF9D92FF),
             FontSize = 9
         };
-        scopesText.Bind(TextBlock.TextProperty, new Binding("AuthorityText"));
+        authorityText.Bind(TextBlock.TextProperty, new Binding("AuthorityText"));
 
         // A monospace font keeps identifier characters aligned and easy to compare between cards.
-        var fingerprintText = new TextBlock
+        var accountIdText = new TextBlock
         {
             FontFamily = new FontFamily("monospace"),
             Foreground = new ImmutableSolidColorBrush(0xFF6F7D93),
             FontSize = 9
         };
-        fingerprintText.Bind(TextBlock.TextProperty, new Binding("AccountId"));
+        accountIdText.Bind(TextBlock.TextProperty, new Binding("AccountId"));
 
         var editButton = new Button
         {
@@ -112,11 +112,11 @@ public sealed partial class ConnectorSettingsView : UserControl
             Spacing = 4
         };
         content.Children.Add(header);
-        content.Children.Add(endpointText);
-        content.Children.Add(summaryText);
-        content.Children.Add(hintText);
-        content.Children.Add(scopesText);
-        content.Children.Add(fingerprintText);
+        content.Children.Add(addressText);
+        content.Children.Add(ownerText);
+        content.Children.Add(providerText);
+        content.Children.Add(authorityText);
+        content.Children.Add(accountIdText);
         content.Children.Add(actions);
 
         // The bottom margin of 8 spaces stacked cards apart, so a list holding them needs no extra

@@ -5,7 +5,7 @@ namespace Quorum.Desktop.Views;
 public sealed partial class ConnectorSettingsView : UserControl
 {
     /// <summary>
-    /// Partial class; InitializeComponent builds the layout in code (ConnectorSettingsView.2), as there is no markup.
+    /// Partial class; InitializeComponent builds the layout in code (ConnectorSettingsView.Layout.cs), as there is no markup.
     /// </summary>
     public ConnectorSettingsView()
     {

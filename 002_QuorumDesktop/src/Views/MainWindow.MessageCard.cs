@@ -13,14 +13,14 @@ namespace Quorum.Desktop.Views;
 
 public sealed partial class MainWindow : Window
 {
-    private partial class XamlClosure_3
+    private partial class CardBuilders
     {
         /// <summary>
         /// Builds one message card whose DataContext is the message item. Every block is always
         /// created, and its IsVisible binding decides whether it shows. No block is added or
         /// removed per message.
         /// </summary>
-        public static object Build_16(IServiceProvider serviceProvider)
+        public static Control BuildMessageCard()
         {
             // The packed uint is an ARGB colour. Immutable brushes are created once per build and
             // not changed later.
@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Center,
                 FontSize = 10,
                 FontWeight = FontWeight.Bold,
-                Foreground = Brush(4289708248u)
+                Foreground = Brush(0xFFAFC0D8)
             };
             avatarText.Bind(TextBlock.TextProperty, new Binding("Initials"));
             var avatar = new Border
@@ -65,7 +65,7 @@ public sealed partial class MainWindow : Window
                 Width = 34,
                 Height = 34,
                 CornerRadius = new CornerRadius(11),
-                Background = Brush(4279969076u),
+                Background = Brush(0xFF1B2534),
                 VerticalAlignment = VerticalAlignment.Top,
                 Child = avatarText
             };
@@ -82,14 +82,14 @@ public sealed partial class MainWindow : Window
                 Margin = new Thickness(0, 0, 0, 6),
                 Padding = new Thickness(7, 3),
                 HorizontalAlignment = HorizontalAlignment.Left,
-                Background = Brush(4280951888u),
+                Background = Brush(0xFF2A2450),
                 CornerRadius = new CornerRadius(7),
                 Child = new TextBlock
                 {
                     Text = "MENTIONED YOU",
                     FontSize = 8,
                     FontWeight = FontWeight.Bold,
-                    Foreground = Brush(4290294015u)
+                    Foreground = Brush(0xFFB8B0FF)
                 }
             };
             mentionBadge.Bind(Visual.IsVisibleProperty, new Binding("MentionsCurrentUser"));
@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window
                 MaxLines = 2,
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 FontSize = 10,
-                Foreground = Brush(4287470255u)
+                Foreground = Brush(0xFF8D9AAF)
             };
             replyPreviewText.Bind(TextBlock.TextProperty, new Binding("ReplyPreview"));
             // Only the left border is drawn, giving the quoted text a vertical bar.
@@ -110,8 +110,8 @@ public sealed partial class MainWindow : Window
             {
                 Margin = new Thickness(0, 0, 0, 6),
                 Padding = new Thickness(9, 6),
-                Background = Brush(4279310372u),
-                BorderBrush = Brush(4281022544u),
+                Background = Brush(0xFF111824),
+                BorderBrush = Brush(0xFF2B3850),
                 BorderThickness = new Thickness(2, 0, 0, 0),
                 CornerRadius = new CornerRadius(4),
                 Child = replyPreviewText
@@ -137,24 +137,24 @@ public sealed partial class MainWindow : Window
             var timestampText = new TextBlock
             {
                 Margin = new Thickness(0, 2, 0, 0),
-                Foreground = Brush(4284904329u),
+                Foreground = Brush(0xFF667389),
                 FontSize = 10
             };
             timestampText.Bind(TextBlock.TextProperty, new Binding("Timestamp"));
             header.Children.Add(timestampText);
 
-            var originDeviceText = new TextBlock
+            var editedLabelText = new TextBlock
             {
                 Margin = new Thickness(0, 2, 0, 0),
                 FontSize = 9,
                 FontStyle = FontStyle.Italic,
-                Foreground = Brush(4284904329u)
+                Foreground = Brush(0xFF667389)
             };
-            originDeviceText.Bind(TextBlock.TextProperty, new Binding("EditedLabel"));
+            editedLabelText.Bind(TextBlock.TextProperty, new Binding("EditedLabel"));
             // The edited label is hidden, not emptied, when IsEdited is false, so the
             // header spacing of 8 does not leave a gap.
-            originDeviceText.Bind(Visual.IsVisibleProperty, new Binding("IsEdited"));
-            header.Children.Add(originDeviceText);
+            editedLabelText.Bind(Visual.IsVisibleProperty, new Binding("IsEdited"));
+            header.Children.Add(editedLabelText);
 
             var bodyText = new TextBlock
             {
@@ -162,7 +162,7 @@ public sealed partial class MainWindow : Window
                 FontSize = 14,
                 LineHeight = 21,
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = Brush(4291416800u)
+                Foreground = Brush(0xFFC9D2E0)
             };
             bodyText.Bind(TextBlock.TextProperty, new Binding("Body"));
             bodyText.Bind(Visual.IsVisibleProperty, new Binding("ShowBody"));
@@ -184,7 +184,7 @@ public sealed partial class MainWindow : Window
                 MinHeight = 52,
                 MaxHeight = 140
             };
-            // TwoWay pushes keystrokes back into EditText, which is presumably what
+            // TwoWay pushes keystrokes back into EditText, which is what
             // SaveEditCommand reads. CancelEditCommand works against the same property.
             editBox.Bind(TextBox.TextProperty, new Binding("EditText") { Mode = BindingMode.TwoWay });
             editor.Children.Add(editBox);
@@ -206,41 +206,41 @@ public sealed partial class MainWindow : Window
             cancelButton.Bind(Button.CommandProperty, new Binding("CancelEditCommand"));
             editButtons.Children.Add(cancelButton);
 
-            var systemText = new TextBlock
+            var actionText = new TextBlock
             {
                 Margin = new Thickness(0, 5, 0, 0),
                 FontSize = 14,
                 FontStyle = FontStyle.Italic,
                 LineHeight = 21,
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = Brush(4289306623u)
+                Foreground = Brush(0xFFA99FFF)
             };
-            // The action note binds ActionText while the body and card bind Body, so a /me
+            // The action note binds ActionText while the body and AI card bind Body, so a /me
             // message reads as the author's name followed by the text.
-            systemText.Bind(TextBlock.TextProperty, new Binding("ActionText"));
-            systemText.Bind(Visual.IsVisibleProperty, new Binding("IsAction"));
-            content.Children.Add(systemText);
+            actionText.Bind(TextBlock.TextProperty, new Binding("ActionText"));
+            actionText.Bind(Visual.IsVisibleProperty, new Binding("IsAction"));
+            content.Children.Add(actionText);
 
-            var cardText = new TextBlock
+            var aiCardText = new TextBlock
             {
                 FontSize = 13,
                 LineHeight = 20,
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = Brush(4290635231u)
+                Foreground = Brush(0xFFBDE5DF)
             };
-            cardText.Bind(TextBlock.TextProperty, new Binding("Body"));
-            var card = new Border
+            aiCardText.Bind(TextBlock.TextProperty, new Binding("Body"));
+            var aiCard = new Border
             {
                 Margin = new Thickness(0, 7, 0, 0),
                 Padding = new Thickness(12, 10),
-                Background = Brush(4279247913u),
-                BorderBrush = Brush(4280635738u),
+                Background = Brush(0xFF102429),
+                BorderBrush = Brush(0xFF25515A),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(10),
-                Child = cardText
+                Child = aiCardText
             };
-            card.Bind(Visual.IsVisibleProperty, new Binding("IsAi"));
-            content.Children.Add(card);
+            aiCard.Bind(Visual.IsVisibleProperty, new Binding("IsAi"));
+            content.Children.Add(aiCard);
 
             // Row 0 takes whatever height the caption in row 1 leaves. The image shrinks to fit
             // inside the frame, and the caption always stays visible at the bottom.
@@ -253,30 +253,30 @@ public sealed partial class MainWindow : Window
 
             var gifCaptionGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
 
-            var gifSummaryText = new TextBlock
+            var gifTitleText = new TextBlock
             {
                 FontSize = 9,
                 TextTrimming = TextTrimming.CharacterEllipsis,
-                Foreground = Brush(4291416800u)
+                Foreground = Brush(0xFFC9D2E0)
             };
-            gifSummaryText.Bind(TextBlock.TextProperty, new Binding("GifTitle"));
-            Grid.SetColumn(gifSummaryText, 0);
-            gifCaptionGrid.Children.Add(gifSummaryText);
+            gifTitleText.Bind(TextBlock.TextProperty, new Binding("GifTitle"));
+            Grid.SetColumn(gifTitleText, 0);
+            gifCaptionGrid.Children.Add(gifTitleText);
 
-            var gifStanceText = new TextBlock
+            var gifAttributionText = new TextBlock
             {
                 FontSize = 8,
                 FontWeight = FontWeight.Bold,
-                Foreground = Brush(4289306623u)
+                Foreground = Brush(0xFFA99FFF)
             };
-            gifStanceText.Bind(TextBlock.TextProperty, new Binding("GifAttribution"));
-            Grid.SetColumn(gifStanceText, 1);
-            gifCaptionGrid.Children.Add(gifStanceText);
+            gifAttributionText.Bind(TextBlock.TextProperty, new Binding("GifAttribution"));
+            Grid.SetColumn(gifAttributionText, 1);
+            gifCaptionGrid.Children.Add(gifAttributionText);
 
             var gifCaption = new Border
             {
                 Padding = new Thickness(9, 6),
-                Background = Brush(3859813663u),
+                Background = Brush(0xE610151F),
                 Child = gifCaptionGrid
             };
             Grid.SetRow(gifCaption, 1);
@@ -291,8 +291,8 @@ public sealed partial class MainWindow : Window
                 Width = 380,
                 Height = 250,
                 HorizontalAlignment = HorizontalAlignment.Left,
-                Background = Brush(4278651407u),
-                BorderBrush = Brush(4280758852u),
+                Background = Brush(0xFF070A0F),
+                BorderBrush = Brush(0xFF273244),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(12),
                 ClipToBounds = true,
@@ -308,20 +308,20 @@ public sealed partial class MainWindow : Window
                 Margin = new Thickness(0, 8, 0, 0)
             };
             // No ItemTemplate: each FileAttachment row comes from the window's data template
-            // (BuildIncomingDownloadView), which needs the window's download handler.
+            // (BuildFileDownloadRow), which needs the window's download handler.
             attachments.Bind(Visual.IsVisibleProperty, new Binding("HasFiles"));
             attachments.Bind(ItemsControl.ItemsSourceProperty, new Binding("Files"));
             content.Children.Add(attachments);
 
-            var failureText = new TextBlock
+            var reactionSummaryText = new TextBlock
             {
                 Margin = new Thickness(0, 7, 0, 0),
                 FontSize = 11,
-                Foreground = Brush(4290294015u)
+                Foreground = Brush(0xFFB8B0FF)
             };
-            failureText.Bind(Visual.IsVisibleProperty, new Binding("HasReactions"));
-            failureText.Bind(TextBlock.TextProperty, new Binding("ReactionSummary"));
-            content.Children.Add(failureText);
+            reactionSummaryText.Bind(Visual.IsVisibleProperty, new Binding("HasReactions"));
+            reactionSummaryText.Bind(TextBlock.TextProperty, new Binding("ReactionSummary"));
+            content.Children.Add(reactionSummaryText);
 
             // A WrapPanel lets the action buttons move onto a new line when the content column is
             // narrow, rather than being clipped.
@@ -348,7 +348,7 @@ public sealed partial class MainWindow : Window
             deleteButton.Bind(Visual.IsVisibleProperty, new Binding("CanModify"));
             // Setting Foreground directly after Bind is fine because the binding targets
             // IsVisible, not the colour.
-            deleteButton.Foreground = Brush(4294937498u);
+            deleteButton.Foreground = Brush(0xFFFF8B9A);
             actions.Children.Add(deleteButton);
 
             var evidenceCheckBox = new CheckBox
