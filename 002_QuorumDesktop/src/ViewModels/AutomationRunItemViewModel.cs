@@ -9,7 +9,7 @@ namespace Quorum.Desktop.ViewModels;
 /// </summary>
 public sealed class AutomationRunItemViewModel
 {
-    private AutomationRunEntry entry;
+    private readonly AutomationRunEntry _entry;
 
     /// <summary>
     /// Every label reads the stored entry on each access. StatusText upper-cases the enum name
@@ -18,25 +18,25 @@ public sealed class AutomationRunItemViewModel
     /// </summary>
     public AutomationRunItemViewModel(AutomationRunEntry entry)
     {
-        this.entry = entry;
+        _entry = entry;
     }
 
     /// <summary>Status label for the run outcome.</summary>
-    public string StatusText => this.entry.Status.ToString().ToUpperInvariant();
+    public string StatusText => _entry.Status.ToString().ToUpperInvariant();
 
     /// <summary>Local date and time the run started.</summary>
-    public string StartedText => this.entry.StartedAt.ToLocalTime()
+    public string StartedText => _entry.StartedAt.ToLocalTime()
         .ToString("MMM d, h:mm:ss tt", CultureInfo.CurrentCulture);
 
     /// <summary>Whether the run was scheduled or triggered by the user.</summary>
-    public string RunTypeText => this.entry.IsManual ? "RUN NOW" : "SCHEDULED";
+    public string RunTypeText => _entry.IsManual ? "RUN NOW" : "SCHEDULED";
 
     /// <summary>Attempt number (shown only for retried runs).</summary>
-    public string AttemptText => this.entry.Attempt > 1 ? $"Attempt {this.entry.Attempt}" : string.Empty;
+    public string AttemptText => _entry.Attempt > 1 ? $"Attempt {_entry.Attempt}" : string.Empty;
 
     /// <summary>Whether there is error or result detail worth surfacing inline.</summary>
-    public bool HasDetails => !string.IsNullOrWhiteSpace(this.entry.Error) || !string.IsNullOrWhiteSpace(this.entry.Result);
+    public bool HasDetails => !string.IsNullOrWhiteSpace(_entry.Error) || !string.IsNullOrWhiteSpace(_entry.Result);
 
     /// <summary>Error message, or the result when there is no error. Empty when none.</summary>
-    public string Details => this.entry.Error ?? this.entry.Result ?? string.Empty;
+    public string Details => _entry.Error ?? _entry.Result ?? string.Empty;
 }

@@ -9,10 +9,10 @@ namespace Quorum.Desktop.ViewModels;
 /// </summary>
 public sealed partial class ConnectorAccountItemViewModel : ObservableObject
 {
-    private ConnectorAccountEntry account;
-    private bool canManage;
-    private Action<ConnectorAccountItemViewModel> editAuthority;
-    private Func<ConnectorAccountItemViewModel, Task> delete;
+    private readonly ConnectorAccountEntry _account;
+    private readonly bool _canManage;
+    private readonly Action<ConnectorAccountItemViewModel> _editAuthority;
+    private readonly Func<ConnectorAccountItemViewModel, Task> _delete;
 
     public ConnectorAccountItemViewModel(
         ConnectorAccountEntry account,
@@ -20,25 +20,25 @@ public sealed partial class ConnectorAccountItemViewModel : ObservableObject
         Action<ConnectorAccountItemViewModel> editAuthority,
         Func<ConnectorAccountItemViewModel, Task> delete)
     {
-        this.account = account;
-        this.canManage = canManage;
-        this.editAuthority = editAuthority;
-        this.delete = delete;
+        _account = account;
+        _canManage = canManage;
+        _editAuthority = editAuthority;
+        _delete = delete;
     }
 
-    public Guid Id => account.Id;
+    public Guid Id => _account.Id;
 
     /// <summary>The provider-neutral account identifier.</summary>
-    public string AccountId => account.AccountId;
+    public string AccountId => _account.AccountId;
 
-    public string DisplayName => account.DisplayName;
-    public string Address => account.Address;
+    public string DisplayName => _account.DisplayName;
+    public string Address => _account.Address;
 
     /// <summary>
     /// Any provider other than Smtp, including values added later, is labelled as a CalDAV
     /// calendar.
     /// </summary>
-    public string ProviderText => account.Provider == ConnectorProvider.Smtp
+    public string ProviderText => _account.Provider == ConnectorProvider.Smtp
         ? "SMTP email"
         : "CalDAV calendar";
 
@@ -46,36 +46,36 @@ public sealed partial class ConnectorAccountItemViewModel : ObservableObject
     /// Owner kinds not matched fall to the workspace label. A user-owned account without OwnerUser
     /// shows "Unknown user".
     /// </summary>
-    public string OwnerText => account.OwnerKind switch
+    public string OwnerText => _account.OwnerKind switch
     {
-        ConnectorOwnerKind.User => "Personal account · " + (account.OwnerUser?.DisplayName ?? "Unknown user"),
+        ConnectorOwnerKind.User => "Personal account · " + (_account.OwnerUser?.DisplayName ?? "Unknown user"),
         ConnectorOwnerKind.QuorumAi => "Quorum AI service account",
         _ => "Workspace service account"
     };
 
-    public string StateText => account.IsEnabled ? "ENABLED" : "DISABLED";
+    public string StateText => _account.IsEnabled ? "ENABLED" : "DISABLED";
 
     public string AuthorityText =>
-        $"AI authority · internal {account.Authority.SendInternalMail} · external {account.Authority.SendExternalMail} · calendar {account.Authority.CalendarChanges}";
+        $"AI authority · internal {_account.Authority.SendInternalMail} · external {_account.Authority.SendExternalMail} · calendar {_account.Authority.CalendarChanges}";
 
-    public bool IsDefault => account.IsDefault;
+    public bool IsDefault => _account.IsDefault;
     /// <summary>
     /// Fixed at construction with no change notification, so a permission change needs a new row.
     /// </summary>
-    public bool CanManage => canManage;
+    public bool CanManage => _canManage;
 
     /// <summary>The account's current AI authority.</summary>
-    public ToolAuthorityPolicy Authority => account.Authority;
+    public ToolAuthorityPolicy Authority => _account.Authority;
 
-    public IReadOnlyList<string> AllowedDomains => account.AllowedDomains;
+    public IReadOnlyList<string> AllowedDomains => _account.AllowedDomains;
 
     [RelayCommand]
-    private void EditAuthority() => editAuthority(this);
+    private void EditAuthority() => _editAuthority(this);
 
     /// <summary>
     /// Returning the delegate's Task makes this an async command. By default it refuses a second
     /// execution while the first is still running.
     /// </summary>
     [RelayCommand]
-    private Task DeleteAsync() => delete(this);
+    private Task DeleteAsync() => _delete(this);
 }
