@@ -35,5 +35,5 @@ public sealed record AuditEventEntry(
     Guid SubjectId,
     ActorKind ActorKind,
     Guid? ActorUserId,
-    System.Text.Json.JsonElement Data,
+    JsonElement Data,
     DateTimeOffset CreatedAt);

@@ -9,6 +9,8 @@ namespace Quorum.Desktop.Services;
 
 public sealed class QuorumApiClient : IAsyncDisposable
 {
+    /// <summary>GetMessagesAsync asks for at most this many messages; a full page may have older ones.</summary>
+    public const int InitialHistoryLimit = 200;
     private readonly HttpClient _httpClient;
     private readonly HubConnection _hubConnection;
     private readonly OidcPkceClient _oidcClient = new();
@@ -310,9 +312,8 @@ public sealed class QuorumApiClient : IAsyncDisposable
     {
         // The first load is capped at 200 messages. Older messages come from
         // GetMessageHistoryAsync, starting before a given message ID.
-        var messages = await _httpClient.GetFromJsonAsync<IReadOnlyList<ChatMessage>>(
-            $"api/rooms/{roomId:D}/messages?limit=200", cancellationToken);
-        return messages ?? Array.Empty<ChatMessage>();
+        return await _httpClient.GetFromJsonAsync<IReadOnlyList<ChatMessage>>(
+            $"api/rooms/{roomId:D}/messages?limit={InitialHistoryLimit}", cancellationToken) ?? Array.Empty<ChatMessage>();
     }
 
     public async Task<MessageHistoryResponse> GetMessageHistoryAsync(

@@ -29,8 +29,8 @@ public sealed class ActionItemViewModel
         Description = action.Description;
         Status = action.Status;
         // Only Approve verdicts count toward the required approvals; a rejection is not one.
-        var approvals = action.Approvals.Count(approval => approval.Verdict == ApprovalVerdict.Approve);
-        Policy = $"{action.Capability} · {action.Risk} risk · {action.ExecutionMode} · {approvals}/{action.RequiredApprovals} approvals";
+        var approveCount = action.Approvals.Count(approval => approval.Verdict == ApprovalVerdict.Approve);
+        Policy = $"{action.Capability} · {action.Risk} risk · {action.ExecutionMode} · {approveCount}/{action.RequiredApprovals} approvals";
         WorkflowLabel = action.WorkflowStepKey is null ? "Single action" : $"Step {action.WorkflowStepKey}";
         DependencyGraph = action.DependsOn is { Count: > 0 } dependsOn ? "after " + string.Join(", ", dependsOn) : string.Empty;
         HasDependencyGraph = DependencyGraph.Length > 0;

@@ -41,9 +41,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// of filling the newer room's timeline.
     /// </summary>
     private int _historyLoadVersion;
-    /// <summary>GetMessagesAsync asks for at most this many messages; a full page may have older ones.</summary>
-    private const int InitialHistoryLimit = 200;
-    /// <summary>How long ConnectZoho waits for the browser authorization to connect an account.</summary>
+        /// <summary>How long ConnectZoho waits for the browser authorization to connect an account.</summary>
     private static readonly TimeSpan ZohoAuthorizationTimeLimit = TimeSpan.FromMinutes(5);
 
     [ObservableProperty]
@@ -228,7 +226,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     private string _automationName = string.Empty;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(MessageEditorVisible), nameof(OrchestrationEditorVisible))]
+    [NotifyPropertyChangedFor(nameof(MessageEditorVisible), nameof(McpActionsEditorVisible))]
     private AutomationKind _selectedAutomationKind = AutomationKind.Reminder;
 
     [ObservableProperty]
@@ -477,7 +475,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     public bool CronEditorVisible => SelectedAutomationTriggerKind == AutomationTriggerKind.Cron;
     public bool OnceEditorVisible => SelectedAutomationTriggerKind == AutomationTriggerKind.OneTime;
     public bool MessageEditorVisible => SelectedAutomationKind == AutomationKind.Reminder;
-    public bool OrchestrationEditorVisible => SelectedAutomationKind == AutomationKind.McpActionChain;
+    public bool McpActionsEditorVisible => SelectedAutomationKind == AutomationKind.McpActionChain;
     public string AutomationEditorLabel => EditingAutomationId is null ? "Create automation" : "Save automation";
 
     public string ConnectWorkplaceButtonText => IsConnectingZoho ? "Waiting for Zoho authorization…" : "Connect Zoho Workplace";
@@ -549,7 +547,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     [RelayCommand]
     private async Task SaveAutomation()
     {
-        if (_joinedRoomId is not { } roomId)
+        if (_joinedRoomId is null)
         {
             AutomationStatus = "Select a room before saving an automation.";
             return;
@@ -785,7 +783,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         try
         {
             await RefreshWorkspaceUsers().ConfigureAwait(false);
-            await RefreshZohoStatus().ConfigureAwait(false);
+            await RefreshAccounts().ConfigureAwait(false);
             ConnectorSettingsStatus = "Email account settings loaded from the server.";
         }
         catch (Exception exception)
@@ -883,7 +881,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             // The password field is cleared only after a successful save; a failure leaves it for
             // retry.
             ConnectorPassword = string.Empty;
-            await RefreshZohoStatus().ConfigureAwait(false);
+            await RefreshAccounts().ConfigureAwait(false);
         }
         catch (Exception exception)
         {
@@ -910,7 +908,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             await _apiClient.UpdateConnectorAuthorityAsync(accountId, ConnectorAuthorityPolicy()).ConfigureAwait(false);
             ConnectorSettingsStatus = "Zoho authority saved.";
-            await RefreshZohoStatus().ConfigureAwait(false);
+            await RefreshAccounts().ConfigureAwait(false);
         }
         catch (Exception exception)
         {
@@ -928,7 +926,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         {
             await _apiClient.UpdateWorkAccountAuthorityAsync(accountId, WorkAuthorityPolicy()).ConfigureAwait(false);
             // The row shows the authority it was built with, so the list is reloaded to show the new one.
-            await RefreshZohoStatus().ConfigureAwait(false);
+            await RefreshAccounts().ConfigureAwait(false);
             await Dispatcher.UIThread.InvokeAsync(() => ConnectorSettingsStatus = "Work account authority saved.");
         }
         catch (Exception exception)
@@ -987,8 +985,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 selected.Messages.Clear();
                 foreach (var message in results)
                 {
-                    var viewModel = CreateMessageItem(message);
-                    selected.Messages.Add(viewModel);
+                    selected.Messages.Add(CreateMessageItem(message));
                 }
                 CanLoadEarlier = false;
                 MessageSearchStatus = results.Count == 0 ? "No matching messages." : $"{results.Count} result(s), newest first.";
@@ -1176,11 +1173,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         await Run(async () =>
         {
-            if (!Guid.TryParse(_currentUserId.ToString("D"), out var currentUserId))
-            {
-                throw new InvalidOperationException("Authentication returned an invalid participant identifier.");
-            }
-
             // The post-authentication steps run in order: users and rooms load before joining a
             // room, and the realtime connection starts last.
             var response = await _apiClient.BootstrapAdministratorAsync(BootstrapCode.Trim(), AuthDisplayName.Trim(), AuthEmail.Trim(), AuthPassword);
@@ -1189,7 +1181,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             await RefreshWorkspaceUsers();
             await RefreshRooms();
             await RefreshInvitations();
-            await RefreshZohoStatus();
+            await RefreshAccounts();
             await JoinSelectedRoom();
             await EnsureRealtimeConnectionAsync();
         });
@@ -1206,7 +1198,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             await RefreshWorkspaceUsers();
             await RefreshRooms();
             await RefreshInvitations();
-            await RefreshZohoStatus();
+            await RefreshAccounts();
             await JoinSelectedRoom();
             await EnsureRealtimeConnectionAsync().ConfigureAwait(false);
         });
@@ -1235,7 +1227,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             await RefreshWorkspaceUsers();
             await RefreshRooms();
             await RefreshInvitations();
-            await RefreshZohoStatus();
+            await RefreshAccounts();
             await JoinSelectedRoom();
             await EnsureRealtimeConnectionAsync().ConfigureAwait(false);
         });
@@ -1344,9 +1336,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             {
                 await _draftStore.MarkSendFailedAsync(roomId, body, exception.Message).ConfigureAwait(false);
                 await _draftStore.QueueOutboxAsync(roomId, body, exception.Message).ConfigureAwait(false);
-                // After queueing, the draft is reloaded from the server so the composer reflects
+                // After queueing, the draft is reloaded from the store so the composer reflects
                 // the stored state for this room.
-                await RefreshDraftFromServerAsync(roomId).ConfigureAwait(false);
+                await RefreshDraftFromStoreAsync(roomId).ConfigureAwait(false);
                 throw;
             }
         });
@@ -1825,7 +1817,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// Loads the connector and work accounts. Only administrators manage them, so for anyone else
     /// both lists stay empty.
     /// </summary>
-    private async Task RefreshZohoStatus()
+    private async Task RefreshAccounts()
     {
         var connectorAccounts = IsAdmin ? await _apiClient.GetConnectorAccountsAsync() : Array.Empty<ConnectorAccountEntry>();
         var workAccounts = IsAdmin ? await _apiClient.GetWorkAccountsAsync() : Array.Empty<WorkAccountEntry>();
@@ -1880,7 +1872,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         try
         {
             await _apiClient.DeleteConnectorAccountAsync(account.Id);
-            await RefreshZohoStatus();
+            await RefreshAccounts();
             await Dispatcher.UIThread.InvokeAsync(() => ConnectorSettingsStatus = $"{account.DisplayName} removed.");
         }
         catch (Exception exception)
@@ -1912,7 +1904,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
         try
         {
             await _apiClient.DeleteWorkAccountAsync(account.Id);
-            await RefreshZohoStatus();
+            await RefreshAccounts();
             await Dispatcher.UIThread.InvokeAsync(() => ConnectorSettingsStatus = $"{account.Title} disconnected.");
         }
         catch (Exception exception)
@@ -1939,7 +1931,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             var connected = accounts.FirstOrDefault(account => account.Status == WorkAccountStatus.Connected && !connectedBefore.Contains(account.Id));
             if (connected is not null)
             {
-                await RefreshZohoStatus();
+                await RefreshAccounts();
                 await Dispatcher.UIThread.InvokeAsync(() => ConnectorSettingsStatus = $"Zoho account {connected.Email} connected.");
                 return;
             }
@@ -2093,7 +2085,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
                 }
                 ApplyLedger(room, ledger);
                 // A full first page may have older messages behind it.
-                CanLoadEarlier = messages.Count >= InitialHistoryLimit;
+                CanLoadEarlier = messages.Count >= QuorumApiClient.InitialHistoryLimit;
                 room.MarkRead();
             });
             await MarkRoomReadAsync(room.Id, messages.MaxBy(message => message.SentAt)?.Id);
@@ -2555,7 +2547,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     /// Puts a room's stored draft back into the composer. After a failed send it holds the text
     /// that did not go out (also queued in the outbox); Run reports the error.
     /// </summary>
-    private async Task RefreshDraftFromServerAsync(Guid roomId)
+    private async Task RefreshDraftFromStoreAsync(Guid roomId)
     {
         var draft = _draftStore.GetDraft(roomId);
         if (draft is null)
