@@ -10,4 +10,4 @@ server=$!
 trap 'kill $server' EXIT
 # The desktop checks the server once at start, so it waits until the server answers.
 until curl -fs "${QUORUM_SERVER_URL}api/auth/status" >/dev/null; do sleep 0.5; done
-dotnet run --no-build --project 002_QuorumDesktop
+dotnet run --no-build --project Quorum.Desktop
