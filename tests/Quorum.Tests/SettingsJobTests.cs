@@ -153,7 +153,7 @@ public sealed class SettingsJobTests
     {
         var server = await StartServerAsync();
         // An earlier run against another server left its outbox here; this sign-out must keep it.
-        var other = new LocalDraftStore { Phase = "other-install:http://elsewhere:user" };
+        var other = new LocalDraftStore { ScopeKey = "other-install:http://elsewhere:user" };
         await other.QueueOutboxAsync(Guid.NewGuid(), "elsewhere", "offline");
         var (window, vm) = await BootstrapAdminAsync(server);
         await Until(() => vm.SelectedRoom is not null);
@@ -164,18 +164,18 @@ public sealed class SettingsJobTests
         await vm.SendMessageCommand.ExecuteAsync(null);
         Assert.Equal("lost in transit", vm.ComposerText);
         var me = vm.People.Single(person => person.IsCurrentUser).Id;
-        var store = new LocalDraftStore { Phase = $"{AppConfiguration.Default.InstallationId}:{ServerUrl.AbsoluteUri.TrimEnd('/')}:{me:D}" };
+        var store = new LocalDraftStore { ScopeKey = $"{AppConfiguration.Default.InstallationId}:{ServerUrl.AbsoluteUri.TrimEnd('/')}:{me:D}" };
         Assert.Equal(DraftState.Failed, store.GetDraft(roomId)!.State);
         using (var file = JsonDocument.Parse(File.ReadAllText(Path.Combine(DataDirectory, "drafts.json"))))
         {
-            var outbox = file.RootElement.GetProperty("Outbox").GetProperty("outbox:" + store.Phase);
+            var outbox = file.RootElement.GetProperty("Outbox").GetProperty("outbox:" + store.ScopeKey);
             Assert.Equal("lost in transit", Assert.Single(outbox.EnumerateArray()).GetProperty("Body").GetString());
         }
 
         await vm.SignOutCommand.ExecuteAsync(null);
-        var after = new LocalDraftStore { Phase = store.Phase };
+        var after = new LocalDraftStore { ScopeKey = store.ScopeKey };
         Assert.Null(after.GetDraft(roomId));
-        Assert.Equal(["outbox:" + other.Phase], after.DraftConnectionKeys());
+        Assert.Equal(["outbox:" + other.ScopeKey], after.OutboxKeys());
         window.Close();
     }
 

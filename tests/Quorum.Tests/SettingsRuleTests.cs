@@ -113,17 +113,17 @@ public sealed class SettingsRuleTests
         var room = Guid.NewGuid();
         var store = new LocalDraftStore(folder);
         await store.StartSendingAsync(room, "nobody");
-        store.Phase = "install:http://a:ada";
+        store.ScopeKey = "install:http://a:ada";
         await store.MarkSendFailedAsync(room, "ada's", "offline");
-        store.Phase = "install:http://b:ada";
+        store.ScopeKey = "install:http://b:ada";
         await store.StartSendingAsync(room, "other server");
-        await store.ClearDraftPhaseAsync("install:http://a:ada");
+        await store.ClearDraftScopeAsync("install:http://a:ada");
 
-        var reopened = new LocalDraftStore(folder) { Phase = "install:http://a:ada" };
+        var reopened = new LocalDraftStore(folder) { ScopeKey = "install:http://a:ada" };
         Assert.Null(reopened.GetDraft(room));
-        reopened.Phase = "install:http://b:ada";
+        reopened.ScopeKey = "install:http://b:ada";
         Assert.Equal(("other server", DraftState.Sending), (reopened.GetDraft(room)!.Body, reopened.GetDraft(room)!.State));
-        reopened.Phase = null;
+        reopened.ScopeKey = null;
         Assert.Null(reopened.GetDraft(room));
         Directory.Delete(folder, recursive: true);
     }

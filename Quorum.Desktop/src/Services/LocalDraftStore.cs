@@ -5,9 +5,9 @@ namespace Quorum.Desktop.Services;
 
 /// <summary>
 /// Composer drafts and the outbox of unsent messages, kept in drafts.json of the data folder.
-/// Drafts are stored under a phase key ("installation:server:user") and the outbox under the
-/// connection key "outbox:" + phase, so one user's state on one server never leaks into another's.
-/// The VM sets Phase at sign-in; calls made with no phase set are dropped.
+/// Drafts are stored under a scope key ("installation:server:user") and the outbox under the
+/// outbox key "outbox:" + scope key, so one user's state on one server never leaks into another's.
+/// The VM sets ScopeKey at sign-in; calls made with no scope key set are dropped.
 /// </summary>
 public sealed class LocalDraftStore
 {
@@ -27,7 +27,7 @@ public sealed class LocalDraftStore
         _outbox = file.Outbox;
     }
 
-    public string? Phase { get; set; }
+    public string? ScopeKey { get; set; }
 
     public Task StartSendingAsync(Guid roomId, string body)
         => UpdateAsync(() => SetDraft(roomId, new DraftEntry(body, DraftState.Sending, null, DateTimeOffset.UtcNow)));
@@ -38,32 +38,32 @@ public sealed class LocalDraftStore
     public Task QueueOutboxAsync(Guid roomId, string body, string error)
         => UpdateAsync(() =>
         {
-            if (Phase is null) return;
-            var key = OutboxPrefix + Phase;
+            if (ScopeKey is null) return;
+            var key = OutboxPrefix + ScopeKey;
             if (!_outbox.TryGetValue(key, out var queue))
                 _outbox[key] = queue = new List<OutboxEntry>();
             queue.Add(new OutboxEntry(roomId, body, error, DateTimeOffset.UtcNow));
         });
 
     public DraftEntry? GetDraft(Guid roomId)
-        => Phase is not null && _drafts.TryGetValue(Phase, out var drafts) && drafts.TryGetValue(roomId, out var draft) ? draft : null;
+        => ScopeKey is not null && _drafts.TryGetValue(ScopeKey, out var drafts) && drafts.TryGetValue(roomId, out var draft) ? draft : null;
 
-    public Task ClearDraftPhaseAsync(string phase) => UpdateAsync(() => _drafts.Remove(phase));
+    public Task ClearDraftScopeAsync(string scopeKey) => UpdateAsync(() => _drafts.Remove(scopeKey));
 
-    public IReadOnlyList<string> DraftConnectionKeys() => _outbox.Keys.ToArray();
+    public IReadOnlyList<string> OutboxKeys() => _outbox.Keys.ToArray();
 
-    public Task ClearDraftConnectionAsync(string connectionKey, string reason)
+    public Task ClearOutboxAsync(string outboxKey, string reason)
         => UpdateAsync(() =>
         {
-            if (_outbox.Remove(connectionKey, out var queue))
-                Debug.WriteLine($"Cleared {queue.Count} outbox message(s) of {connectionKey}: {reason}");
+            if (_outbox.Remove(outboxKey, out var queue))
+                Debug.WriteLine($"Cleared {queue.Count} outbox message(s) of {outboxKey}: {reason}");
         });
 
     private void SetDraft(Guid roomId, DraftEntry draft)
     {
-        if (Phase is null) return;
-        if (!_drafts.TryGetValue(Phase, out var drafts))
-            _drafts[Phase] = drafts = new Dictionary<Guid, DraftEntry>();
+        if (ScopeKey is null) return;
+        if (!_drafts.TryGetValue(ScopeKey, out var drafts))
+            _drafts[ScopeKey] = drafts = new Dictionary<Guid, DraftEntry>();
         drafts[roomId] = draft;
     }
 

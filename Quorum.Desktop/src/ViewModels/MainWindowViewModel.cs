@@ -1096,21 +1096,21 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
             SaveLastRoomSelection();
             _preferences.Logout();
             await _apiClient.StopRealtimeAsync().ConfigureAwait(false);
-            // The phase key joins installation id, base URL without a trailing slash and user id,
+            // The scope key joins installation id, base URL without a trailing slash and user id,
             // so drafts of other users or other servers on this machine are left alone; for a base
             // URL ending in "/" the slash is dropped before joining.
-            var phase = $"{AppConfiguration.Default.InstallationId}:{_apiClient.ServerBaseAddress.AbsoluteUri.TrimEnd('/')}:{_currentUserId:D}";
-            await _draftStore.ClearDraftPhaseAsync(phase).ConfigureAwait(false);
-            // Only the first stored connection key ending with this phase is cleared; the loop
+            var scopeKey = $"{AppConfiguration.Default.InstallationId}:{_apiClient.ServerBaseAddress.AbsoluteUri.TrimEnd('/')}:{_currentUserId:D}";
+            await _draftStore.ClearDraftScopeAsync(scopeKey).ConfigureAwait(false);
+            // Only the first stored outbox key ending with this scope key is cleared; the loop
             // stops after one match.
-            foreach (var connection in _draftStore.DraftConnectionKeys())
+            foreach (var outboxKey in _draftStore.OutboxKeys())
             {
-                if (!connection.EndsWith(phase, StringComparison.Ordinal))
+                if (!outboxKey.EndsWith(scopeKey, StringComparison.Ordinal))
                 {
                     continue;
                 }
 
-                await _draftStore.ClearDraftConnectionAsync(connection, "exiting user").ConfigureAwait(false);
+                await _draftStore.ClearOutboxAsync(outboxKey, "exiting user").ConfigureAwait(false);
                 break;
             }
         }
@@ -1646,7 +1646,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     }
 
     /// <summary>
-    /// Makes the user the signed-in one. Preferences and drafts are kept per user; the draft phase
+    /// Makes the user the signed-in one. Preferences and drafts are kept per user; the scope key
     /// is the same key SignOut clears. The properties are set before this returns, because the
     /// sign-in steps that follow read IsAdmin.
     /// </summary>
@@ -1654,7 +1654,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IAsyncDispos
     {
         _currentUserId = user.Id;
         _preferences.CurrentUserId = user.Id;
-        _draftStore.Phase = $"{AppConfiguration.Default.InstallationId}:{_apiClient.ServerBaseAddress.AbsoluteUri.TrimEnd('/')}:{user.Id:D}";
+        _draftStore.ScopeKey = $"{AppConfiguration.Default.InstallationId}:{_apiClient.ServerBaseAddress.AbsoluteUri.TrimEnd('/')}:{user.Id:D}";
         Dispatcher.UIThread.Invoke(() =>
         {
             IsAdmin = isAdmin;
