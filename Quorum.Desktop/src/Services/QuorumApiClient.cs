@@ -241,12 +241,12 @@ public sealed class QuorumApiClient : IAsyncDisposable
         await EnsureSuccessAsync(response, cancellationToken);
     }
 
-    public async Task<PresenceSnapshot> UpdatePresenceAsync(
+    public Task<PresenceSnapshot> UpdatePresenceAsync(
         PresenceAvailability availability,
         string statusMessage,
         CancellationToken cancellationToken = default)
     {
-        return await PostForAsync<PresenceSnapshot>(
+        return PostForAsync<PresenceSnapshot>(
             "api/presence/status",
             new UpdatePresenceRequest(availability, statusMessage),
             cancellationToken);
@@ -714,7 +714,7 @@ public sealed class QuorumApiClient : IAsyncDisposable
             _hubConnection.On<ChatMessage>("MessageCreated", message => MessageReceived?.Invoke(message));
             _hubConnection.On<RoomSummary>("RoomCreated", room => RoomCreated?.Invoke(room));
             _hubConnection.On<RoomSummary>("DirectConversationOpened", room => DirectConversationOpened?.Invoke(room));
-            _hubConnection.On<RoomDeletedEvent>("RoomDeleted", room => RoomDeleted?.Invoke(room));
+            _hubConnection.On<RoomDeletedEvent>("RoomDeleted", deleted => RoomDeleted?.Invoke(deleted));
             _hubConnection.On<RoomTopicChangedEvent>("RoomTopicChanged", change => RoomTopicChanged?.Invoke(change));
             _hubConnection.On<RoomActivityEvent>("RoomActivity", activity => RoomActivity?.Invoke(activity));
             _hubConnection.On<MessageChangedEvent>("MessageChanged", change => MessageChanged?.Invoke(change));
