@@ -14,7 +14,7 @@ public sealed partial class MainWindow : Window
 {
     private partial class CardBuilders
     {
-        public static object Build_25(IServiceProvider serviceProvider)
+        public static object BuildBadgedCard(IServiceProvider serviceProvider)
         {
             var card = new Border
             {
@@ -85,7 +85,7 @@ public sealed partial class MainWindow : Window
         /// Compact template: no wrapping, so an overlong title is cut at a character boundary with
         /// an ellipsis.
         /// </summary>
-        public static object Build_26(IServiceProvider serviceProvider)
+        public static object BuildCompactTitle(IServiceProvider serviceProvider)
         {
             var title = new TextBlock();
             title.Bind(TextBlock.TextProperty, new CompiledBindingExtension(PathOf(XamlIlHelpers.cdn())).ProvideValue(serviceProvider));
